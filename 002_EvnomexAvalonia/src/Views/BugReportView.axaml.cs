@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Evnomex.Avalonia.Views;
+
+public partial class BugReportView : UserControl
+{
+    /// <summary>
+    /// Loads the markup; its compiled bindings expect a BugReportViewModel DataContext.
+    /// </summary>
+    public BugReportView() => InitializeComponent();
+}

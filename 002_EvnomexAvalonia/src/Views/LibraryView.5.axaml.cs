@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Evnomex.Avalonia.Views;
+
+public partial class LibraryView : UserControl
+{
+}

@@ -1,0 +1,132 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Evnomex.Avalonia.Controls;
+using Evnomex.Avalonia.Localization;
+
+namespace Evnomex.Avalonia.Views;
+
+// One library row in the manager.
+
+public partial class SettingsView : UserControl
+{
+    private partial class XamlClosure_12
+    {
+        /// <summary>
+        /// Builds one library row each time it is called; every control is created fresh, so
+        /// instances are never shared between rows. Bindings resolve against the row's data
+        /// context, which must expose Path, Details, IsDefault and the four commands.
+        /// </summary>
+        public static object Build_1(IServiceProvider serviceProvider)
+        {
+            var row = new Border();
+            row.Classes.Add("row");
+
+            // Icon and actions take their natural width; the middle column takes what is left, so
+            // long paths shrink instead of pushing the buttons out.
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+            row.Child = grid;
+
+            var icon = new Icon { Size = 22d, VerticalAlignment = VerticalAlignment.Center };
+            icon.SetValue(Icon.DataProperty, new StaticResourceExtension("Icon.Folder").ProvideValue(serviceProvider));
+            // Resource observables keep the brushes in step when the theme resources change.
+            icon.Bind(Icon.ForegroundProperty, icon.GetResourceObservable("Lk.TextMutedBrush"));
+            grid.Children.Add(icon);
+
+            var info = new StackPanel { Margin = new Thickness(16d, 0d, 16d, 0d), Spacing = 2d };
+            Grid.SetColumn(info, 1);
+            grid.Children.Add(info);
+
+            var title = new TextBlock
+            {
+                FlowDirection = FlowDirection.LeftToRight,
+                FontSize = 14d,
+                TextTrimming = TextTrimming.PathSegmentEllipsis,
+            };
+            title.Bind(TextBlock.TextProperty, new Binding("Path"));
+            title.Classes.Add("title");
+            title.Bind(ToolTip.TipProperty, new Binding("Path"));
+            info.Children.Add(title);
+
+            var details = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8d };
+            info.Children.Add(details);
+
+            var badge = new Border
+            {
+                CornerRadius = new CornerRadius(6d),
+                Padding = new Thickness(7d, 1d, 7d, 1d),
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("Lk.AccentBrush"));
+            badge.Bind(Visual.IsVisibleProperty, new Binding("IsDefault"));
+            details.Children.Add(badge);
+
+            var badgeText = new TextBlock { FontSize = 11d, FontWeight = FontWeight.SemiBold };
+            SetLocalized(badgeText, TextBlock.TextProperty, "library.default", serviceProvider);
+            badgeText.Bind(TextBlock.ForegroundProperty, badgeText.GetResourceObservable("Lk.AccentTextBrush"));
+            badge.Child = badgeText;
+
+            var caption = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            caption.Bind(TextBlock.TextProperty, new Binding("Details"));
+            caption.Classes.Add("caption");
+            details.Children.Add(caption);
+
+            var actions = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8d,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            Grid.SetColumn(actions, 2);
+            grid.Children.Add(actions);
+
+            var open = new Button();
+            open.Classes.Add("ghost");
+            SetLocalized(open, ContentControl.ContentProperty, "action.open", serviceProvider);
+            open.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+            actions.Children.Add(open);
+
+            var move = new Button();
+            move.Classes.Add("ghost");
+            SetLocalized(move, ContentControl.ContentProperty, "action.move", serviceProvider);
+            move.Bind(Button.CommandProperty, new Binding("MoveCommand"));
+            SetLocalized(move, ToolTip.TipProperty, "library.moveHint", serviceProvider);
+            actions.Children.Add(move);
+
+            var makeDefault = new Button();
+            makeDefault.Classes.Add("secondary");
+            SetLocalized(makeDefault, ContentControl.ContentProperty, "action.makeDefault", serviceProvider);
+            makeDefault.Bind(Button.CommandProperty, new Binding("MakeDefaultCommand"));
+            // The "!" negates IsDefault, so exactly one of the badge and this button shows: the
+            // default library gets the badge and cannot be made default again.
+            makeDefault.Bind(Visual.IsVisibleProperty, new Binding("!IsDefault"));
+            actions.Children.Add(makeDefault);
+
+            var remove = new Button();
+            remove.Classes.Add("ghost");
+            SetLocalized(remove, ContentControl.ContentProperty, "action.remove", serviceProvider);
+            remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+            actions.Children.Add(remove);
+
+            return row;
+        }
+
+        /// <summary>
+        /// TrExtension may yield a binding, which is bound so the text can follow its source, or a
+        /// plain value, which is set once. Calling SetValue with a binding object would store the
+        /// binding itself rather than its result.
+        /// </summary>
+        private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
+        {
+            var value = new TrExtension(key).ProvideValue(serviceProvider);
+            if (value is BindingBase binding)
+                target.Bind(property, binding);
+            else
+                target.SetValue(property, value);
+        }
+    }
+}
