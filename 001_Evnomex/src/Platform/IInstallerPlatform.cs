@@ -13,5 +13,5 @@ public interface IInstallerPlatform
     /// </summary>
     bool IsElevated => false;
     bool IsCompatibilityLayer { get; }
-    UninstallRegistration Read(InstallerDetection detection);
+    UninstallRegistration? Read(InstallerDetection detection);
 }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices; using System.Security.Principal; using Microsoft.Win32;
+using Evnomex.Model;
 namespace Evnomex.Platform;
 public sealed partial class NativeInstallerPlatform : IInstallerPlatform
 {
@@ -20,4 +21,9 @@ public sealed partial class NativeInstallerPlatform : IInstallerPlatform
     /// Only the presence of the key matters; its values are never read.
     /// </summary>
     private static bool RegistryPresent(string scope, int view) { if (!OperatingSystem.IsWindows()) return false; using var root = RegistryKey.OpenBaseKey(scope == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view == 64 ? RegistryView.Registry64 : RegistryView.Registry32); using var wine = root.OpenSubKey(@"Software\Wine"); return wine != null; }
+    /// <summary>
+    /// The detection's key under the Uninstall list of HKLM (64-bit, then 32-bit view), then HKCU; null when none has
+    /// it, and off Windows. Missing values read as "".
+    /// </summary>
+    public UninstallRegistration? Read(InstallerDetection detection) { if (!OperatingSystem.IsWindows() || detection.Key.Length == 0) return null; foreach (var (hive, view) in new[]{(RegistryHive.LocalMachine, RegistryView.Registry64),(RegistryHive.LocalMachine, RegistryView.Registry32),(RegistryHive.CurrentUser, RegistryView.Default)}) { using var root = RegistryKey.OpenBaseKey(hive, view); using var key = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + detection.Key); if (key == null) continue; string Value(string name) => key.GetValue(name) as string ?? ""; return new(Value("DisplayName"), Value("Publisher"), Value("DisplayVersion"), Value("InstallLocation"), Value("UninstallString")); } return null; }
 }

@@ -17,4 +17,13 @@ public sealed record RequestEntry(
     UserSummary From,
     UserSummary To,
     DateTimeOffset CreatedAt,
-    DateTimeOffset ExpiresAt);
+    DateTimeOffset ExpiresAt)
+{
+    /// <summary>Set by the service when <c>To.Id</c> is the current user.</summary>
+    public bool Incoming { get; init; }
+    /// <summary>The other party: the sender of an incoming request, the recipient of an outgoing one.</summary>
+    public UserSummary Other => Incoming ? From : To;
+    public string DisplayName => Other.DisplayName;
+    public string? FriendCode => Other.FriendCode;
+    public string AvatarUrl => Other.AvatarUrl ?? "";
+}

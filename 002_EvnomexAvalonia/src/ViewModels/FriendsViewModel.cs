@@ -12,9 +12,9 @@ namespace Evnomex.Avalonia.ViewModels;
 public sealed class RequestItem : PersonActivity
 {
     private readonly FriendsViewModel owner;
-    private readonly FriendRequest request;
+    private readonly RequestEntry request;
 
-    public RequestItem(FriendsViewModel owner, FriendRequest request)
+    public RequestItem(FriendsViewModel owner, RequestEntry request)
     {
         this.owner = owner;
         this.request = request;
