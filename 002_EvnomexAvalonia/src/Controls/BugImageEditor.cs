@@ -35,6 +35,14 @@ public sealed class BugImageEditor : Control, IDisposable
     // [N] replaces this: clearing the annotations needs the annotation drawing.
     public void Clear() => throw new NotImplementedException("[N] draws the annotations this clears.");
 
+    /// <summary>The screenshot as PNG bytes for the report (with its annotations once [N] draws them).</summary>
+    public byte[] ExportPng()
+    {
+        using var output = new MemoryStream();
+        image.Save(output);
+        return output.ToArray();
+    }
+
     protected override Size MeasureOverride(Size availableSize)
     {
         var size = image.Size;

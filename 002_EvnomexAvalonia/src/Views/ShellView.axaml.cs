@@ -163,3 +163,19 @@ public partial class ShellView : UserControl
         return output.ToArray();
     }
 }
+
+internal static class VisualExtensions
+{
+    public static T? FindAncestorOfType<T>(this Control control) where T : Control
+    {
+        // The control itself can match; typed as StyledElement because Parent follows the logical
+        // tree and needn't be a Control.
+        global::Avalonia.StyledElement? cur = control;
+        while (cur is not null)
+        {
+            if (cur is T typed) return typed;
+            cur = cur.Parent;
+        }
+        return null;
+    }
+}
