@@ -39,7 +39,7 @@ public sealed class BugImageEditor : Control, IDisposable
     public byte[] ExportPng()
     {
         using var output = new MemoryStream();
-        image.Save(output);
+        image.Save(output, new PngBitmapEncoderOptions());
         return output.ToArray();
     }
 

@@ -14,23 +14,23 @@ public class PersonActivityView : UserControl
     public PersonActivityView()
     {
         var name = new TextBlock { FontSize = 14, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
-        name.Inlines!.Add(Run("Title"));
-        name.Inlines.Add(Faint(Run("DiscriminatorCaption")));
+        name.Inlines!.Add(Bound("Title"));
+        name.Inlines.Add(Faint(Bound("DiscriminatorCaption")));
 
-        var game = Run("GameName");
+        var game = Bound("GameName");
         game.FontWeight = FontWeight.SemiBold;
         game.Bind(TextElement.ForegroundProperty, game.GetResourceObservable("Lk.AccentBrush"));
         var activity = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap };
         activity.Bind(TextBlock.ForegroundProperty, activity.GetResourceObservable("Lk.TextMutedBrush"));
-        activity.Inlines!.Add(Run("BeforeGame"));
+        activity.Inlines!.Add(Bound("BeforeGame"));
         activity.Inlines.Add(game);
-        activity.Inlines.Add(Run("AfterGame"));
-        activity.Inlines.Add(Faint(Run("TimeCaption")));
+        activity.Inlines.Add(Bound("AfterGame"));
+        activity.Inlines.Add(Faint(Bound("TimeCaption")));
 
         Content = new StackPanel { Spacing = 2, Children = { name, activity } };
     }
 
-    private static Run Run(string path)
+    private static Run Bound(string path)
     {
         var run = new Run();
         run.Bind(Run.TextProperty, new Binding(path));
