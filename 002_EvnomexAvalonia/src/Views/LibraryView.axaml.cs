@@ -684,7 +684,7 @@ public partial class LibraryView : UserControl
         };
         var name = new TextBlock { FontSize = 30, FontWeight = FontWeight.Bold, Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF) };
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
-        var tagline = new TextBlock { FontSize = 14, MaxWidth = 420, TextWrapping = TextWrapping.Wrap, Foreground = new ImmutableSolidColorBrush(0xCCFFFFFF) };
+        var tagline = new TextBlock { FontSize = 14, MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Left, TextWrapping = TextWrapping.Wrap, Foreground = new ImmutableSolidColorBrush(0xCCFFFFFF) };
         tagline.Bind(TextBlock.TextProperty, new Binding("Tagline"));
         var primary = new Button { Classes = { "primary" }, HorizontalAlignment = HorizontalAlignment.Left, MinHeight = 44, Margin = new Thickness(0, 8, 0, 0) };
         primary.Bind(Button.CommandProperty, new Binding("Primary"));

@@ -75,7 +75,7 @@ public sealed class ViewsTests(StandInHub server) : IClassFixture<StandInHub>
     {
         using var bitmap = new RenderTargetBitmap(new PixelSize(8, 8));
         using var stream = new MemoryStream();
-        bitmap.Save(stream);
+        bitmap.Save(stream, new PngBitmapEncoderOptions());
         return stream.ToArray();
     }
 }
