@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using Evnomex.Model;
+using Evnomex.Net;
+
+using Xunit;
+
+namespace Evnomex.Tests.Net;
+
+public sealed class DownloaderTests : IDisposable
+{
+    private readonly LoopbackServer server = new();
+    private readonly string dir = Directory.CreateTempSubdirectory("evnomex-downloads").FullName;
+    private int limitKiB;
+
+    private Downloader Downloader() => new(new HttpClient(), () => limitKiB, allowLoopbackHttp: true);
+    private Uri Manifest => new(server.Url, "release/manifest.json");
+
+    private static byte[] Data(int length)
+    {
+        var bytes = new byte[length];
+        new Random(length).NextBytes(bytes);
+        return bytes;
+    }
+
+    private static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+
+    private ReleaseFile Serve(string name, byte[] body)
+    {
+        server.Files["/release/" + name] = body;
+        return new() { File = name, Sha256 = Sha(body), Bytes = body.Length };
+    }
+
+    [Fact]
+    public async Task BrokenTransferResumesFromItsPartData()
+    {
+        var body = Data(300_000);
+        var file = Serve("game.zip", body);
+        var destination = Path.Combine(dir, "game.zip");
+        server.CutAfter = 100_000;
+        await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default));
+        var part = Path.Combine(destination + ".parts-" + file.Sha256, file.Sha256);
+        long kept = new FileInfo(part).Length;
+        Assert.True(kept > 0);
+
+        await Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default);
+        Assert.Equal(["/release/game.zip", $"/release/game.zip from {kept}"], server.Requests);
+        Assert.Equal(body, File.ReadAllBytes(destination));
+        Assert.False(Directory.Exists(destination + ".parts-" + file.Sha256));
+    }
+
+    [Fact]
+    public async Task BytesThatDifferFromTheSignedHashAreRefusedAndDropped()
+    {
+        var file = Serve("tool.exe", Data(50_000));
+        file.Sha256 = Sha(Data(50_001));
+        var destination = Path.Combine(dir, "tool.exe");
+        await Assert.ThrowsAsync<ChecksumException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default));
+        Assert.False(File.Exists(destination));
+        Assert.False(File.Exists(Path.Combine(destination + ".parts-" + file.Sha256, file.Sha256)));
+    }
+
+    [Fact]
+    public async Task SplitArchiveIsJoinedFromItsPartsWithProgress()
+    {
+        var body = Data(250_000);
+        var parts = new[] { body[..100_000], body[100_000..200_000], body[200_000..] }
+            .Select((bytes, i) => Serve($"big.zip.00{i + 1}", bytes))
+            .Select(p => new ReleaseFilePart { File = p.File, Sha256 = p.Sha256, Bytes = p.Bytes }).ToList();
+        var file = new ReleaseFile { File = "big.zip", Sha256 = Sha(body), Bytes = body.Length, Parts = parts };
+        var reports = new List<TransferProgress>();
+        var destination = Path.Combine(dir, "big.zip");
+        await Downloader().DownloadArchiveAsync(Manifest, file, destination, new Reports(reports), default);
+        Assert.Equal(body, File.ReadAllBytes(destination));
+        Assert.Equal(new TransferProgress(body.Length, body.Length), reports[^1] with { BytesPerSecond = 0, Eta = null });
+        Assert.True(reports[^1].BytesPerSecond > 0);
+    }
+
+    [Fact]
+    public async Task BandwidthLimitSlowsATransfer()
+    {
+        var file = Serve("tool.exe", Data(512 * 1024));
+        var downloader = Downloader();
+        // The first transfer warms up the connection code, so the unlimited one is measured fairly.
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "warm"), null, default);
+        var clock = Stopwatch.StartNew();
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited"), null, default);
+        var unlimited = clock.Elapsed;
+        // 1 MiB per second, read live by the same downloader: 512 KiB need at least about 0.44 s.
+        limitKiB = 1024;
+        clock.Restart();
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "limited"), null, default);
+        Assert.True(clock.Elapsed > unlimited * 3, $"limited {clock.Elapsed}, unlimited {unlimited}");
+    }
+
+    private sealed class Reports(List<TransferProgress> list) : IProgress<TransferProgress>
+    {
+        public void Report(TransferProgress value) => list.Add(value);
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+        Directory.Delete(dir, true);
+    }
+}
