@@ -93,6 +93,30 @@ public sealed class DownloaderTests : IDisposable
         Assert.True(clock.Elapsed > unlimited * 3, $"limited {clock.Elapsed}, unlimited {unlimited}");
     }
 
+    [Fact]
+    public async Task StalePartsGoByAgeAndBudgetWithinTheirScopeOnly()
+    {
+        async Task<string> Interrupted(string name, int length, string scope, int daysOld)
+        {
+            var file = Serve(name, Data(length));
+            var destination = Path.Combine(dir, name);
+            server.CutAfter = 10_000;
+            await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default, scope));
+            var folder = destination + ".parts-" + file.Sha256;
+            foreach (var path in Directory.GetFiles(folder)) File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysOld));
+            return folder;
+        }
+        await Interrupted("old.zip", 20_001, "pack:hd", 15);
+        var active = await Interrupted("active.zip", 20_002, "pack:hd", 15);
+        var otherScope = await Interrupted("game.zip", 20_003, "game", 15);
+        var newest = await Interrupted("new.zip", 20_004, "pack:hd", 1);
+        await Interrupted("older.zip", 20_005, "pack:hd", 2);
+
+        // Past 14 days part data goes unless active; another scope is left alone; 15 000 bytes hold the newest only.
+        Evnomex.Net.Downloader.CollectStaleParts(dir, TimeSpan.FromDays(14), null, 15_000, "pack:hd", [active]);
+        Assert.Equal(new[] { active, otherScope, newest }.Order(), Directory.GetDirectories(dir).Order());
+    }
+
     private sealed class Reports(List<TransferProgress> list) : IProgress<TransferProgress>
     {
         public void Report(TransferProgress value) => list.Add(value);
