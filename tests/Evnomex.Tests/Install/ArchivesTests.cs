@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Evnomex.Install;
 using Evnomex.Model;
-
 using Xunit;
 
 namespace Evnomex.Tests.Install;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using Evnomex.Model;
 using Evnomex.Net;
-
 using Xunit;
 
 namespace Evnomex.Tests.Net;
@@ -12,6 +11,7 @@ public sealed class DownloaderTests : IDisposable
     private readonly LoopbackServer server = new();
     private readonly string dir = Directory.CreateTempSubdirectory("evnomex-downloads").FullName;
     private int limitKiB;
+    private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
     private Downloader Downloader() => new(new HttpClient(), () => limitKiB, allowLoopbackHttp: true);
     private Uri Manifest => new(server.Url, "release/manifest.json");
@@ -38,12 +38,12 @@ public sealed class DownloaderTests : IDisposable
         var file = Serve("game.zip", body);
         var destination = Path.Combine(dir, "game.zip");
         server.CutAfter = 100_000;
-        await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default));
+        await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, Cancel));
         var part = Path.Combine(destination + ".parts-" + file.Sha256, file.Sha256);
         long kept = new FileInfo(part).Length;
         Assert.True(kept > 0);
 
-        await Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default);
+        await Downloader().DownloadArchiveAsync(Manifest, file, destination, null, Cancel);
         Assert.Equal(["/release/game.zip", $"/release/game.zip from {kept}"], server.Requests);
         Assert.Equal(body, File.ReadAllBytes(destination));
         Assert.False(Directory.Exists(destination + ".parts-" + file.Sha256));
@@ -55,7 +55,7 @@ public sealed class DownloaderTests : IDisposable
         var file = Serve("tool.exe", Data(50_000));
         file.Sha256 = Sha(Data(50_001));
         var destination = Path.Combine(dir, "tool.exe");
-        await Assert.ThrowsAsync<ChecksumException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default));
+        await Assert.ThrowsAsync<ChecksumException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, Cancel));
         Assert.False(File.Exists(destination));
         Assert.False(File.Exists(Path.Combine(destination + ".parts-" + file.Sha256, file.Sha256)));
     }
@@ -70,7 +70,7 @@ public sealed class DownloaderTests : IDisposable
         var file = new ReleaseFile { File = "big.zip", Sha256 = Sha(body), Bytes = body.Length, Parts = parts };
         var reports = new List<TransferProgress>();
         var destination = Path.Combine(dir, "big.zip");
-        await Downloader().DownloadArchiveAsync(Manifest, file, destination, new Reports(reports), default);
+        await Downloader().DownloadArchiveAsync(Manifest, file, destination, new Reports(reports), Cancel);
         Assert.Equal(body, File.ReadAllBytes(destination));
         Assert.Equal(new TransferProgress(body.Length, body.Length), reports[^1] with { BytesPerSecond = 0, Eta = null });
         Assert.True(reports[^1].BytesPerSecond > 0);
@@ -82,14 +82,14 @@ public sealed class DownloaderTests : IDisposable
         var file = Serve("tool.exe", Data(512 * 1024));
         var downloader = Downloader();
         // The first transfer warms up the connection code, so the unlimited one is measured fairly.
-        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "warm"), null, default);
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "warm"), null, Cancel);
         var clock = Stopwatch.StartNew();
-        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited"), null, default);
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited"), null, Cancel);
         var unlimited = clock.Elapsed;
         // 1 MiB per second, read live by the same downloader: 512 KiB need at least about 0.44 s.
         limitKiB = 1024;
         clock.Restart();
-        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "limited"), null, default);
+        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "limited"), null, Cancel);
         Assert.True(clock.Elapsed > unlimited * 3, $"limited {clock.Elapsed}, unlimited {unlimited}");
     }
 
@@ -101,7 +101,7 @@ public sealed class DownloaderTests : IDisposable
             var file = Serve(name, Data(length));
             var destination = Path.Combine(dir, name);
             server.CutAfter = 10_000;
-            await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, default, scope));
+            await Assert.ThrowsAnyAsync<IOException>(() => Downloader().DownloadArchiveAsync(Manifest, file, destination, null, Cancel, scope));
             var folder = destination + ".parts-" + file.Sha256;
             foreach (var path in Directory.GetFiles(folder)) File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysOld));
             return folder;

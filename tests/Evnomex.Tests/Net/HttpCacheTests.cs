@@ -1,5 +1,4 @@
 using Evnomex.Net;
-
 using Xunit;
 
 namespace Evnomex.Tests.Net;
@@ -8,6 +7,8 @@ public sealed class HttpCacheTests : IDisposable
 {
     private readonly LoopbackServer server = new();
     private readonly string dir = Directory.CreateTempSubdirectory("evnomex-cache").FullName;
+
+    private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
     private void Age() { foreach (var path in Directory.GetFiles(dir)) File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-2)); }
 
@@ -19,16 +20,16 @@ public sealed class HttpCacheTests : IDisposable
         cache.Updated += url => updated.TrySetResult(url);
         var url = new Uri(server.Url, "news.json").ToString();
         server.Files["/news.json"] = "v1"u8.ToArray();
-        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1)));
+        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel));
         server.Files["/news.json"] = "v2"u8.ToArray();
-        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1)));
+        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel));
         Assert.Single(server.Requests);
 
         // A day-old entry is still served at once; Updated says when the changed bytes are in.
         Age();
-        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1)));
-        Assert.Equal(url, await updated.Task.WaitAsync(TimeSpan.FromSeconds(30)));
-        Assert.Equal("v2"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1)));
+        Assert.Equal("v1"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel));
+        Assert.Equal(url, await updated.Task.WaitAsync(TimeSpan.FromSeconds(30), Cancel));
+        Assert.Equal("v2"u8.ToArray(), await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel));
     }
 
     [Fact]
@@ -39,13 +40,13 @@ public sealed class HttpCacheTests : IDisposable
         cache.Unreachable += url => unreachable.TrySetResult(url);
         var url = new Uri(server.Url, "cover.png").ToString();
         server.Files["/cover.png"] = [1, 2, 3];
-        await cache.GetAsync(url, TimeSpan.FromDays(1));
+        await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel);
         server.Dispose();
 
         Age();
-        Assert.Equal([1, 2, 3], await cache.GetAsync(url, TimeSpan.FromDays(1)));
-        Assert.Equal(url, await unreachable.Task.WaitAsync(TimeSpan.FromSeconds(30)));
-        await Assert.ThrowsAsync<HttpRequestException>(() => cache.GetAsync(new Uri(server.Url, "logo.png").ToString(), TimeSpan.FromDays(1)));
+        Assert.Equal([1, 2, 3], await cache.GetAsync(url, TimeSpan.FromDays(1), cancel: Cancel));
+        Assert.Equal(url, await unreachable.Task.WaitAsync(TimeSpan.FromSeconds(30), Cancel));
+        await Assert.ThrowsAsync<HttpRequestException>(() => cache.GetAsync(new Uri(server.Url, "logo.png").ToString(), TimeSpan.FromDays(1), cancel: Cancel));
     }
 
     public void Dispose()
