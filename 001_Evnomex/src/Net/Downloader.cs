@@ -71,7 +71,8 @@ public sealed class Downloader(HttpClient http, Func<int> bandwidthLimitKiB, boo
             var path = Path.Combine(cacheDirectory, RequireHash(hash));
             if (!File.Exists(path) || HashFile(path) != hash)
             {
-                // Content-addressed, so a leftover ".part" is always a prefix of the object and resumes.
+                // Objects are small, so a leftover ".part" is fetched again rather than resumed.
+                File.Delete(path + ".part");
                 await FetchAsync(new Uri(baseUrl, hash), path + ".part", long.MaxValue, meter, cancel);
                 Verify(path + ".part", null, hash);
                 File.Move(path + ".part", path, overwrite: true);

@@ -94,6 +94,27 @@ public sealed class DownloaderTests : IDisposable
     }
 
     [Fact]
+    public async Task ObjectsAreFetchedByHashAndVerified()
+    {
+        byte[] a = Data(1_000), b = Data(2_000);
+        server.Files["/objects/" + Sha(a)] = a;
+        server.Files["/objects/" + Sha(b)] = b;
+        var cache = Path.Combine(dir, "objects");
+        Directory.CreateDirectory(cache);
+        File.WriteAllBytes(Path.Combine(cache, Sha(a)), a);
+        var objects = new Uri(server.Url, "objects/");
+        await Downloader().DownloadObjectsAsync(objects, [Sha(a), Sha(b)], cache, null, Cancel);
+        Assert.Equal(["/objects/" + Sha(b)], server.Requests);
+        Assert.Equal(b, File.ReadAllBytes(Path.Combine(cache, Sha(b))));
+
+        // Bytes served under another object's name are refused and not kept.
+        var wrong = Sha(Data(3_000));
+        server.Files["/objects/" + wrong] = b;
+        await Assert.ThrowsAsync<ChecksumException>(() => Downloader().DownloadObjectsAsync(objects, [wrong], cache, null, Cancel));
+        Assert.Equal(new[] { Sha(a), Sha(b) }.Order(), Directory.GetFiles(cache).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
     public async Task StalePartsGoByAgeAndBudgetWithinTheirScopeOnly()
     {
         async Task<string> Interrupted(string name, int length, string scope, int daysOld)
