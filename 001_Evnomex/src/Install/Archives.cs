@@ -69,9 +69,12 @@ public sealed class DownloadedArchive : IDisposable
     {
         Record = record; Path = path;
         Stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (Stream.Length == record.Descriptor.Bytes && Convert.ToHexStringLower(SHA256.HashData(Stream)) == record.Sha256) return;
-        Stream.Dispose();
-        throw new ChecksumException("downloaded archive differs from signed bytes: " + path);
+        try
+        {
+            if (Stream.Length != record.Descriptor.Bytes || Convert.ToHexStringLower(SHA256.HashData(Stream)) != record.Sha256)
+                throw new ChecksumException("downloaded archive differs from signed bytes: " + path);
+        }
+        catch { Stream.Dispose(); throw; }
     }
 
     public ArchiveRecord Record { get; }

@@ -86,8 +86,8 @@ public sealed class DownloaderTests : IDisposable
         var clock = Stopwatch.StartNew();
         await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited"), null, Cancel);
         var unlimited = clock.Elapsed;
-        // 1 MiB per second, read live by the same downloader: 512 KiB need at least about 0.44 s.
-        limitKiB = 1024;
+        // 512 KiB per second, read live by the same downloader: 512 KiB need at least about 0.88 s.
+        limitKiB = 512;
         clock.Restart();
         await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "limited"), null, Cancel);
         Assert.True(clock.Elapsed > unlimited * 3, $"limited {clock.Elapsed}, unlimited {unlimited}");
