@@ -179,16 +179,176 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         return broken;
     }
 
+    private static void RequireBranch(InstallLayout layout, ReleaseManifest manifest) {
+        // A manifest with no branch is treated as "stable".
+        if (layout.ExpectedBranch is not null
+            && (manifest.Branch ?? "stable") != layout.ExpectedBranch)
+            throw new InvalidOperationException("signed manifest branch does not match install folder");
+    }
+
+    public async Task InstallAsync(InstallLayout layout, Uri releaseUrl, ReleaseManifest manifest, string platform,
+        IProgress<InstallProgress>? progress = null, CancellationToken cancel = default,
+        Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl = null, List<string>? mutablePaths = null,
+        bool deltaPatching = false) {
+        manifest = ArchiveRecord.Snapshot(manifest);
+        RequireBranch(layout, manifest);
+        if (!manifest.Files.TryGetValue(platform, out var file))
+            throw new PlatformNotSupportedException($"{manifest.Id} {manifest.Version} has no build for {platform}");
+        using var operation = InstallTransaction.Acquire(layout, exclusive: true);
+        await InstallGameFilesAsync(layout, releaseUrl, manifest, platform, file, progress, cancel, archiveUrl,
+            mutablePaths, deltaPatching);
+    }
+
+    // The new tree is staged from the archive and swapped in, and an update stays pending until
+    // Confirm. Installed packs are then installed again from the new release into the new tree.
+    private async Task InstallGameFilesAsync(InstallLayout layout, Uri releaseUrl, ReleaseManifest manifest,
+        string platform, ReleaseFile file, IProgress<InstallProgress>? progress, CancellationToken cancel,
+        Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl, List<string>? mutablePaths, bool deltaPatching) {
+        InstallOwnership.ValidatePaths(mutablePaths);
+        InstallOwnership.ValidatePaths(file.MutablePaths);
+        var old = layout.IsInstalled ? layout.LoadState() : null;
+        var record = new ArchiveRecord(manifest, file, new Uri(releaseUrl, file.File), "game");
+        file = record.Descriptor;
+        CollectCaches(layout, manifest, "game");
+        // The archive's size stands in for the staged tree's, which is unknown before extraction.
+        Preflight(layout, file, file.Bytes);
+        using var download = await DownloadAsync(
+            layout, releaseUrl, record, progress, cancel, archiveUrl, "game", deltaPatching);
+        // Player-owned paths of the old state stay player-owned, so a path a release drops is kept.
+        var state = new InstallState {
+            Version = manifest.Version, Branch = manifest.Branch, Platform = platform, Sha256 = download.Record.Sha256,
+            MutablePaths = InstallOwnership.Effective(mutablePaths, old?.MutablePaths, file.MutablePaths),
+            Packs = old?.Packs ?? []
+        };
+        try {
+            Extract(download, layout.Staging, progress);
+            state.Files = Archives.IndexFiles(layout.Staging);
+            state.Directories = TreeDirectories(layout.Staging);
+            state.Links = TreeLinks(layout.Staging);
+            InstallTransaction.Commit(layout, state, old, cancel, options.Boundary, keepPrevious: true);
+            log.Info($"{layout.Root}: version {state.Version} installed with {state.Files.Count} file(s)");
+        } finally {
+            Discard(layout.Staging, download);
+        }
+        foreach (var (id, pack) in state.Packs.ToList())
+            if (manifest.Packs.TryGetValue(id, out var packFile))
+                await InstallPackFilesAsync(layout, releaseUrl, manifest, id, packFile, pack.Target, progress, cancel,
+                    archiveUrl, state.MutablePaths);
+    }
+
+    public async Task<RepairResult> RepairAsync(InstallLayout layout, Uri releaseUrl, ReleaseManifest manifest,
+        IProgress<InstallProgress>? progress = null, CancellationToken cancel = default,
+        Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl = null, List<string>? mutablePaths = null,
+        bool deltaPatching = false) {
+        manifest = ArchiveRecord.Snapshot(manifest);
+        RequireBranch(layout, manifest);
+        using var operation = InstallTransaction.Acquire(layout, exclusive: true);
+        var state = layout.LoadState() ?? throw new InvalidOperationException("the game is not installed");
+        if (!manifest.Files.TryGetValue(state.Platform, out var file))
+            throw new PlatformNotSupportedException($"{manifest.Id} {manifest.Version} has no build for {state.Platform}");
+        // Only the installed archive can restore the installed files, so another release is
+        // installed whole.
+        if (file.Sha256 != state.Sha256 || !Directory.Exists(layout.Current)) {
+            await InstallGameFilesAsync(layout, releaseUrl, manifest, state.Platform, file, progress, cancel,
+                archiveUrl, mutablePaths, deltaPatching);
+            return new RepairResult(state.Files.Count, -1);
+        }
+        progress?.Report(new InstallProgress(InstallPhase.Scanning, default(TransferProgress)));
+        // Player-owned paths are not checked, so a player's change is never undone.
+        var protect = InstallOwnership.Effective(mutablePaths, state.MutablePaths, file.MutablePaths);
+        var index = state.Files.Where(f => !protect.Any(p => InstallOwnership.Overlaps(p, f.Key)))
+            .ToDictionary(f => f.Key, f => f.Value);
+        var broken = Broken(layout.Current, index, cancel);
+        if (broken.Count == 0) return new RepairResult(index.Count, 0);
+        var record = new ArchiveRecord(manifest, file, new Uri(releaseUrl, file.File), "game");
+        Preflight(layout, record.Descriptor, 0);
+        using var download = await DownloadAsync(
+            layout, releaseUrl, record, progress, cancel, archiveUrl, "game", deltaPatching);
+        try {
+            Extract(download, layout.Staging, progress);
+            foreach (var rel in broken) {
+                var path = Path.Combine(layout.Current, rel);
+                // A folder or linked folder standing where the file belongs is removed, not entered.
+                if (Directory.Exists(path)) DeleteDirectory(path);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.Move(Path.Combine(layout.Staging, rel), path, overwrite: true);
+            }
+            log.Info($"{layout.Root}: {broken.Count} of {index.Count} file(s) repaired");
+        } finally {
+            Discard(layout.Staging, download);
+        }
+        return new RepairResult(index.Count, broken.Count);
+    }
+
+    private static void Extract(DownloadedArchive download, string staging, IProgress<InstallProgress>? progress) {
+        progress?.Report(new InstallProgress(InstallPhase.Extracting, default(TransferProgress)));
+        StagingOwnership.BeginArchive(staging, download);
+        Archives.Extract(download, staging, maxEntries: 500000);
+        StagingOwnership.Validate(staging);
+    }
+
+    // The download is disposed before its completed cache file is deleted, so no open handle
+    // blocks the delete.
+    private void Discard(string staging, DownloadedArchive download) {
+        StagingOwnership.Cleanup(staging, log);
+        download.Dispose();
+        CacheOwnership.DeleteCompleted(download.Path);
+    }
+
+    /// <summary>
+    /// Delta delivery: a split archive whose parts are stored under their SHA-256 in one folder is a
+    /// set of content-addressed objects. The plan lists the parts the layout's object cache lacks,
+    /// so an update fetches only the parts that changed.
+    /// </summary>
+    private static (Uri Url, DeltaPlan Plan)? PlanDelta(Uri manifestUrl, ReleaseFile file, string cache) {
+        if (file.Parts is not { Count: > 0 } parts) return null;
+        var url = new Uri(new Uri(manifestUrl, parts[0].File), ".");
+        if (parts.Any(p => !Inventories.IsHash(p.Sha256) || new Uri(manifestUrl, p.File) != new Uri(url, p.Sha256)))
+            return null;
+        // A cached object counts only while its bytes still match its name.
+        return (url, new DeltaPlan {
+            Cache = cache,
+            Missing = parts.Select(p => p.Sha256).Distinct()
+                .Where(h => !File.Exists(Path.Combine(cache, h)) || Downloader.HashFile(Path.Combine(cache, h)) != h).ToList()
+        });
+    }
+
+    // Ticketed downloads always come whole, and the joined delta parts must still match the
+    // signed archive hash.
+    private async Task<DownloadedArchive> DownloadAsync(InstallLayout layout, Uri manifestUrl, ArchiveRecord record,
+        IProgress<InstallProgress>? progress, CancellationToken cancel,
+        Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl, string scope, bool delta = false) {
+        var file = record.Descriptor;
+        Directory.CreateDirectory(layout.Downloads);
+        var path = Path.Combine(layout.Downloads, Path.GetFileName(file.File));
+        var cache = Path.Combine(layout.Root, "objects");
+        if (delta && archiveUrl is null && PlanDelta(manifestUrl, file, cache) is { } planned) {
+            await DownloadChunksAsync(planned.Url, planned.Plan, progress, cancel);
+            await using (var output = File.Create(path))
+                foreach (var part in file.Parts!) {
+                    await using var input = File.OpenRead(Path.Combine(cache, part.Sha256));
+                    await input.CopyToAsync(output, cancel);
+                }
+            if (Downloader.HashFile(path) != file.Sha256)
+                throw new ChecksumException("joined parts differ from the signed archive");
+            // The cache keeps only the objects of the release just delivered.
+            var keep = file.Parts!.Select(p => p.Sha256).ToHashSet();
+            CacheOwnership.Prune(cache, name => Inventories.IsHash(name) && !keep.Contains(name));
+        } else
+            // A ticket URL stands in for the release URL as the base the file name resolves against.
+            await downloader.DownloadArchiveAsync(archiveUrl is null ? manifestUrl : await archiveUrl(file, cancel),
+                file, path, progress is null ? null : new Progress<TransferProgress>(p =>
+                    progress.Report(new InstallProgress(InstallPhase.Downloading, p))), cancel);
+        return new DownloadedArchive(record, path);
+    }
+
     // Pack-only install: verified, extracted into the pack's target and recorded
     // in the install state.
     public async Task InstallPackAsync(InstallLayout layout, Uri manifestUrl, ReleaseManifest manifest,
         PackDefinition pack, IProgress<InstallProgress>? progress = null, CancellationToken cancel = default,
         Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl = null) {
         manifest = ArchiveRecord.Snapshot(manifest);
-        // A manifest with no branch is treated as "stable".
-        if (layout.ExpectedBranch is not null
-            && (manifest.Branch ?? "stable") != layout.ExpectedBranch)
-            throw new InvalidOperationException("signed manifest branch does not match install folder");
+        RequireBranch(layout, manifest);
         if (!manifest.Packs.TryGetValue(pack.Id, out var file))
             throw new InvalidOperationException($"{manifest.Id} {manifest.Version} does not offer pack {pack.Id}");
         using var operation = InstallTransaction.Acquire(layout, exclusive: true);
@@ -209,8 +369,8 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         EnsurePackTargetExclusive(layout, target);
         var state = layout.LoadState();
         var packPolicy = PackProtection(layout, target, file.MutablePaths,
-            InstallOwnership.Effective(protectedPaths, null, state.MutablePaths),
-            state.Packs.GetValueOrDefault(packId)?.MutablePaths);
+            InstallOwnership.Effective(protectedPaths, null, state?.MutablePaths),
+            state?.Packs.GetValueOrDefault(packId)?.MutablePaths);
         using var download = await DownloadAsync(
             layout, manifestUrl, record, progress, cancel, archiveUrl, "pack:" + packId);
         progress?.Report(new InstallProgress(InstallPhase.Extracting, default(TransferProgress)));
