@@ -53,16 +53,10 @@ public static class InstallTransaction {
         // The journal now owns the staged tree, so a failing caller's cleanup leaves it alone.
         File.Delete(StagingOwnership.Marker(layout.Staging));
         Finish(layout, new Journal(state, "staging", "previous"), boundary);
-        if (!replaces || keepPrevious) return;
-        try {
-            InstallOwnership.EnsureOwnedTree(layout.Previous, old, state.MutablePaths, null);
-            GameInstaller.DeleteDirectory(layout.Previous);
-        } catch (InvalidDataException) {
-            // Player-owned data keeps the old tree in previous.
-        }
+        if (replaces && !keepPrevious) DeleteOwned(layout.Previous, old, state.MutablePaths);
     }
 
-    /// <summary>Brings previous back into current and moves the failed tree to failed.</summary>
+    /// <summary>Brings previous back into current; the failed tree moves to failed.</summary>
     public static void Rollback(InstallLayout layout, InstallState failed, InstallState previous, CommitBoundary? boundary) {
         previous.PendingConfirm = false;
         previous.Previous = null;
@@ -71,6 +65,16 @@ public static class InstallTransaction {
         boundary?.Invoke("journal");
         InstallLayout.WriteAtomic(JournalFile(layout), Json.Serialize(new Journal(previous, "previous", "failed")));
         Finish(layout, new Journal(previous, "previous", "failed"), boundary);
+        DeleteOwned(layout.Failed, failed, previous.MutablePaths);
+    }
+
+    // A replaced tree goes once it holds only its owner's files; player data keeps it in place.
+    private static void DeleteOwned(string dir, InstallState? owner, List<string> mutablePaths) {
+        try {
+            InstallOwnership.EnsureOwnedTree(dir, owner, mutablePaths, null);
+            GameInstaller.DeleteDirectory(dir);
+        } catch (InvalidDataException) {
+        }
     }
 
     private static void Finish(InstallLayout layout, Journal journal, CommitBoundary? boundary) {

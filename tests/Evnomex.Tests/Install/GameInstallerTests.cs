@@ -104,7 +104,7 @@ public sealed class GameInstallerTests : IDisposable {
         var state = layout.LoadState()!;
         Assert.Equal("1", state.Version);
         Assert.False(state.PendingConfirm);
-        Assert.Equal("two", File.ReadAllText(Path.Combine(layout.Failed, "bin/game.txt")));
+        Assert.False(Directory.Exists(layout.Failed));
     }
 
     [Fact]
