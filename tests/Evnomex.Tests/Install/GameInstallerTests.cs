@@ -140,7 +140,7 @@ public sealed class GameInstallerTests : IDisposable {
         var installer = Installer();
         var release = Release("1", One);
         await Install(installer, release);
-        var pack = new PackDefinition { Id = "hd", Target = new() { [PlatformInfo.OsFamily] = "{current}/mods" } };
+        var pack = new PackDefinition { Id = "hd", Target = new() { [PlatformInfo.OsFamily] = "{install}/mods" } };
 
         await installer.InstallPackAsync(layout, server.Url, release, pack, cancel: Cancel);
         Assert.Equal("a", File.ReadAllText(Current("mods/textures/a.txt")));
