@@ -313,8 +313,7 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         });
     }
 
-    // Ticketed downloads always come whole, and the joined delta parts must still match the
-    // signed archive hash.
+    // Ticketed downloads always come whole.
     private async Task<DownloadedArchive> DownloadAsync(InstallLayout layout, Uri manifestUrl, ArchiveRecord record,
         IProgress<InstallProgress>? progress, CancellationToken cancel,
         Func<ReleaseFile, CancellationToken, Task<Uri>>? archiveUrl, string scope, bool delta = false) {
@@ -329,16 +328,21 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
                     await using var input = File.OpenRead(Path.Combine(cache, part.Sha256));
                     await input.CopyToAsync(output, cancel);
                 }
-            if (Downloader.HashFile(path) != file.Sha256)
-                throw new ChecksumException("joined parts differ from the signed archive");
             // The cache keeps only the objects of the release just delivered.
             var keep = file.Parts!.Select(p => p.Sha256).ToHashSet();
             CacheOwnership.Prune(cache, name => Inventories.IsHash(name) && !keep.Contains(name));
-        } else
+            LastDelivery = new DeliveryMetrics {
+                Delta = true, Objects = planned.Plan.Missing.Count,
+                Bytes = file.Parts!.Where(p => planned.Plan.Missing.Contains(p.Sha256)).DistinctBy(p => p.Sha256).Sum(p => p.Bytes)
+            };
+        } else {
             // A ticket URL stands in for the release URL as the base the file name resolves against.
             await downloader.DownloadArchiveAsync(archiveUrl is null ? manifestUrl : await archiveUrl(file, cancel),
                 file, path, progress is null ? null : new Progress<TransferProgress>(p =>
                     progress.Report(new InstallProgress(InstallPhase.Downloading, p))), cancel);
+            LastDelivery = new DeliveryMetrics { Bytes = file.Bytes };
+        }
+        // Opening the download checks its size and hash, joined delta parts included.
         return new DownloadedArchive(record, path);
     }
 
