@@ -1,13 +1,10 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using Evnomex.Install;
 using Evnomex.Model;
 using Evnomex.Net;
 using Evnomex.Platform;
+using Evnomex.Tests.Net;
 using Xunit;
 
 namespace Evnomex.Tests.Install;
@@ -17,11 +14,15 @@ public sealed class GameInstallerTests : IDisposable {
     private static readonly Dictionary<string, string> Two =
         new() { ["bin/game.txt"] = "two", ["config.ini"] = "default2", ["data/new.txt"] = "new" };
     private readonly string root = Directory.CreateTempSubdirectory("evnomex-install-").FullName;
-    private readonly ReleaseServer server = new();
+    private readonly LoopbackServer server = new();
     private readonly HttpClient http = new();
     private readonly InstallLayout layout;
+    private readonly Uri releaseUrl;
 
-    public GameInstallerTests() => layout = new InstallLayout(Path.Combine(root, "game"));
+    public GameInstallerTests() {
+        layout = new InstallLayout(Path.Combine(root, "game"));
+        releaseUrl = new Uri(server.Url, "release/manifest.json");
+    }
 
     public void Dispose() {
         server.Dispose();
@@ -48,7 +49,7 @@ public sealed class GameInstallerTests : IDisposable {
     };
 
     private ReleaseFile Publish(string name, byte[] bytes, List<string>? mutablePaths = null) {
-        server.Files[name] = bytes;
+        server.Files["/release/" + name] = bytes;
         return new ReleaseFile { File = name, Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), Bytes = bytes.Length, MutablePaths = mutablePaths };
     }
 
@@ -65,7 +66,7 @@ public sealed class GameInstallerTests : IDisposable {
     }
 
     private Task Install(GameInstaller installer, ReleaseManifest release, bool delta = false) =>
-        installer.InstallAsync(layout, server.Url, release, "test", cancel: Cancel, mutablePaths: ["config.ini"], deltaPatching: delta);
+        installer.InstallAsync(layout, releaseUrl, release, "test", cancel: Cancel, mutablePaths: ["config.ini"], deltaPatching: delta);
 
     [Fact]
     public async Task Update_keeps_player_files_and_stays_pending_until_confirmed() {
@@ -128,11 +129,11 @@ public sealed class GameInstallerTests : IDisposable {
         Write(Current("bin/game.txt"), "broken");
         Write(Current("config.ini"), "player");
 
-        var result = await installer.RepairAsync(layout, server.Url, release, cancel: Cancel, mutablePaths: ["config.ini"]);
+        var result = await installer.RepairAsync(layout, releaseUrl, release, cancel: Cancel, mutablePaths: ["config.ini"]);
         Assert.Equal(new RepairResult(1, 1), result);
         Assert.Equal("one", File.ReadAllText(Current("bin/game.txt")));
         Assert.Equal("player", File.ReadAllText(Current("config.ini")));
-        Assert.Equal(new RepairResult(1, 0), await installer.RepairAsync(layout, server.Url, release, cancel: Cancel, mutablePaths: ["config.ini"]));
+        Assert.Equal(new RepairResult(1, 0), await installer.RepairAsync(layout, releaseUrl, release, cancel: Cancel, mutablePaths: ["config.ini"]));
     }
 
     [Fact]
@@ -142,7 +143,7 @@ public sealed class GameInstallerTests : IDisposable {
         await Install(installer, release);
         var pack = new PackDefinition { Id = "hd", Target = new() { [PlatformInfo.OsFamily] = "{install}/mods" } };
 
-        await installer.InstallPackAsync(layout, server.Url, release, pack, cancel: Cancel);
+        await installer.InstallPackAsync(layout, releaseUrl, release, pack, cancel: Cancel);
         Assert.Equal("a", File.ReadAllText(Current("mods/textures/a.txt")));
         Assert.Contains("hd", layout.LoadState()!.Packs.Keys);
 
@@ -157,7 +158,7 @@ public sealed class GameInstallerTests : IDisposable {
         var release = Release("1", One);
         await Install(installer, release);
         var target = Path.Combine(root, "shared");
-        await installer.InstallPackAsync(layout, server.Url, release,
+        await installer.InstallPackAsync(layout, releaseUrl, release,
             new PackDefinition { Id = "hd", Target = new() { [PlatformInfo.OsFamily] = target } }, cancel: Cancel);
         Write(Path.Combine(target, "textures/a.txt"), "edited");
 
@@ -184,7 +185,7 @@ public sealed class GameInstallerTests : IDisposable {
             var file = Publish($"game-{version}.zip", zip);
             file.Parts = [.. new[] { zip[..4096], zip[4096..] }.Select(part => {
                 var sha = Convert.ToHexStringLower(SHA256.HashData(part));
-                server.Files["objects/" + sha] = part;
+                server.Files["/release/objects/" + sha] = part;
                 return new ReleaseFilePart { File = "objects/" + sha, Sha256 = sha, Bytes = part.Length };
             })];
             return new ReleaseManifest { Id = "game", Version = version, Files = new() { ["test"] = file } };
@@ -196,43 +197,6 @@ public sealed class GameInstallerTests : IDisposable {
 
         await Install(installer, second, delta: true);
         Assert.Equal("two", File.ReadAllText(Current("bin/game.txt")));
-        Assert.Equal(["objects/" + second.Files["test"].Parts![1].Sha256], server.Requests);
-    }
-
-    /// <summary>Serves Files by name below /release/ over HTTP/1.1 on a free loopback port.</summary>
-    private sealed class ReleaseServer : IDisposable {
-        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
-        public ConcurrentDictionary<string, byte[]> Files { get; } = new();
-        public ConcurrentQueue<string> Requests { get; } = new();
-        public Uri Url { get; }
-
-        public ReleaseServer() {
-            listener.Start();
-            Url = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/release/manifest.json");
-            _ = Task.Run(async () => {
-                while (true) {
-                    TcpClient client;
-                    try { client = await listener.AcceptTcpClientAsync(); } catch (Exception) { return; }
-                    _ = Task.Run(() => Answer(client));
-                }
-            });
-        }
-
-        private async Task Answer(TcpClient client) {
-            using (client) {
-                var stream = client.GetStream();
-                var reader = new StreamReader(stream, Encoding.ASCII);
-                var request = (await reader.ReadLineAsync() ?? "").Split(' ');
-                while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-                var name = request.Length > 1 && request[1].StartsWith("/release/") ? request[1]["/release/".Length..] : "";
-                Requests.Enqueue(name);
-                var found = Files.TryGetValue(name, out var body);
-                await stream.WriteAsync(Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found")
-                    + $"\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n"));
-                if (found && request[0] != "HEAD") await stream.WriteAsync(body);
-            }
-        }
-
-        public void Dispose() => listener.Stop();
+        Assert.Equal(["/release/objects/" + second.Files["test"].Parts![1].Sha256], server.Requests);
     }
 }
