@@ -215,5 +215,9 @@ public sealed class HubServicesTests(StandInHub server) : IClassFixture<StandInH
         Assert.False(again.For("skyreach-online").Favorite);
     }
 
-    private static void Install(InstallLayout layout) => layout.SaveState(new InstallState { Version = "1.1.0" });
+    private static void Install(InstallLayout layout)
+    {
+        Directory.CreateDirectory(layout.Current);
+        layout.SaveState(new InstallState { Version = "1.1.0" });
+    }
 }
