@@ -1,3 +1,5 @@
+using Evnomex.Platform;
+
 namespace Evnomex.Social;
 
 /// <summary>Another user's public profile.</summary>
@@ -82,6 +84,8 @@ public interface IFriendsService
     Task AnswerAsync(string requestId, bool accept, CancellationToken cancel = default);
     Task RemoveAsync(string userId, CancellationToken cancel = default);
     Task BlockAsync(string userId, CancellationToken cancel = default);
+    /// <summary>Accepts an invite; the join data goes to the game.</summary>
+    Task<InviteJoin> AcceptInviteAsync(string inviteId, CancellationToken cancel = default);
     Task DeclineInviteAsync(string inviteId, CancellationToken cancel = default);
     /// <summary>"online", "away" or "invisible".</summary>
     Task SetStatusAsync(string status, CancellationToken cancel = default);

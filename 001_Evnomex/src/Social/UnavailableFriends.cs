@@ -1,3 +1,5 @@
+using Evnomex.Platform;
+
 namespace Evnomex.Social;
 
 /// <summary>
@@ -20,6 +22,8 @@ public sealed class UnavailableFriends : IFriendsService
     public Task AnswerAsync(string requestId, bool accept, CancellationToken cancel = default) => Refused();
     public Task RemoveAsync(string userId, CancellationToken cancel = default) => Refused();
     public Task BlockAsync(string userId, CancellationToken cancel = default) => Refused();
+    public Task<InviteJoin> AcceptInviteAsync(string inviteId, CancellationToken cancel = default) =>
+        Task.FromException<InviteJoin>(new SocialException("service_unavailable"));
     public Task DeclineInviteAsync(string inviteId, CancellationToken cancel = default) => Refused();
     public Task SetStatusAsync(string status, CancellationToken cancel = default) => Refused();
     public Task SetPrivacyAsync(PrivacySettings privacy, CancellationToken cancel = default) => Refused();
