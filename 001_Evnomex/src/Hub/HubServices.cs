@@ -60,11 +60,11 @@ public sealed class HubServices
         lock (saving) WriteAtomic(SettingsFile, Json.Serialize(Settings));
     }
 
-    /// <summary>A temporary file moved over the target, so a crash never leaves half a file.</summary>
+    /// <summary>A temporary file of its own moved over the target, so a crash or a second writer never leaves half a file.</summary>
     private static void WriteAtomic(string path, byte[] data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temporary = path + ".tmp";
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllBytes(temporary, data);
         File.Move(temporary, path, overwrite: true);
     }
@@ -311,7 +311,6 @@ public sealed class HubServices
     // [I] replaces this: the account sign-in client.
     public GarvetraSignIn Garvetra { get; } = new();
     public GuestSignIn Guest { get; }
-    // [I] replaces this: the system browser.
     public SystemBrowser Browser { get; } = new();
     /// <summary>The provider of the identity in use; null before any sign-in.</summary>
     public IAuthProvider? ActiveAuth =>
