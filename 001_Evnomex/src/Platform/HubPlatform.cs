@@ -29,8 +29,20 @@ public static class SteamInstall
 
 public static class PlatformSetup
 {
-    // [G] replaces this: removes the game's desktop entry on uninstall.
-    public static void RemoveDesktopEntry(string appId, string gameId) => throw new NotImplementedException("desktop entries");
+    /// <summary>
+    /// Removes the game's menu entry on uninstall, when there is one: &lt;appId&gt;-&lt;gameId&gt;.desktop in the
+    /// user's applications folder on Linux, &lt;appId&gt;-&lt;gameId&gt;.lnk in the Start menu's programs on Windows.
+    /// </summary>
+    public static void RemoveDesktopEntry(string appId, string gameId)
+    {
+        var name = appId + "-" + gameId;
+        var entry = OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), name + ".lnk")
+            : OperatingSystem.IsLinux()
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications", name + ".desktop")
+                : null;
+        if (entry is not null && Path.IsPathRooted(entry) && File.Exists(entry)) File.Delete(entry);
+    }
 }
 
 /// <summary>A game's request to open the overlay on a panel ("friends", "invite", "invites", "notifications", else achievements).</summary>

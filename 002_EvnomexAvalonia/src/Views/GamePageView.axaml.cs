@@ -56,6 +56,23 @@ public partial class GamePageView : UserControl
             ColumnSpacing = 20.0,
         });
 
+    public GamePageView()
+    {
+        InitializeComponent();
+        // The pickers and the news list take the templates above.
+        BranchPicker.ItemTemplate = BuildPicker.ItemTemplate = HostPicker.ItemTemplate = LabelItemTemplate;
+        RealmPicker.ItemTemplate = ServerItemTemplate;
+        NewsList.ItemsPanel = ThreeColumnPanelTemplate;
+        NewsList.ItemTemplate = new FuncDataTemplate<NewsCardViewModel>((_, _) => BuildNewsCard());
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        // The page's accent is the game's; another DataContext keeps the inherited one.
+        AccentScope.Apply(this, DataContext as GameViewModel);
+    }
+
     private static Control BuildServerItem()
     {
         var row = new StackPanel

@@ -1,0 +1,146 @@
+using System.ComponentModel;
+using Avalonia.Headless.XUnit;
+using Evnomex.Avalonia.ViewModels;
+using Evnomex.Hub;
+using Evnomex.Tests.Hub;
+using Xunit;
+
+namespace Evnomex.Tests.ViewModels;
+
+/// <summary>The game page's jobs through GameViewModel and the download queue, against the stand-in hub.</summary>
+public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>, IDisposable
+{
+    private readonly HubServices hub = new(server.Config("evnomex-test-" + Guid.NewGuid().ToString("N")));
+    private ShellViewModel? shell;
+
+    public void Dispose()
+    {
+        shell?.Shutdown();
+        if (Directory.Exists(hub.DataRoot)) Directory.Delete(hub.DataRoot, true);
+    }
+
+    /// <summary>The shell after its first catalog, with lantern-keep's given release published.</summary>
+    private async Task<GameViewModel> Game(string version)
+    {
+        await Publish(version);
+        shell = new ShellViewModel(hub, "1.0.0");
+        await shell.InitializeAsync();
+        return shell.Games.First(g => g.Id == "lantern-keep");
+    }
+
+    private async Task Publish(string version) =>
+        (await server.Http.PostAsync(server.Url + "/dev/games/lantern-keep/publish/" + version, null, TestContext.Current.CancellationToken)).EnsureSuccessStatusCode();
+
+    /// <summary>Waits, without a clock, until the model's changes make the condition true.</summary>
+    private static async Task Until(INotifyPropertyChanged model, Func<bool> done)
+    {
+        var reached = new TaskCompletionSource();
+        PropertyChangedEventHandler check = (_, _) => { if (done()) reached.TrySetResult(); };
+        model.PropertyChanged += check;
+        try { if (!done()) await reached.Task.WaitAsync(TimeSpan.FromMinutes(1), TestContext.Current.CancellationToken); }
+        finally { model.PropertyChanged -= check; }
+    }
+
+    private async Task Install(GameViewModel game)
+    {
+        game.Primary.Execute(null);
+        Assert.Contains(game, shell!.Downloads.Items);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.Equal(GameState.Ready, game.State);
+    }
+
+    private InstallLayoutInfo Installed => new(hub.Layout("lantern-keep"));
+    private sealed record InstallLayoutInfo(Evnomex.Install.InstallLayout Layout)
+    {
+        public string? Version => Layout.LoadState()?.Version;
+        public string File(string path) => Path.Combine(Layout.Current, path);
+    }
+
+    [AvaloniaFact]
+    public async Task InstallThenUpdateFromTheFirstRelease()
+    {
+        var game = await Game("1.0.0");
+        Assert.Equal(GameState.NotInstalled, game.State);
+        await Install(game);
+        Assert.Equal("1.0.0", Installed.Version);
+        Assert.True(File.Exists(Installed.File("data/map-north.txt")));
+
+        await Publish("1.1.0");
+        await game.CheckForUpdateAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(GameState.UpdateAvailable, game.State);
+        await Install(game);
+        Assert.Equal("1.1.0", Installed.Version);
+        Assert.True(File.Exists(Installed.File("data/east-tower.txt")));
+        Assert.False(File.Exists(Installed.File("data/map-north.txt")));
+    }
+
+    [AvaloniaFact]
+    public async Task PausedDownloadResumesAndCancelledOneLeavesNothing()
+    {
+        var game = await Game("1.1.0");
+        game.Primary.Execute(null);
+        game.PauseResume.Execute(null);
+        await Until(game, () => game.State == GameState.Paused);
+        Assert.Contains(game, shell!.Downloads.Items);
+        Assert.False(hub.HasAnyInstall(game.Id));
+        game.PauseResume.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.Equal(GameState.Ready, game.State);
+
+        game.Uninstall.Execute(null);
+        await Until(game, () => game.State == GameState.NotInstalled);
+        game.Primary.Execute(null);
+        game.CancelJob.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.Equal(GameState.NotInstalled, game.State);
+        Assert.False(hub.HasAnyInstall(game.Id));
+    }
+
+    [AvaloniaFact]
+    public async Task RepairRestoresAChangedFile()
+    {
+        var game = await Game("1.1.0");
+        await Install(game);
+        File.WriteAllText(Installed.File("data/keep.txt"), "changed");
+        game.Repair.Execute(null);
+        var running = game.RepairText;
+        await Until(game, () => game.State == GameState.Ready && game.RepairText != running);
+        Assert.NotEqual("changed", File.ReadAllText(Installed.File("data/keep.txt")));
+    }
+
+    [AvaloniaFact]
+    public async Task PackInstallsAndRemoves()
+    {
+        var game = await Game("1.1.0");
+        await Install(game);
+        var pack = game.Packs.First(p => p.Id == "soundtrack");
+        Assert.True(pack.CanToggle);
+        pack.Toggle.Execute(null);
+        await Until(shell!.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.True(pack.IsInstalled);
+        Assert.True(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
+        pack.Toggle.Execute(null);
+        Assert.False(pack.IsInstalled);
+        Assert.False(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
+    }
+
+    [AvaloniaFact]
+    public async Task MovedInstallPlaysFromTheSecondLibraryAndUninstalls()
+    {
+        var game = await Game("1.1.0");
+        await Install(game);
+        var second = Path.Combine(hub.DataRoot, "second library");
+        hub.AddLibrary(second);
+        game.MoveTargets.Single(t => t.Label == Path.GetFullPath(second)).Move.Execute(null);
+        await Until(game, () => hub.LibraryOf(game.Id) == Path.GetFullPath(second));
+        Assert.Equal(GameState.Ready, game.State);
+        Assert.StartsWith(Path.GetFullPath(second), game.InstallFolder);
+        Assert.True(File.Exists(Installed.File("data/keep.txt")));
+        Assert.False(Directory.Exists(Path.Combine(hub.BuiltInLibrary, game.Id)));
+
+        game.Uninstall.Execute(null);
+        await Until(game, () => game.State == GameState.NotInstalled);
+        Assert.False(hub.HasAnyInstall(game.Id));
+        Assert.Null(hub.Settings.For(game.Id).InstallFolder);
+    }
+}
