@@ -21,6 +21,7 @@ public sealed class HubServices
 {
     private readonly object saving = new();
     private Catalog? catalog;
+    private IAuthProvider? active;
 
     public HubServices(HubConfig config)
     {
@@ -36,7 +37,8 @@ public sealed class HubServices
         Cache = new HttpCache(Http, Path.Combine(DataRoot, "cache"), config.Dev.AllowLoopbackHttp);
         Downloader = new Downloader(Http, () => Settings.BandwidthLimitKiB, config.Dev.AllowLoopbackHttp);
         Installer = new GameInstaller(Downloader, Log);
-        Guest = new GuestSignIn(DataRoot);
+        Guest = new GuestSignIn(DataRoot, provider => active = provider);
+        Garvetra = new GarvetraSignIn(config, Browser, Http, DataRoot, provider => active = provider);
     }
 
     public HubConfig Config { get; }
@@ -308,15 +310,14 @@ public sealed class HubServices
 
     #region Accounts and friends
 
-    // [I] replaces this: the account sign-in client.
-    public GarvetraSignIn Garvetra { get; } = new();
+    public GarvetraSignIn Garvetra { get; }
     public GuestSignIn Guest { get; }
     public SystemBrowser Browser { get; } = new();
-    /// <summary>The provider of the identity in use; null before any sign-in.</summary>
-    public IAuthProvider? ActiveAuth =>
-        Garvetra.CurrentIdentity is not null ? Garvetra : Guest.Identity is not null ? Guest : null;
-    // [I] replaces this: the signed-in user's display name.
-    public Task<string> IdentityNameAsync() => throw new NotImplementedException("accounts");
+    /// <summary>The provider that signed in last; null before any sign-in and once the account is signed out.</summary>
+    public IAuthProvider? ActiveAuth => active is GarvetraSignIn { CurrentIdentity: null } ? null : active;
+    /// <summary>The name the identity in use goes by; an account's as the service has it now.</summary>
+    public async Task<string> IdentityNameAsync() =>
+        ActiveAuth == Garvetra ? await Garvetra.DisplayNameAsync(default) : Guest.Identity?.DisplayName ?? "";
 
     /// <summary>Swapped by ConfigureSocialAsync when the account changes.</summary>
     public IFriendsService Friends { get; private set; } = new UnavailableFriends();

@@ -37,6 +37,7 @@ public sealed class StandInHub : IAsyncDisposable
         var config = HubConfig.Load(Path.Combine(Folder, "hub.dev.json"));
         config.AppId = appId;
         config.Catalog = catalog ?? Url + "/catalog.json";
+        config.Auth.Issuer = Url + "/auth";
         return config;
     }
 
