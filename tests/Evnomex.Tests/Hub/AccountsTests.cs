@@ -11,9 +11,6 @@ public sealed class AccountsTests(StandInHub server) : IClassFixture<StandInHub>
     private string? dataRoot;
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
-    // The system opener does nothing; the test follows the opened link itself.
-    static AccountsTests() => Environment.SetEnvironmentVariable("BROWSER", "true");
-
     private HubServices Hub()
     {
         var hub = new HubServices(server.Config(appId));

@@ -20,9 +20,13 @@ public sealed class StandInHub : IAsyncDisposable
     public string Url => app.Urls.First();
     public HttpClient Http { get; } = new();
 
-    static StandInHub() =>
+    static StandInHub()
+    {
         // Per-user data goes to a scratch folder, never the real home; each hub picks its own AppId.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "evnomex-tests"));
+        // The system opener does nothing; a test that signs in follows the opened link itself.
+        Environment.SetEnvironmentVariable("BROWSER", "true");
+    }
 
     private static string FindFolder()
     {
