@@ -90,7 +90,7 @@ public sealed class GarvetraSignIn(HubConfig config, SystemBrowser browser, Http
                 ("redirect_uri", redirect), ("client_id", config.AppId), ("code_verifier", verifier));
             var claims = await ClaimsAsync(fresh.AccessToken, cancel);
             fresh.Subject = claims["sub"]!.GetValue<string>();
-            fresh.DisplayName = (claims["name"] ?? claims["preferred_username"])?.GetValue<string>();
+            fresh.DisplayName = NameIn(claims);
             Keep(fresh);
             return SignedIn(fresh);
         }
@@ -117,9 +117,10 @@ public sealed class GarvetraSignIn(HubConfig config, SystemBrowser browser, Http
     /// <summary>The account's display name as the service has it now.</summary>
     public async Task<string> DisplayNameAsync(CancellationToken cancel)
     {
-        var claims = await ClaimsAsync(await TokenAsync(cancel), cancel);
-        return (claims["name"] ?? claims["preferred_username"])?.GetValue<string>() ?? CurrentIdentity?.DisplayName ?? "";
+        return NameIn(await ClaimsAsync(await TokenAsync(cancel), cancel)) ?? CurrentIdentity?.DisplayName ?? "";
     }
+
+    private static string? NameIn(JsonNode claims) => (claims["name"] ?? claims["preferred_username"])?.GetValue<string>();
 
     /// <summary>A refused refresh drops the session and throws AuthException.</summary>
     private async Task RenewAsync(Tokens current, CancellationToken cancel)
