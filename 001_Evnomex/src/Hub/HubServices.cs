@@ -26,9 +26,7 @@ public sealed class HubServices
     public HubServices(HubConfig config)
     {
         Config = config;
-        // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
-        DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolderOption.Create), config.AppId);
+        DataRoot = DataRootOf(config);
         Directory.CreateDirectory(DataRoot);
         Log = new FileLog(Path.Combine(DataRoot, "logs", "hub.log"));
         Settings = File.Exists(SettingsFile)
@@ -40,6 +38,10 @@ public sealed class HubServices
         Guest = new GuestSignIn(DataRoot, provider => active = provider);
         Garvetra = new GarvetraSignIn(config, Browser, Http, DataRoot, provider => active = provider);
     }
+
+    // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
+    public static string DataRootOf(HubConfig config) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+        Environment.SpecialFolderOption.Create), config.AppId);
 
     public HubConfig Config { get; }
     public HubSettings Settings { get; }
@@ -354,14 +356,19 @@ public sealed class HubServices
         throw new NotImplementedException("launcher self-update");
     public CrashReports Crashes { get; } = new();
 
-    // [K] replaces these: the running-game bridge. Until then no game runs.
-    public IReadOnlyDictionary<int, RunningGame> RunningGames { get; } = new Dictionary<int, RunningGame>();
-    public RunningGame? ListeningGame(string gameId) => null;
+    /// <summary>The games the launcher started, by root process id, while they run.</summary>
+    public IReadOnlyDictionary<int, RunningGame> RunningGames => Running;
+    internal System.Collections.Concurrent.ConcurrentDictionary<int, RunningGame> Running { get; } = new();
+    internal GameBridge Bridge => bridge ??= new GameBridge(this);
+    private GameBridge? bridge;
+    /// <summary>A running game of this id that is connected to the bridge, so it can take events.</summary>
+    public RunningGame? ListeningGame(string gameId) =>
+        Running.Values.FirstOrDefault(g => g.Game == gameId && g.Handshake.Connected);
     /// <summary>Set by the overlay while it can open over a game.</summary>
     public Func<string, int, int, OverlayOpenRequest, Task<OverlayOpenResult>>? OpenOverlay { get; set; }
-#pragma warning disable CS0067 // [K] raises it when a game sends a screenshot.
+    /// <summary>A game sent a screenshot for a bug report; raised on the bridge's thread.</summary>
     public event Action<string, byte[]>? BugScreenshotReceived;
-#pragma warning restore CS0067
+    internal void RaiseBugScreenshot(string gameId, byte[] png) => BugScreenshotReceived?.Invoke(gameId, png);
 
     #endregion
 }

@@ -59,6 +59,6 @@ public sealed class OverlayOpenResult
 
 public static class OverlayOpenSession
 {
-    // [K] replaces this: whether a published session can be joined.
-    public static bool ValidJoin(JoinInfo join) => throw new NotImplementedException("joining sessions");
+    /// <summary>A published session can be joined when it names its kind and id.</summary>
+    public static bool ValidJoin(JoinInfo join) => !string.IsNullOrWhiteSpace(join.Kind) && !string.IsNullOrWhiteSpace(join.Id);
 }
