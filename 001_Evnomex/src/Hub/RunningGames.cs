@@ -204,13 +204,12 @@ public static class LaunchSession
             var proton = hub.SelectedProton ?? throw new InvalidOperationException("no Proton tool for " + game.Id);
             start.FileName = proton.Path;
             start.ArgumentList.Add("run");
+            start.ArgumentList.Add(executable);
             // The prefix is the game's own; Proton finds Steam's files from the tool's folder up.
             start.Environment["STEAM_COMPAT_DATA_PATH"] = Directory.CreateDirectory(Path.Combine(hub.DataRoot, "proton", game.Id)).FullName;
             start.Environment["STEAM_COMPAT_CLIENT_INSTALL_PATH"] = SteamFolderOf(proton.Path);
         }
         else start.FileName = executable;
-        start.ArgumentList.Add(executable);
-        if (start.FileName == executable) start.ArgumentList.Clear();
 
         var running = new RunningGame { Game = game.Id, Context = SynchronizationContext.Current };
         start.Environment["EVNOMEX_GAME"] = game.Id;
