@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -20,18 +19,13 @@ public sealed class RunningGame
     public string Game { get; init; } = "";
     public ProcessSet Processes { get; } = new();
     public GameHandshake Handshake { get; } = new();
-    /// <summary>The friends invited to this session; the game hears of each invite.</summary>
-    public List<string> Invited { get; } = [];
     /// <summary>Where overlay requests are answered: the thread that started the game.</summary>
     internal SynchronizationContext? Context { get; init; }
     internal string Token { get; } = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
-    public void RecordInvites(IEnumerable<string> userIds)
-    {
-        var ids = userIds.ToList();
-        lock (Invited) Invited.AddRange(ids);
-        Handshake.Events.Enqueue("invites.sent", new { userIds = ids });
-    }
+    /// <summary>Tells the game whom the player invited from the overlay, so it can let them in.</summary>
+    public void RecordInvites(IEnumerable<string> userIds) =>
+        Handshake.Events.Enqueue("invites.sent", new { userIds = userIds.ToList() });
 }
 
 /// <summary>The processes of one running game: the root, its descendants and any process that
@@ -46,7 +40,7 @@ public sealed class ProcessSet
     public bool Owns(int processId)
     {
         lock (adopted) if (processId == Root || adopted.Contains(processId)) return true;
-        // On Linux the parent chain is read from /proc; a pid reused since is not below the root.
+        // On Linux a descendant is found through its parents in /proc.
         for (int pid = processId, depth = 0; pid > 1 && depth < 64 && OperatingSystem.IsLinux(); depth++)
         {
             try { var stat = File.ReadAllText($"/proc/{pid}/stat"); pid = int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]); }
