@@ -29,11 +29,21 @@ internal static class InstallProcessGuard
             {
                 // Exit is checked again after the path test so a process that ended while its
                 // module was read does not block.
-                try { if (!names.Contains(process.ProcessName) || process.HasExited) continue; if (CandidateBlocksMutation(layout.Current, process.MainModule?.FileName, Resolve) && !process.HasExited) return true; continue; }
+                try { if (!names.Contains(process.ProcessName) || process.HasExited) continue; if ((CandidateBlocksMutation(layout.Current, process.MainModule?.FileName, Resolve) || Script(process) is { } script && CandidateBlocksMutation(layout.Current, script, Resolve)) && !process.HasExited) return true; continue; }
                 catch (Exception error) when (error is Win32Exception or InvalidOperationException or NotSupportedException) { try { if (process.HasExited) continue; } catch (Exception exited) when (exited is Win32Exception or InvalidOperationException or NotSupportedException) { } return true; }
             }
         }
         return false;
+    }
+    /// <summary>
+    /// A script started through its #! line runs as its interpreter, with the script's path as the
+    /// first argument; on Linux that path tells whether the process runs from the release.
+    /// </summary>
+    private static string? Script(Process process)
+    {
+        if (!OperatingSystem.IsLinux()) return null;
+        try { return File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0') is [_, var script, ..] && Path.IsPathFullyQualified(script) && File.Exists(script) ? script : null; }
+        catch (IOException) { return null; }
     }
     internal static HashSet<string> CandidateNames(IEnumerable<string> files, bool windows)
     {
