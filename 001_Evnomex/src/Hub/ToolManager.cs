@@ -191,10 +191,30 @@ public sealed class ToolManager(HubServices hub, IToolRuntime? runtime = null, I
             {
                 var layout = Layout(id);
                 if (runtime.IsRunning(layout)) throw new InvalidOperationException("close the tool before uninstalling it");
-                await Task.Run(() => hub.Installer.Uninstall(layout), cancel);
+                await Task.Run(() => RemoveOwnFiles(layout), cancel);
             }
         }
         finally { Track(id, null); }
+    }
+
+    /// <summary>
+    /// Only the tool's own files go: what the user made beside them (its mutable paths, say) stays in
+    /// current, and a later install carries it into the new tree. The folder goes once nothing is left.
+    /// </summary>
+    private static void RemoveOwnFiles(InstallLayout layout)
+    {
+        using (InstallTransaction.Acquire(layout, exclusive: true))
+        {
+            foreach (var folder in new[] { layout.Previous, layout.Staging, layout.Failed, layout.Downloads }) GameInstaller.DeleteDirectory(folder);
+            foreach (var (rel, sha) in layout.LoadState()?.Files ?? [])
+                if (Manifests.IsSafeRelativePath(rel) && File.Exists(Path.Combine(layout.Current, rel)) && Downloader.HashFile(Path.Combine(layout.Current, rel)) == sha)
+                    File.Delete(Path.Combine(layout.Current, rel));
+            if (Directory.Exists(layout.Current))
+                foreach (var folder in Directory.EnumerateDirectories(layout.Current, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+                    if (!Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+            File.Delete(layout.StateFile);
+        }
+        if (!Directory.Exists(layout.Current) || !Directory.EnumerateFileSystemEntries(layout.Current).Any()) GameInstaller.DeleteDirectory(layout.Root);
     }
 
     private static ReleaseFile InstallerFile(VerifiedTool tool) =>

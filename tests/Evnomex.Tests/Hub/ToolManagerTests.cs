@@ -53,7 +53,13 @@ public sealed class ToolManagerTests(StandInHub server) : IClassFixture<StandInH
 
         await service.UninstallAsync("harbor-log", Cancel);
         Assert.Equal(ToolActivity.NotInstalled, service.StatusOf("harbor-log").State);
-        Assert.False(Directory.Exists(Path.Combine(hub.DataRoot, "tools", "harbor-log")));
+        // The logbook the tool wrote is the user's and stays; a new install carries it in again.
+        var logbook = Path.Combine(hub.DataRoot, "tools", "harbor-log", "current", "logbook", "entries.log");
+        Assert.Equal(["entries.log"], Directory.GetFiles(Path.GetDirectoryName(logbook)!).Select(Path.GetFileName));
+        Assert.Single(Directory.GetFileSystemEntries(Path.Combine(hub.DataRoot, "tools", "harbor-log", "current")));
+        await service.InstallAsync("harbor-log", new Progress<double>(), Cancel);
+        Assert.True(File.Exists(logbook));
+        Assert.True(File.Exists(Path.Combine(hub.DataRoot, "tools", "harbor-log", "current", "harbor-log.sh")));
     }
 
     /// <summary>Ends the tool processes started from this test's data folder and waits for them.</summary>
