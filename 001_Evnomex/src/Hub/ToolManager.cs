@@ -119,9 +119,13 @@ public sealed class ToolManager(HubServices hub, IToolRuntime? runtime = null, I
     private void Track(string id, ToolSnapshot? busy, bool start = false)
     {
         lock (jobs)
+        {
+            if (start && jobs.ContainsKey(id)) throw new InvalidOperationException(id + " is busy");
+            // Progress that arrives after its job ended (reported through Progress<T>) is dropped.
             if (busy is null) jobs.Remove(id);
-            else if (start && jobs.ContainsKey(id)) throw new InvalidOperationException(id + " is busy");
-            else jobs[id] = busy;
+            else if (start || jobs.GetValueOrDefault(id)?.Activity == busy.Activity) jobs[id] = busy;
+            else return;
+        }
         StatusChanged?.Invoke(id);
     }
 
