@@ -14,6 +14,8 @@ public sealed class ToolManagerTests(StandInHub server) : IClassFixture<StandInH
 
     public void Dispose()
     {
+        // A tool a failed test left running goes with its data folder.
+        if (OperatingSystem.IsLinux()) Close("harbor-log.sh");
         if (Directory.Exists(hub.DataRoot)) Directory.Delete(hub.DataRoot, true);
     }
 
@@ -69,7 +71,7 @@ public sealed class ToolManagerTests(StandInHub server) : IClassFixture<StandInH
     {
         foreach (var process in Process.GetProcessesByName(name))
             using (process)
-                if (File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(hub.DataRoot))
+                if (!process.HasExited && File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(hub.DataRoot))
                 {
                     process.Kill();
                     process.WaitForExit();
