@@ -43,7 +43,7 @@ internal static class InstallProcessGuard
     {
         if (!OperatingSystem.IsLinux()) return null;
         try { return File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0') is [_, var script, ..] && Path.IsPathFullyQualified(script) && File.Exists(script) ? script : null; }
-        catch (IOException) { return null; }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
     }
     internal static HashSet<string> CandidateNames(IEnumerable<string> files, bool windows)
     {
