@@ -20,6 +20,9 @@ public sealed class LauncherOverlay : IDisposable
     private GameWindow? tracked;
     private int? presentedProcess;
 
+    /// <summary>The desktop the start-up opens the overlay on: Windows' own, where the overlay is offered; a stand-in may take its place.</summary>
+    public static Func<IOverlayDesktop?> Desktop { get; set; } = () => OperatingSystem.IsWindows() ? new Win32OverlayDesktop() : null;
+
     public OverlayViewModel Model { get; }
     public OverlayWindow Window { get; }
 
