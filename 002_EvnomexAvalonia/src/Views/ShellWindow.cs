@@ -1,8 +1,10 @@
 using Avalonia.Controls;
 using Evnomex.Avalonia.Input;
 using Evnomex.Avalonia.Localization;
+using Evnomex.Avalonia.Overlay;
 using Evnomex.Avalonia.Theming;
 using Evnomex.Avalonia.ViewModels;
+using Evnomex.Platform;
 
 namespace Evnomex.Avalonia.Views;
 
@@ -14,6 +16,7 @@ public sealed class ShellWindow : Window
 {
     private readonly ShellViewModel shell;
     private GamepadNavigator? navigator;
+    private LauncherOverlay? overlay;
 
     public ShellWindow(ShellViewModel shell)
     {
@@ -34,6 +37,8 @@ public sealed class ShellWindow : Window
         Opened += OnOpened;
         Closing += (_, _) =>
         {
+            // The overlay goes first: the navigator disposes the controller input they share.
+            overlay?.Dispose();
             navigator?.Dispose();
             shell.Shutdown();
         };
@@ -46,6 +51,7 @@ public sealed class ShellWindow : Window
         ThemeManager.ApplyLocaleFonts(language);
         FlowDirection = LocaleTypography.Direction(language);
         Content = new ShellView { DataContext = shell };
+        overlay?.Rebuild();
     }
 
     /// <summary>Console mode fills the screen; the desktop shell is a normal window.</summary>
@@ -54,8 +60,10 @@ public sealed class ShellWindow : Window
 
     private async void OnOpened(object? sender, EventArgs e)
     {
-        // [O] supplies the controller device; without one the navigator stays idle.
-        navigator = new GamepadNavigator(this, shell, null, shell.Hub.Log);
+        // One controller input for both; while the overlay is open it reads the pad, not the navigator.
+        var pad = GamepadInput.Open();
+        overlay = LauncherOverlay.Desktop() is { } desktop ? new LauncherOverlay(shell, desktop, pad) : null;
+        navigator = new GamepadNavigator(this, shell, pad, shell.Hub.Log) { Suspend = () => overlay?.Model.IsOpen == true };
         await shell.InitializeAsync();
         // Reports queued by an earlier run go out once the user has agreed to send them.
         if (shell.CrashReportsOn) _ = shell.SendCrashReportsAsync();
