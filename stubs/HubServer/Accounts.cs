@@ -100,6 +100,7 @@ public static class Accounts {
                 return Results.Unauthorized();
             return Results.Json(new Dictionary<string, object> {
                 ["sub"] = given.User.Subject, ["name"] = given.User.Name, ["preferred_username"] = given.User.Name.ToLowerInvariant(),
+                ["linked"] = given.User.Linked.Keys.ToArray(), // the providers the social stand-in suggests friends from
             });
         });
 

@@ -321,12 +321,21 @@ public sealed class HubServices
 
     /// <summary>Swapped by ConfigureSocialAsync when the account changes.</summary>
     public IFriendsService Friends { get; private set; } = new UnavailableFriends();
-    // [J] replaces this: signed in swaps Friends for the social client. A guest keeps the unavailable service.
-    public Task ConfigureSocialAsync(bool signedIn, CancellationToken cancel) =>
-        signedIn ? throw new NotImplementedException("social service") : Task.CompletedTask;
-    // [J] replaces this.
+    /// <summary>
+    /// Signed in (with Config.Social set) swaps Friends for the social client of the account, its profile
+    /// loaded when the service answers; a guest or a signed-out launcher gets the unavailable service.
+    /// </summary>
+    public async Task ConfigureSocialAsync(bool signedIn, CancellationToken cancel)
+    {
+        if (!signedIn || Config.Social is not { Length: > 0 } api) { Friends = new UnavailableFriends(); return; }
+        var client = new SocialClient(Http, new Uri(api.TrimEnd('/') + "/"), Garvetra.TokenAsync, Config.Dev.AllowLoopbackHttp);
+        try { await client.LoadProfileAsync(cancel); }
+        catch (Exception e) when (e is HttpRequestException or SocialException or AuthException) { Log.Warn("social profile: " + e.Message); }
+        Friends = client;
+    }
+    /// <summary>Sends a friend an activity with the session they are invited to join.</summary>
     public Task SendActivityAsync(string userId, Activity activity, Invitation invitation) =>
-        throw new NotImplementedException("social service");
+        Friends is SocialClient client ? client.SendActivityAsync(userId, activity, invitation) : Task.FromException(new SocialException("service_unavailable"));
 
     #endregion
 

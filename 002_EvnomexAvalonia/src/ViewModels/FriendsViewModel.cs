@@ -229,9 +229,110 @@ public sealed partial class FriendsViewModel : Observable
 
     /// <summary>
     /// Loads friends, requests, invites, suggestions and privacy from the current service, then
-    /// raises SnapshotLoaded. [J] replaces this; until then the lists stay empty, as when signed out.
+    /// raises SnapshotLoaded. Of overlapping refreshes only the latest is shown.
     /// </summary>
-    internal Task RefreshAsync() => Task.CompletedTask;
+    internal async Task RefreshAsync()
+    {
+        // Change notices follow the service in use, so a swapped service after sign-in or an
+        // account change is listened to instead of the old one.
+        var service = Service;
+        if (!ReferenceEquals(service, subscribed))
+        {
+            if (subscribed is not null)
+            {
+                subscribed.Changed -= OnChanged;
+            }
+            subscribed = service;
+            service.Changed += OnChanged;
+        }
+
+        CancellationToken cancel;
+        int generation;
+        lock (refreshGate)
+        {
+            refreshCancel?.Cancel();
+            refreshCancel = new CancellationTokenSource();
+            cancel = refreshCancel.Token;
+            generation = ++refreshGeneration;
+        }
+
+        IReadOnlyList<Friend> friends = [];
+        IReadOnlyList<RequestEntry> requests = [];
+        IReadOnlyList<Invite> invites = [];
+        var suggestions = new FriendSuggestions([], [], []);
+        var loaded = new PrivacySettings();
+        // Signed out, every list is emptied.
+        if (Available)
+        {
+            try
+            {
+                var friendsLoad = service.GetFriendsAsync(cancel);
+                var requestsLoad = service.GetRequestsAsync(cancel);
+                var invitesLoad = service.GetInvitesAsync(cancel);
+                var suggestionsLoad = service.GetSuggestionsAsync(cancel);
+                var privacyLoad = service.GetPrivacyAsync(cancel);
+                await Task.WhenAll(friendsLoad, requestsLoad, invitesLoad, suggestionsLoad, privacyLoad);
+                (friends, requests, invites, suggestions, loaded) =
+                    (friendsLoad.Result, requestsLoad.Result, invitesLoad.Result, suggestionsLoad.Result, privacyLoad.Result);
+            }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception e) when (e is SocialException or HttpRequestException or TaskCanceledException or Auth.AuthException)
+            {
+                // The lists keep what they showed; only the newest refresh reports.
+                if (generation == refreshGeneration)
+                {
+                    Message = e is SocialException social ? Describe(social) : Localizer.Current["social.service_unavailable"];
+                }
+                return;
+            }
+        }
+
+        // A newer refresh, or a swapped service, has the say.
+        if (generation != refreshGeneration || !ReferenceEquals(service, Service))
+        {
+            return;
+        }
+
+        var account = accountId();
+        var now = Now();
+        var friendIds = friends.Select(f => f.Id).ToHashSet();
+        var hidden = account is not null && dismissed.TryGetValue(account, out var list) ? list : [];
+        var open = invites.Where(i => i.ExpiresAt > now).ToList();
+        var sorted = friends.OrderBy(f => f.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
+        Fill(InGame, sorted.Where(f => f.Presence == Presence.InGame).Select(f => new FriendItem(this, f)));
+        // Away and Busy are online too: OnlineCount counts them.
+        Fill(Online, sorted.Where(f => f.Presence is Presence.Online or Presence.Away or Presence.Busy).Select(f => new FriendItem(this, f)));
+        Fill(Offline, sorted.Where(f => f.Presence == Presence.Offline).Select(f => new FriendItem(this, f)));
+        Fill(Requests, requests.OrderByDescending(r => r.Incoming).Select(r => new RequestItem(this, r)));
+        Fill(Invites, open.Select(i => new InviteItem(this, i, gameName(i.GameId))));
+        Fill(Suggestions, suggestions.Suggestions.Where(s => !friendIds.Contains(s.UserId) && !hidden.Contains(s.UserId))
+            .Select(s => new SuggestionItem(this, s, Localizer.Current.Format("friends.suggestedFrom", string.Join(", ", s.Sources.Select(ProviderName))), account!)));
+        Fill(ProviderStatuses, suggestions.Providers.Select(p =>
+            new ProviderStatusItem(p.Alias, ProviderName(p.Alias), p.Status, Localizer.Current["friends.provider." + p.Status])));
+        privacy = loaded;
+        Raise(nameof(SelfAvatarUrl), nameof(Available), nameof(Unavailable), nameof(FriendCode), nameof(OnlineCount), nameof(HasAnyOnline),
+            nameof(HasAnyFriends), nameof(OnlineSummary), nameof(OnlineHeader), nameof(InGameHeader), nameof(OfflineHeader),
+            nameof(RequestsHeader), nameof(InvitesHeader), nameof(HasInGame), nameof(HasOnline), nameof(HasOffline), nameof(HasRequests),
+            nameof(HasInvites), nameof(IncomingCount), nameof(HasSuggestions), nameof(ShowSuggestionEmpty), nameof(ShowLinkPrompt),
+            nameof(ShowNoMatches), nameof(PrivacyFriendRequests), nameof(PrivacyInvites), nameof(PrivacyDiscoverable),
+            nameof(PrivacyDiscoverableViaLinkedAccounts), nameof(PrivacyShowPresence), nameof(PrivacyShowActivity));
+        // Raised after the lists are filled: the overlay reads them in its handler.
+        SnapshotLoaded?.Invoke(new FriendsSnapshot(service, account ?? "", friends, open));
+    }
+
+    private string ProviderName(string alias) => providers.FirstOrDefault(p => p.Alias == alias)?.Name ?? alias;
+
+    private static void Fill<T>(ObservableCollection<T> target, IEnumerable<T> items)
+    {
+        target.Clear();
+        foreach (var item in items)
+        {
+            target.Add(item);
+        }
+    }
 
     /// <summary>
     /// Run a friend action, show what happened, then refresh so the result

@@ -1,8 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -220,6 +222,9 @@ public partial class FriendsView : UserControl
         };
         codeText.Bind(TextBlock.TextProperty, new Binding("Friends.FriendCode"));
         codeChip.Child = codeText;
+        // A click on the code copies it, as the profile menu does.
+        codeChip.Cursor = new Cursor(StandardCursorType.Hand);
+        codeChip.PointerPressed += (_, _) => (DataContext as ShellViewModel)?.CopyFriendCode.Execute(null);
 
         // The middle column is a fixed 8-pixel gap, so the button goes in column 2, not 1.
         var addRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,Auto") };
@@ -354,6 +359,39 @@ public partial class FriendsView : UserControl
         // and status dots.
         offline.Opacity = 0.7;
         body.Children.Add(offline);
+        body.Children.Add(CreatePrivacySection());
+    }
+
+    /// <summary>Who may reach the signed-in user; each change is saved at once.</summary>
+    private static StackPanel CreatePrivacySection()
+    {
+        var section = new StackPanel { Spacing = 6 };
+        var header = new TextBlock();
+        SetTranslation(header, TextBlock.TextProperty, new TrExtension("privacy.title"));
+        header.Classes.Add("overline");
+        section.Children.Add(header);
+        foreach (var (key, options, selected) in new[] { ("privacy.requests", "Friends.FriendRequestOptions", "Friends.PrivacyFriendRequests"),
+            ("privacy.invites", "Friends.InviteOptions", "Friends.PrivacyInvites") })
+        {
+            var label = new TextBlock();
+            SetTranslation(label, TextBlock.TextProperty, new TrExtension(key));
+            label.Classes.Add("caption");
+            var choice = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, DisplayMemberBinding = new Binding("Label") };
+            choice.Bind(ItemsControl.ItemsSourceProperty, new Binding(options));
+            choice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selected) { Mode = BindingMode.TwoWay });
+            section.Children.Add(label);
+            section.Children.Add(choice);
+        }
+        foreach (var (key, path) in new[] { ("privacy.discoverable", "Friends.PrivacyDiscoverable"),
+            ("privacy.discoverableLinked", "Friends.PrivacyDiscoverableViaLinkedAccounts"),
+            ("privacy.showPresence", "Friends.PrivacyShowPresence"), ("privacy.showActivity", "Friends.PrivacyShowActivity") })
+        {
+            var toggle = new CheckBox();
+            SetTranslation(toggle, ContentControl.ContentProperty, new TrExtension(key));
+            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+            section.Children.Add(toggle);
+        }
+        return section;
     }
 
     private static Style StatusDotStyle(string statusClass, string brushKey)
