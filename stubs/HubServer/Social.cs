@@ -79,7 +79,7 @@ public static class Social {
         void On(string method, string pattern, Func<User, HttpRequest, JsonNode?, IResult> handle) =>
             app.MapMethods(Prefix + pattern, [method], async (HttpRequest r) => {
                 if (await CallerAsync(r) is not { } me) return No("unauthorized", 401);
-                var body = r.ContentLength > 0 ? JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync()) : null;
+                var body = await new StreamReader(r.Body).ReadToEndAsync() is { Length: > 0 } text ? JsonNode.Parse(text) : null;
                 lock (gate) {
                     requests.RemoveAll(q => q.ExpiresAt < Now());
                     invites.RemoveAll(i => i.ExpiresAt < Now());
