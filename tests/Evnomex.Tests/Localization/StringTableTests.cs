@@ -17,7 +17,8 @@ public class StringTableTests
         ["kind."] = ["game", "addon", "online"],
         ["privacy.requests."] = ["everyone", "friendsOfFriends", "nobody"],
         ["privacy.invites."] = ["friends", "nobody"],
-        ["social."] = ["friend_code_invalid", "internal_error", "service_unavailable"],
+        ["social."] = ["friend_code_invalid", "internal_error", "service_unavailable", "already_friends", "requests_closed", "invites_closed", "own_code", "not_found"],
+        ["friends.provider."] = ["ready", "unlinked", "private"],
     };
 
     // Key-shaped literals that are not strings: the overlay handshake's event names.
