@@ -1481,6 +1481,8 @@ public sealed partial class ShellViewModel : Observable
             () => IsSignedIn, () => hub.Garvetra.CurrentIdentity?.Subject,
             hub.Settings.DismissedFriendSuggestions, hub.SaveSettings, hub.Config.Auth.Providers,
             () => OpenLinkedAccounts.Execute(null), Avatars, null);
+        // Refreshes driven by change notices update the bell and the profile's code too.
+        Friends.SnapshotLoaded += _ => { RaiseProfile(); RebuildNotifications(); };
         FilterChips = [
             new FilterChip(this, LibraryFilter.All, Localizer.Current["filter.all"]),
             new FilterChip(this, LibraryFilter.Favorites, Localizer.Current["filter.favorites"]),

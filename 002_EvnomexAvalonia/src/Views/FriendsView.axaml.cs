@@ -562,7 +562,7 @@ public partial class FriendsView : UserControl
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             // The tooltip and icon are resolved once, when the row is built. They are not live
             // bindings.
-            ToolTip.SetTip(button, new TrExtension(tipKey).ProvideValue(null!));
+            SetTranslation(button, ToolTip.TipProperty, new TrExtension(tipKey));
 
             var icon = new Icon();
             button.Content = icon;
@@ -659,7 +659,7 @@ public partial class FriendsView : UserControl
         add.Bind(Button.CommandProperty, new Binding("Add"));
         // ProvideValue is called outside XAML, so no service provider is available and null is
         // passed in its place.
-        ToolTip.SetTip(add, new TrExtension("friends.addSuggested").ProvideValue(null!));
+        SetTranslation(add, ToolTip.TipProperty, new TrExtension("friends.addSuggested"));
         var plus = new Icon { Size = 14 };
         // This lookup runs once at build time; if Application.Current is null or the key is
         // missing, the icon gets null data and does not follow later resource changes.
@@ -671,7 +671,7 @@ public partial class FriendsView : UserControl
         dismiss.Classes.Add("icon");
         dismiss.Classes.Add("small");
         dismiss.Bind(Button.CommandProperty, new Binding("Dismiss"));
-        ToolTip.SetTip(dismiss, new TrExtension("friends.dismiss").ProvideValue(null!));
+        SetTranslation(dismiss, ToolTip.TipProperty, new TrExtension("friends.dismiss"));
         var close = new Icon { Size = 13 };
         // Same one-time lookup as the add icon.
         close.SetValue(Icon.DataProperty, Application.Current?.FindResource("Icon.Close"));
@@ -865,7 +865,7 @@ public partial class FriendsView : UserControl
         actionsPanel.Children.Add(acceptButton);
         acceptButton.Bind(Button.CommandProperty, new Binding("Accept"));
         // Tooltip text is resolved once here from the "friends.accept" key.
-        ToolTip.SetTip(acceptButton, new TrExtension("friends.accept").ProvideValue(null!));
+        SetTranslation(acceptButton, ToolTip.TipProperty, new TrExtension("friends.accept"));
         var acceptIcon = new Icon
         {
             Size = 15,
@@ -880,7 +880,7 @@ public partial class FriendsView : UserControl
         declineButton.Classes.Add("small");
         actionsPanel.Children.Add(declineButton);
         declineButton.Bind(Button.CommandProperty, new Binding("Decline"));
-        ToolTip.SetTip(declineButton, new TrExtension("friends.decline").ProvideValue(null!));
+        SetTranslation(declineButton, ToolTip.TipProperty, new TrExtension("friends.decline"));
         var declineIcon = new Icon
         {
             Size = 14,
