@@ -332,7 +332,7 @@ public sealed class HubServices
         if (!signedIn || Config.Social is not { Length: > 0 } api) { Friends = new UnavailableFriends(); return; }
         var client = new SocialClient(Http, new Uri(api.TrimEnd('/') + "/"), Garvetra.TokenAsync, Config.Dev.AllowLoopbackHttp);
         try { await client.LoadProfileAsync(cancel); }
-        catch (Exception e) when (e is HttpRequestException or SocialException or AuthException) { Log.Warn("social profile: " + e.Message); }
+        catch (Exception e) when (e is HttpRequestException or SocialException) { Log.Warn("social profile: " + e.Message); }
         Friends = client;
     }
     /// <summary>Sends a friend an activity with the session they are invited to join.</summary>

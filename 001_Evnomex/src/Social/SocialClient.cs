@@ -110,7 +110,7 @@ public sealed class SocialClient(HttpClient http, Uri api, Func<CancellationToke
                 version = notice.Version;
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
-            catch (Exception e) when (e is HttpRequestException or SocialException or OperationCanceledException or Auth.AuthException)
+            catch (Exception e) when (e is HttpRequestException or SocialException or OperationCanceledException)
             {
                 try { await Task.Delay(TimeSpan.FromSeconds(10), cancel); } catch (OperationCanceledException) { }
             }
@@ -130,7 +130,9 @@ public sealed class SocialClient(HttpClient http, Uri api, Func<CancellationToke
         var url = new Uri(api, path);
         DownloadHttp.RequireAllowed(url, allowLoopbackHttp);
         using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body, options: Json.Options) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await token(cancel));
+        // Without a session (signed out elsewhere, refresh refused) the friends are unavailable.
+        try { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await token(cancel)); }
+        catch (Auth.AuthException e) { throw new SocialException("service_unavailable", null, e.Message); }
         var response = await http.SendAsync(request, cancel);
         if (response.IsSuccessStatusCode) return response;
         using (response)

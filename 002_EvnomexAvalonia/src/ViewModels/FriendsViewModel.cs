@@ -279,7 +279,7 @@ public sealed partial class FriendsViewModel : Observable
             {
                 return;
             }
-            catch (Exception e) when (e is SocialException or HttpRequestException or TaskCanceledException or Auth.AuthException)
+            catch (Exception e) when (e is SocialException or HttpRequestException or TaskCanceledException)
             {
                 // The lists keep what they showed; only the newest refresh reports.
                 if (generation == refreshGeneration)
