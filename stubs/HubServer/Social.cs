@@ -193,7 +193,8 @@ public static class Social {
             if (await CallerAsync(r) is not { } me) return No("unauthorized", 401);
             Task change;
             lock (gate) change = me.Change.Task;
-            if (me.Version == after) await Task.WhenAny(change, Task.Delay(TimeSpan.FromSeconds(20), r.HttpContext.RequestAborted));
+            using var done = CancellationTokenSource.CreateLinkedTokenSource(r.HttpContext.RequestAborted, app.Lifetime.ApplicationStopping);
+            if (me.Version == after) await Task.WhenAny(change, Task.Delay(TimeSpan.FromSeconds(20), done.Token));
             return Results.Json(new { version = me.Version });
         });
     }
