@@ -26,9 +26,7 @@ public sealed class HubServices
     public HubServices(HubConfig config)
     {
         Config = config;
-        // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
-        DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolderOption.Create), config.AppId);
+        DataRoot = DataRootOf(config);
         Directory.CreateDirectory(DataRoot);
         Log = new FileLog(Path.Combine(DataRoot, "logs", "hub.log"));
         Settings = File.Exists(SettingsFile)
@@ -40,6 +38,10 @@ public sealed class HubServices
         Guest = new GuestSignIn(DataRoot, provider => active = provider);
         Garvetra = new GarvetraSignIn(config, Browser, Http, DataRoot, provider => active = provider);
     }
+
+    // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
+    public static string DataRootOf(HubConfig config) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+        Environment.SpecialFolderOption.Create), config.AppId);
 
     public HubConfig Config { get; }
     public HubSettings Settings { get; }
@@ -321,12 +323,21 @@ public sealed class HubServices
 
     /// <summary>Swapped by ConfigureSocialAsync when the account changes.</summary>
     public IFriendsService Friends { get; private set; } = new UnavailableFriends();
-    // [J] replaces this: signed in swaps Friends for the social client. A guest keeps the unavailable service.
-    public Task ConfigureSocialAsync(bool signedIn, CancellationToken cancel) =>
-        signedIn ? throw new NotImplementedException("social service") : Task.CompletedTask;
-    // [J] replaces this.
+    /// <summary>
+    /// Signed in (with Config.Social set) swaps Friends for the social client of the account, its profile
+    /// loaded when the service answers; a guest or a signed-out launcher gets the unavailable service.
+    /// </summary>
+    public async Task ConfigureSocialAsync(bool signedIn, CancellationToken cancel)
+    {
+        if (!signedIn || Config.Social is not { Length: > 0 } api) { Friends = new UnavailableFriends(); return; }
+        var client = new SocialClient(Http, new Uri(api.TrimEnd('/') + "/"), Garvetra.TokenAsync, Config.Dev.AllowLoopbackHttp);
+        try { await client.LoadProfileAsync(cancel); }
+        catch (Exception e) when (e is HttpRequestException or SocialException) { Log.Warn("social profile: " + e.Message); }
+        Friends = client;
+    }
+    /// <summary>Sends a friend an activity with the session they are invited to join.</summary>
     public Task SendActivityAsync(string userId, Activity activity, Invitation invitation) =>
-        throw new NotImplementedException("social service");
+        Friends is SocialClient client ? client.SendActivityAsync(userId, activity, invitation) : Task.FromException(new SocialException("service_unavailable"));
 
     #endregion
 
@@ -354,14 +365,19 @@ public sealed class HubServices
         throw new NotImplementedException("launcher self-update");
     public CrashReports Crashes { get; } = new();
 
-    // [K] replaces these: the running-game bridge. Until then no game runs.
-    public IReadOnlyDictionary<int, RunningGame> RunningGames { get; } = new Dictionary<int, RunningGame>();
-    public RunningGame? ListeningGame(string gameId) => null;
+    /// <summary>The games the launcher started, by root process id, while they run.</summary>
+    public IReadOnlyDictionary<int, RunningGame> RunningGames => Running;
+    internal System.Collections.Concurrent.ConcurrentDictionary<int, RunningGame> Running { get; } = new();
+    internal GameBridge Bridge => bridge ??= new GameBridge(this);
+    private GameBridge? bridge;
+    /// <summary>A running game of this id that is connected to the bridge, so it can take events.</summary>
+    public RunningGame? ListeningGame(string gameId) =>
+        Running.Values.FirstOrDefault(g => g.Game == gameId && g.Handshake.Connected);
     /// <summary>Set by the overlay while it can open over a game.</summary>
     public Func<string, int, int, OverlayOpenRequest, Task<OverlayOpenResult>>? OpenOverlay { get; set; }
-#pragma warning disable CS0067 // [K] raises it when a game sends a screenshot.
+    /// <summary>A game sent a screenshot for a bug report; raised on the bridge's thread.</summary>
     public event Action<string, byte[]>? BugScreenshotReceived;
-#pragma warning restore CS0067
+    internal void RaiseBugScreenshot(string gameId, byte[] png) => BugScreenshotReceived?.Invoke(gameId, png);
 
     #endregion
 }
