@@ -1,8 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -220,6 +222,9 @@ public partial class FriendsView : UserControl
         };
         codeText.Bind(TextBlock.TextProperty, new Binding("Friends.FriendCode"));
         codeChip.Child = codeText;
+        // A click on the code copies it, as the profile menu does.
+        codeChip.Cursor = new Cursor(StandardCursorType.Hand);
+        codeChip.PointerPressed += (_, _) => (DataContext as ShellViewModel)?.CopyFriendCode.Execute(null);
 
         // The middle column is a fixed 8-pixel gap, so the button goes in column 2, not 1.
         var addRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,Auto") };
@@ -354,6 +359,39 @@ public partial class FriendsView : UserControl
         // and status dots.
         offline.Opacity = 0.7;
         body.Children.Add(offline);
+        body.Children.Add(CreatePrivacySection());
+    }
+
+    /// <summary>Who may reach the signed-in user; each change is saved at once.</summary>
+    private static StackPanel CreatePrivacySection()
+    {
+        var section = new StackPanel { Spacing = 6 };
+        var header = new TextBlock();
+        SetTranslation(header, TextBlock.TextProperty, new TrExtension("privacy.title"));
+        header.Classes.Add("overline");
+        section.Children.Add(header);
+        foreach (var (key, options, selected) in new[] { ("privacy.requests", "Friends.FriendRequestOptions", "Friends.PrivacyFriendRequests"),
+            ("privacy.invites", "Friends.InviteOptions", "Friends.PrivacyInvites") })
+        {
+            var label = new TextBlock();
+            SetTranslation(label, TextBlock.TextProperty, new TrExtension(key));
+            label.Classes.Add("caption");
+            var choice = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, DisplayMemberBinding = new Binding("Label") };
+            choice.Bind(ItemsControl.ItemsSourceProperty, new Binding(options));
+            choice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selected) { Mode = BindingMode.TwoWay });
+            section.Children.Add(label);
+            section.Children.Add(choice);
+        }
+        foreach (var (key, path) in new[] { ("privacy.discoverable", "Friends.PrivacyDiscoverable"),
+            ("privacy.discoverableLinked", "Friends.PrivacyDiscoverableViaLinkedAccounts"),
+            ("privacy.showPresence", "Friends.PrivacyShowPresence"), ("privacy.showActivity", "Friends.PrivacyShowActivity") })
+        {
+            var toggle = new CheckBox();
+            SetTranslation(toggle, ContentControl.ContentProperty, new TrExtension(key));
+            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+            section.Children.Add(toggle);
+        }
+        return section;
     }
 
     private static Style StatusDotStyle(string statusClass, string brushKey)
@@ -524,7 +562,7 @@ public partial class FriendsView : UserControl
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             // The tooltip and icon are resolved once, when the row is built. They are not live
             // bindings.
-            ToolTip.SetTip(button, new TrExtension(tipKey).ProvideValue(null!));
+            SetTranslation(button, ToolTip.TipProperty, new TrExtension(tipKey));
 
             var icon = new Icon();
             button.Content = icon;
@@ -621,7 +659,7 @@ public partial class FriendsView : UserControl
         add.Bind(Button.CommandProperty, new Binding("Add"));
         // ProvideValue is called outside XAML, so no service provider is available and null is
         // passed in its place.
-        ToolTip.SetTip(add, new TrExtension("friends.addSuggested").ProvideValue(null!));
+        SetTranslation(add, ToolTip.TipProperty, new TrExtension("friends.addSuggested"));
         var plus = new Icon { Size = 14 };
         // This lookup runs once at build time; if Application.Current is null or the key is
         // missing, the icon gets null data and does not follow later resource changes.
@@ -633,7 +671,7 @@ public partial class FriendsView : UserControl
         dismiss.Classes.Add("icon");
         dismiss.Classes.Add("small");
         dismiss.Bind(Button.CommandProperty, new Binding("Dismiss"));
-        ToolTip.SetTip(dismiss, new TrExtension("friends.dismiss").ProvideValue(null!));
+        SetTranslation(dismiss, ToolTip.TipProperty, new TrExtension("friends.dismiss"));
         var close = new Icon { Size = 13 };
         // Same one-time lookup as the add icon.
         close.SetValue(Icon.DataProperty, Application.Current?.FindResource("Icon.Close"));
@@ -827,7 +865,7 @@ public partial class FriendsView : UserControl
         actionsPanel.Children.Add(acceptButton);
         acceptButton.Bind(Button.CommandProperty, new Binding("Accept"));
         // Tooltip text is resolved once here from the "friends.accept" key.
-        ToolTip.SetTip(acceptButton, new TrExtension("friends.accept").ProvideValue(null!));
+        SetTranslation(acceptButton, ToolTip.TipProperty, new TrExtension("friends.accept"));
         var acceptIcon = new Icon
         {
             Size = 15,
@@ -842,7 +880,7 @@ public partial class FriendsView : UserControl
         declineButton.Classes.Add("small");
         actionsPanel.Children.Add(declineButton);
         declineButton.Bind(Button.CommandProperty, new Binding("Decline"));
-        ToolTip.SetTip(declineButton, new TrExtension("friends.decline").ProvideValue(null!));
+        SetTranslation(declineButton, ToolTip.TipProperty, new TrExtension("friends.decline"));
         var declineIcon = new Icon
         {
             Size = 14,
