@@ -54,8 +54,9 @@ internal sealed class TrConverter : IValueConverter
         while (el is not null) {
             if (el.DataContext is Strings s) return Cased(s[Key]);
             // Prefers the visual parent and falls back to the logical parent, so detached or popup
-            // elements still reach an ancestor.
-            el = (el as Visual)?.GetVisualParent() as StyledElement ?? el.Parent;
+            // elements still reach an ancestor. The walk ends at the window: its host's logical
+            // parent is the window again.
+            el = el is global::Avalonia.Controls.TopLevel ? null : (el as Visual)?.GetVisualParent() as StyledElement ?? el.Parent;
         }
         // No Strings found on any ancestor's DataContext, so the global localizer answers.
         return Cased(Localizer.Current[Key]);
