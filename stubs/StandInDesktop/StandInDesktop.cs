@@ -2,7 +2,7 @@
 // layered windows), which these machines lack. The stand-in game (stubs/StandInGame) is a console program, so
 // this desktop opens a window for it: every running process of a game whose command line names
 // StandInGame.dll gets one, titled after it. The shortcut is heard while that window has the keyboard;
-// processes are found in /proc; focus, opacity, click-through and the toast window are the launcher's own
+// processes are found in /proc; focus (X11's input focus), opacity, click-through and the toast window are the launcher's own
 // Avalonia windows, found by their native handles.
 using System.Runtime.InteropServices;
 using Avalonia;
@@ -98,7 +98,7 @@ public sealed class StandInDesktop : IOverlayDesktop
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         window.Activated += (_, _) => focused = Handle(window);
         window.Show();
-        window.Activate();
+        Focus(Handle(window));
         return window;
     }
 
@@ -112,7 +112,10 @@ public sealed class StandInDesktop : IOverlayDesktop
 
     public void SetInteractive(nint overlay, bool interactive)
     {
-        if (Find(overlay) is { } window) window.IsHitTestVisible = interactive;
+        if (Find(overlay) is not { } window) return;
+        window.IsHitTestVisible = interactive;
+        // Taking input again, it is whole again after a fade (PassiveOpacity).
+        if (interactive) window.Opacity = 1;
     }
 
     public void PresentToasts(OverlayToastBitmap? image, int x, int y)
@@ -139,9 +142,16 @@ public sealed class StandInDesktop : IOverlayDesktop
     {
         if (Find(window) is not { } found) return false;
         found.Activate();
+        // Without a window manager X gives the keyboard only to a window that asks for it itself.
+        if (OperatingSystem.IsLinux() && (display != 0 || (display = XOpenDisplay(null)) != 0)) { XSetInputFocus(display, window, 2, 0); XFlush(display); }
         focused = window;
         return true;
     }
+
+    private static nint display;
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] private static extern int XSetInputFocus(nint display, nint window, int revertTo, nint time);
+    [DllImport("libX11.so.6")] private static extern int XFlush(nint display);
 
     public void PassiveOpacity(nint overlay, byte alpha)
     {
