@@ -49,7 +49,10 @@ public partial class OverlayView : UserControl {
     /// of Width * 4 bytes.
     /// </summary>
     public OverlayToastBitmap RenderToasts(double scale) {
-        var toasts = new OverlayToastView { DataContext = DataContext };
+        // Laid out inside this view for the moment of drawing, so that it is styled and its list has its template.
+        var toasts = new OverlayToastView();
+        var host = (Panel)Content!;
+        host.Children.Add(toasts);
         toasts.Measure(new Size(toasts.Width, double.PositiveInfinity));
         var size = new Size(toasts.Width, Math.Max(1, toasts.DesiredSize.Height));
         toasts.Arrange(new Rect(size));
@@ -64,6 +67,7 @@ public partial class OverlayView : UserControl {
             Marshal.Copy(buffer, data, 0, data.Length);
         } finally {
             Marshal.FreeHGlobal(buffer);
+            host.Children.Remove(toasts);
         }
         return new OverlayToastBitmap(pixels.Width, pixels.Height, data);
     }

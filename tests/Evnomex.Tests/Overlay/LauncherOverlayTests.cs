@@ -85,7 +85,7 @@ public sealed class LauncherOverlayTests(StandInHub server) : IClassFixture<Stan
         overlay.Tick();
         Assert.Equal("Ada", Assert.Single(overlay.Model.Toasts).Title);
         var (image, x, y) = desktop.Toasts[^1];
-        Assert.NotNull(image);
+        Assert.True(image!.Height > 40);                             // the toast's card, not an empty list
         // In the game window's bottom-right corner.
         Assert.Equal((1600 - image.Width - 32, 900 - image.Height - 24), (x, y));
         // Open, the overlay shows them itself.
