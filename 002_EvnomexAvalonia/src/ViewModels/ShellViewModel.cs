@@ -699,7 +699,7 @@ public sealed partial class ShellViewModel : Observable
         // Read under the same lock the capture handler writes with.
         get { lock (bugCaptureGate) return bugCaptures.Count > 0; }
     }
-    public Func<Task<byte[]>>? ScreenshotPicker { get; set; }
+    public Func<Task<byte[]?>>? ScreenshotPicker { get; set; }
     /// <summary>A screenshot sent while a game runs; opens a report unless one is already open.</summary>
     public void OnBugScreenshot(string gameId, byte[] png)
     {
