@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Evnomex.Auth;
-using Evnomex.Avalonia.Browser;
 using Evnomex.Avalonia.Infrastructure;
 using Evnomex.Avalonia.Localization;
 using Evnomex.Avalonia.Steam;
@@ -496,8 +495,9 @@ public sealed partial class ShellViewModel : Observable
         hub.Settings.Account = "guest";
         hub.SaveSettings();
         // Beta access is recomputed for the guest identity before branches and states are
-        // refreshed from it.
-        await hub.RefreshBetaAccessAsync(life.Token);
+        // refreshed from it. A failure is logged, as in SignInAsync, and does not undo the choice.
+        try { await hub.RefreshBetaAccessAsync(life.Token); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { hub.Log.Warn("beta branches: " + ex.Message); }
         foreach (var game in Games)
         {
             game.RefreshBranches();
@@ -557,7 +557,8 @@ public sealed partial class ShellViewModel : Observable
         ProfileOpen = false;
         // Only a real account is signed out at the provider; a guest has nothing to end there.
         if (IsSignedIn) await hub.Garvetra.SignOutAsync(life.Token);
-        await hub.RefreshBetaAccessAsync(life.Token);
+        try { await hub.RefreshBetaAccessAsync(life.Token); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { hub.Log.Warn("beta branches: " + ex.Message); }
         foreach (var game in Games)
         {
             game.RefreshBranches();
@@ -698,7 +699,7 @@ public sealed partial class ShellViewModel : Observable
         // Read under the same lock the capture handler writes with.
         get { lock (bugCaptureGate) return bugCaptures.Count > 0; }
     }
-    public Func<Task<byte[]>>? ScreenshotPicker { get; set; }
+    public Func<Task<byte[]?>>? ScreenshotPicker { get; set; }
     /// <summary>A screenshot sent while a game runs; opens a report unless one is already open.</summary>
     public void OnBugScreenshot(string gameId, byte[] png)
     {
@@ -737,6 +738,14 @@ public sealed partial class ShellViewModel : Observable
         if (!ReferenceEquals(BugDraft, draft)) return;
         BugDraft = null; draft.Dispose(); ShowNextBugCapture();
         TryCloseAfterBugReports();
+    }
+    /// <summary>Opens the oldest queued capture as a report, unless one is open or reports are not configured.</summary>
+    private void ShowNextBugCapture()
+    {
+        if (BugDraft is not null || hub.Config.BugReports is null) return;
+        (string GameId, byte[] Png) next;
+        lock (bugCaptureGate) { if (!bugCaptures.TryDequeue(out next)) return; }
+        BugDraft = new BugReportDraft(this, Games.FirstOrDefault(g => g.Id == next.GameId), next.Png, hasScreenshot: true);
     }
     /// <summary>Closes a launcher started from a game entry once the reports its game left behind are done.</summary>
     private void TryCloseAfterBugReports()
@@ -939,8 +948,9 @@ public sealed partial class ShellViewModel : Observable
     /// <summary>Backs out of the innermost open layer; false when there is nothing to back out of.</summary>
     public bool Back()
     {
-        // Layers close innermost first: profile, notifications, editor, friends, then the page
-        // itself.
+        // Layers close innermost first: the news pop-up, profile, notifications, editor, friends,
+        // then the page itself.
+        if (NewsOpen) { NewsOpen = false; return true; }
         if (ProfileOpen) { ProfileOpen = false; return true; }
         if (NotificationsOpen) { NotificationsOpen = false; return true; }
         if (IsEditing) { EditingGame = null; return true; }
@@ -1012,7 +1022,15 @@ public sealed partial class ShellViewModel : Observable
 
     /// <summary>Raised when a game from the library has started.</summary>
     public event Action<GameViewModel, int>? GameLaunched;
-    internal void OnGameLaunched(GameViewModel game, int processId) => GameLaunched?.Invoke(game, processId);
+    internal void OnGameLaunched(GameViewModel game, int processId)
+    {
+        // The launch stamped the game's last-played time, which the recent games, the featured game
+        // and the recently-played order read.
+        game.RaiseKind();
+        RebuildLibrary();
+        Raise(nameof(Featured));
+        GameLaunched?.Invoke(game, processId);
+    }
     /// <summary>A finished job starts the play that was asked for before it.</summary>
     internal void OnJobFinished(GameViewModel game)
     {
@@ -1167,7 +1185,8 @@ public sealed partial class ShellViewModel : Observable
             // A status from an earlier sync is kept; only a blank status is filled in from the
             // entries found.
             if (!HasSteamStatus && steamPresent.Count > 0) SteamStatus = Localizer.Current.Format("steam.done", steamPresent.Count);
-        }), TaskScheduler.Default);
+            // Only a read that succeeded is shown; a failed one leaves the last known entries.
+        }), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
     }
 
     public bool CrashReportsAvailable => hub.Config.CrashReports is not null;
@@ -1499,7 +1518,8 @@ public sealed partial class ShellViewModel : Observable
             if (running is not null) running.Handshake.Events.Enqueue("join", join);
             else await game.PlayAsync(join);
         }
-        catch (SocialException ex) { Toast(FriendsViewModel.Describe(ex)); }
+        catch (Exception ex) when (ex is SocialException or HttpRequestException or TaskCanceledException)
+        { Toast(ex is SocialException social ? FriendsViewModel.Describe(social) : Localizer.Current["social.service_unavailable"]); }
         await Friends.RefreshAsync();
     }
     /// <summary>Joins a friend's session: the friend list is read again, and the game is started with the join
@@ -1630,11 +1650,11 @@ public sealed partial class ShellViewModel : Observable
     {
         Notifications.Clear();
         foreach (var game in Games.Where(g => g.State == GameState.UpdateAvailable))
-            Notifications.Add(new NotificationItem(Localizer.Current.Format("notify.updateTitle", game.Name), game.StatusText, urgent: true, game.OpenPage));
+            Notifications.Add(new NotificationItem(Localizer.Current.Format("notify.updateTitle", game.Name), game.StatusText, IsUpdate: true, game.OpenPage));
         if (Friends.IncomingCount > 0)
-            Notifications.Add(new NotificationItem(Localizer.Current["notify.requestsTitle"], Localizer.Current.Format("notify.requestsBody", Friends.IncomingCount), urgent: false, ToggleFriends));
+            Notifications.Add(new NotificationItem(Localizer.Current["notify.requestsTitle"], Localizer.Current.Format("notify.requestsBody", Friends.IncomingCount), IsUpdate: false, ToggleFriends));
         if (HasHubUpdate)
-            Notifications.Add(new NotificationItem(Localizer.Current["status.hubUpdate"], Localizer.Current.Format("update.ready", HubUpdate ?? ""), urgent: true, RestartToUpdate));
+            Notifications.Add(new NotificationItem(Localizer.Current["status.hubUpdate"], Localizer.Current.Format("update.ready", HubUpdate ?? ""), IsUpdate: true, RestartToUpdate));
         Raise(nameof(HasNotifications));
         Raise(nameof(NotificationCount));
     }
