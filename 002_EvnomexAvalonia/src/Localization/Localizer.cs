@@ -36,7 +36,17 @@ public sealed class Localizer
         table = Language == "en" ? english : Load(Language);
     }
 
-    public static void Use(string language) => current = new Localizer(language);
+    public static void Use(string language)
+    {
+        // The new instance takes over the old one's subscribers, so live bindings hear the switch.
+        var changed = current?.CultureChanged;
+        current = new Localizer(language);
+        current.CultureChanged = changed;
+        changed?.Invoke(current, EventArgs.Empty);
+    }
+
+    /// <summary>Raised by <see cref="Use"/> after the current language was replaced.</summary>
+    public event EventHandler? CultureChanged;
 
     /// <summary>The launcher's culture-default language code; anything not released falls back to en.</summary>
     public static string SystemLanguage() => SystemLanguage(CultureInfo.CurrentUICulture);

@@ -32,7 +32,7 @@ public sealed class TrExtension : MarkupExtension
     /// as the converter parameter for the scoped lookup.
     /// </summary>
     public override object ProvideValue(IServiceProvider provider) =>
-        new Binding($"[{Key}]", BindingMode.OneWay) {
+        new Binding($"[{Key}]") { Mode = BindingMode.OneWay,
             Source = Shared, Converter = Converter(Key, Upper),
             ConverterParameter = (provider?.GetService(typeof(IProvideValueTarget)) as IProvideValueTarget)?.TargetObject
         };

@@ -68,7 +68,7 @@ public sealed class LauncherOverlay : IDisposable
         var activity = new Evnomex.Social.Activity { Game = game, Title = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteTitle", new object[]{game}), Summary = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSummary", new object[]{await shell.Hub.IdentityNameAsync()}), Join = join };
         await shell.Hub.SendActivityAsync(friend.Id, activity, new Invitation { Join = join });
         if (shell.Hub.RunningGames.TryGetValue(root, out var session)) session.RecordInvites([friend.Id]);
-        shell.Toast(Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSent", new object[]{friend.Name}));
+        shell.Toast(Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSent", new object[]{friend.DisplayName}));
     }
 
     private void PublishState(bool opened)

@@ -67,6 +67,17 @@ public static class SteamArtwork
             icon is null ? null : Fill(icon, IconSize));
     }
 
+    /// <summary>
+    /// The launcher's own entry: its mark and wordmark on the brand ground. The hero is the ground
+    /// alone, the logo the lockup without ground, and the icon the mark.
+    /// </summary>
+    public static SteamArtSet ForHub(string wordmark, string accent, string tagline) => new(
+        Render(Card(PortraitSize, 220, 64, Orientation.Vertical, wordmark, accent, tagline), PortraitSize),
+        Render(Card(WideSize, 150, 72, Orientation.Horizontal, wordmark, accent, tagline), WideSize),
+        Render(Ground(HeroSize), HeroSize),
+        Render(Lockup(240, 140, wordmark, accent, null, Orientation.Horizontal), LogoSize),
+        Render(new BrandMark { Size = 200, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, IconSize));
+
     static Control Ground(PixelSize size) => new Border
     {
         Width = size.Width,

@@ -42,7 +42,9 @@ public sealed class CatalogToolService(ToolManager manager) : IToolService
         Description = t.Catalog.Description,
         Glyph = t.Catalog.Glyph,
         Icon = t.Catalog.Icon,
-        SourceRepo = t.Catalog.SourceRepo is null ? null : new Uri(t.Catalog.SourceRepo),
+        // The catalog names a repository as "owner/repo"; a full https address is taken as it is.
+        SourceRepo = t.Catalog.SourceRepo is not { } repo ? null
+            : Uri.TryCreate(repo, UriKind.Absolute, out Uri? url) ? url : new Uri("https://github.com/" + repo),
         Platform = manager.Platform,
         Package = t.Catalog.Package switch
         {
@@ -50,7 +52,7 @@ public sealed class CatalogToolService(ToolManager manager) : IToolService
             "installer" => ToolPackage.Installer,
             _ => ToolPackage.PortableZip,
         },
-        AvailableOnPlatform = manager.StatusOf(t.Catalog.Id).Activity is not (ToolActivity.Unsupported or ToolActivity.External),
+        AvailableOnPlatform = manager.StatusOf(t.Catalog.Id).Activity is not (ToolActivity.Unavailable or ToolActivity.RequiresWindows),
         DownloadBytes = t.Manifest.Files.TryGetValue(manager.Platform, out ReleaseFile? file) ? file.Bytes : 0,
         // A tool whose release did not verify lists no releases.
         Releases = t.Available ? [new ToolRelease(t.Manifest.Version, ReleaseDate(t.Manifest.Date), t.Manifest.ReleaseNotes is { } n ? [n] : [])] : [],

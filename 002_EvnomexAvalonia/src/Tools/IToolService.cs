@@ -1,3 +1,4 @@
+using Evnomex.Hub;
 using Evnomex.Model;
 
 namespace Evnomex.Avalonia.Tools;
@@ -13,7 +14,7 @@ public interface IToolService
     /// </summary>
     Task<IReadOnlyList<ToolEntry>> LoadAsync(System.Threading.CancellationToken cancel);
 
-    /// <summary>Current status; an unknown tool is <see cref="ToolState.NotInstalled"/>.</summary>
+    /// <summary>Current status; an unknown tool is <see cref="ToolActivity.NotInstalled"/>.</summary>
     ToolStatus StatusOf(string id);
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using Evnomex.Diagnostics;
+using Evnomex.Hub;
 using Evnomex.Model;
 
 namespace Evnomex.Avalonia.Tools;
@@ -181,11 +182,11 @@ public sealed class PreviewToolService : IToolService
     // One tool in each state, so the page starts with every kind of action to walk through.
     private static readonly (string id, ToolStatus status)[] InitialStatus =
     [
-        ("winmux", new ToolStatus(ToolState.UpdateAvailable, "0.8.0")),
-        ("mdview", new ToolStatus(ToolState.Running, "nightly.20261008")),
-        ("toss-share", new ToolStatus(ToolState.Installed, "nightly.20261011")),
-        ("subtide", new ToolStatus(ToolState.Installing, Progress: 0.42)),
-        ("bifrost-proxy", new ToolStatus(ToolState.NotInstalled)),
+        ("winmux", new ToolStatus(ToolActivity.UpdateAvailable, "0.8.0")),
+        ("mdview", new ToolStatus(ToolActivity.Running, "nightly.20261008")),
+        ("toss-share", new ToolStatus(ToolActivity.Installed, "nightly.20261011")),
+        ("subtide", new ToolStatus(ToolActivity.Installing, Progress: 0.42)),
+        ("bifrost-proxy", new ToolStatus(ToolActivity.NotInstalled)),
     ];
 
     public async Task<IReadOnlyList<ToolEntry>> LoadAsync(System.Threading.CancellationToken cancel)
@@ -228,23 +229,23 @@ public sealed class PreviewToolService : IToolService
     /// Unknown ids are NotInstalled here as well, matching the contract on IToolService.
     /// </summary>
     public ToolStatus StatusOf(string id) =>
-        status.GetValueOrDefault(id) ?? new ToolStatus(ToolState.NotInstalled);
+        status.GetValueOrDefault(id) ?? new ToolStatus(ToolActivity.NotInstalled);
 
     public Task InstallAsync(string id, System.IProgress<double> progress, System.Threading.CancellationToken cancel) =>
-        RunAsync(id, ToolState.Installing, progress, cancel,
-            () => new ToolStatus(ToolState.Installed, Latest(id)));
+        RunAsync(id, ToolActivity.Installing, progress, cancel,
+            () => new ToolStatus(ToolActivity.Installed, Latest(id)));
 
     public Task UpdateAsync(string id, System.IProgress<double> progress, System.Threading.CancellationToken cancel) =>
-        RunAsync(id, ToolState.Updating, progress, cancel,
-            () => new ToolStatus(ToolState.Installed, Latest(id)));
+        RunAsync(id, ToolActivity.Updating, progress, cancel,
+            () => new ToolStatus(ToolActivity.Installed, Latest(id)));
 
     /// <summary>
     /// Uninstall has no caller-supplied progress, so reports go to a throwaway sink while the
     /// status still steps through Uninstalling.
     /// </summary>
     public Task UninstallAsync(string id, System.Threading.CancellationToken cancel) =>
-        RunAsync(id, ToolState.Uninstalling, new System.Progress<double>(), cancel,
-            () => new ToolStatus(ToolState.NotInstalled));
+        RunAsync(id, ToolActivity.Uninstalling, new System.Progress<double>(), cancel,
+            () => new ToolStatus(ToolActivity.NotInstalled));
 
     public Task OpenAsync(string id, System.Threading.CancellationToken cancel)
     {
@@ -258,13 +259,13 @@ public sealed class PreviewToolService : IToolService
         }
 
         log.Info($"tools preview: open {id} (simulated, nothing started)");
-        Set(id, current with { State = ToolState.Running });
+        Set(id, current with { State = ToolActivity.Running });
         return Task.CompletedTask;
     }
 
     private async Task RunAsync(
         string id,
-        ToolState busy,
+        ToolActivity busy,
         System.IProgress<double> progress,
         System.Threading.CancellationToken cancel,
         System.Func<ToolStatus> done)
@@ -318,3 +319,6 @@ public sealed class PreviewToolService : IToolService
     private static LocalizedText T(string en, string de) =>
         new(new Dictionary<string, string> { ["en"] = en, ["de"] = de });
 }
+
+/// <summary>What the preview service plays: the sample catalog, a load that never ends, a failing load or an empty catalog.</summary>
+public enum PreviewScenario { Sample, Loading, Error, Empty }

@@ -1,3 +1,4 @@
+using Evnomex.Hub;
 using Evnomex.Model;
 
 namespace Evnomex.Avalonia.Tools;
@@ -55,26 +56,15 @@ public sealed record ToolRelease(
     IReadOnlyList<LocalizedText> Notes);
 
 /// <summary>
-/// What the service knows about one tool on this machine.
+/// What the service knows about one tool on this machine. Installing, Updating and Uninstalling are
+/// the busy states, during which Progress carries a value from 0 to 1.
 /// </summary>
 public sealed record ToolStatus(
-    ToolState State,
+    ToolActivity State,
     string? InstalledVersion = null,
     double Progress = 0,
     long InstalledBytes = 0,
     string? UninstallCommand = null);
 
-/// <summary>
-/// Installing, Updating and Uninstalling are the busy states, during which ToolStatus.Progress
-/// carries a value from 0 to 1.
-/// </summary>
-public enum ToolState
-{
-    NotInstalled,
-    Installing,
-    Updating,
-    Uninstalling,
-    Installed,
-    Running,
-    UpdateAvailable,
-}
+/// <summary>How a tool is shipped; PortableZip is the catalog's default.</summary>
+public enum ToolPackage { PortableZip, SingleExe, Installer }

@@ -408,6 +408,8 @@ public sealed partial class BugReportDraft : Infrastructure.Observable, IDisposa
     /// </summary>
     public Infrastructure.Command Send => send ??= new(SendAsync,
         () => CanSend);
+    // [N] replaces this: it sends the report to hub.Config.BugReports.
+    private Task SendAsync() => throw new NotImplementedException();
     private async Task ImportAsync()
     {
         if (shell.ScreenshotPicker is null || Sending)

@@ -825,7 +825,7 @@ public sealed class GameViewModel : Observable
         });
     }
 
-    private Task PlayAsync() => PlayAsync((InviteJoin?)null);
+    internal Task PlayAsync() => PlayAsync((InviteJoin?)null);
 
     public string InstallPlatform => hub.PlatformFor(Game, Manifest, ActiveBranch);
     public bool UsesProton => InstallPlatform != hub.Platform;

@@ -1,6 +1,5 @@
 using Evnomex.Avalonia.Infrastructure;
 using Evnomex.Avalonia.Localization;
-using Evnomex.Core.Abstractions;
 
 namespace Evnomex.Avalonia.ViewModels;
 

@@ -1,5 +1,4 @@
 using Evnomex.Avalonia.Infrastructure;
-using Evnomex.Core.Abstractions;
 
 namespace Evnomex.Avalonia.ViewModels;
 

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Evnomex.Auth;
-using Evnomex.Avalonia.Browser;
 using Evnomex.Avalonia.Infrastructure;
 using Evnomex.Avalonia.Localization;
 using Evnomex.Avalonia.Steam;
@@ -737,6 +736,14 @@ public sealed partial class ShellViewModel : Observable
         if (!ReferenceEquals(BugDraft, draft)) return;
         BugDraft = null; draft.Dispose(); ShowNextBugCapture();
         TryCloseAfterBugReports();
+    }
+    /// <summary>Opens the oldest queued capture as a report, unless one is open or reports are not configured.</summary>
+    private void ShowNextBugCapture()
+    {
+        if (BugDraft is not null || hub.Config.BugReports is null) return;
+        (string GameId, byte[] Png) next;
+        lock (bugCaptureGate) { if (!bugCaptures.TryDequeue(out next)) return; }
+        BugDraft = new BugReportDraft(this, Games.FirstOrDefault(g => g.Id == next.GameId), next.Png, hasScreenshot: true);
     }
     /// <summary>Closes a launcher started from a game entry once the reports its game left behind are done.</summary>
     private void TryCloseAfterBugReports()
@@ -1630,11 +1637,11 @@ public sealed partial class ShellViewModel : Observable
     {
         Notifications.Clear();
         foreach (var game in Games.Where(g => g.State == GameState.UpdateAvailable))
-            Notifications.Add(new NotificationItem(Localizer.Current.Format("notify.updateTitle", game.Name), game.StatusText, urgent: true, game.OpenPage));
+            Notifications.Add(new NotificationItem(Localizer.Current.Format("notify.updateTitle", game.Name), game.StatusText, IsUpdate: true, game.OpenPage));
         if (Friends.IncomingCount > 0)
-            Notifications.Add(new NotificationItem(Localizer.Current["notify.requestsTitle"], Localizer.Current.Format("notify.requestsBody", Friends.IncomingCount), urgent: false, ToggleFriends));
+            Notifications.Add(new NotificationItem(Localizer.Current["notify.requestsTitle"], Localizer.Current.Format("notify.requestsBody", Friends.IncomingCount), IsUpdate: false, ToggleFriends));
         if (HasHubUpdate)
-            Notifications.Add(new NotificationItem(Localizer.Current["status.hubUpdate"], Localizer.Current.Format("update.ready", HubUpdate ?? ""), urgent: true, RestartToUpdate));
+            Notifications.Add(new NotificationItem(Localizer.Current["status.hubUpdate"], Localizer.Current.Format("update.ready", HubUpdate ?? ""), IsUpdate: true, RestartToUpdate));
         Raise(nameof(HasNotifications));
         Raise(nameof(NotificationCount));
     }

@@ -4,6 +4,7 @@ using global::Avalonia.Media.Imaging;
 using Evnomex.Avalonia.Infrastructure;
 using Evnomex.Avalonia.Localization;
 using Evnomex.Avalonia.Tools;
+using Evnomex.Hub;
 
 /// <summary>
 /// One installable app, as the Tools tab draws it: a row of controls, a progress bar while the
@@ -115,7 +116,7 @@ public sealed class ToolViewModel : Observable
         // While busy the button cancels, so it is enabled only when a cancel token exists.
         // Otherwise an unavailable tool stays clickable only if installed, where the button opens
         // it.
-        Primary = new(RunPrimary, () => IsBusy ? CanCancel : State is not ToolState.RequiresWindows && (State is not ToolState.Unavailable || IsInstalled));
+        Primary = new(RunPrimary, () => IsBusy ? CanCancel : State is not ToolActivity.RequiresWindows && (State is not ToolActivity.Unavailable || IsInstalled));
         AskUninstall = new(() => ConfirmingUninstall = true, () => CanUninstall);
         KeepInstalled = new(() => ConfirmingUninstall = false);
         ConfirmUninstall = new(UninstallAsync, () => CanUninstall);
@@ -155,32 +156,32 @@ public sealed class ToolViewModel : Observable
     /// shows it as installing, or as updating if a version is already on disk, so the button turns
     /// into Cancel at once.
     /// </summary>
-    public ToolState State => queued
-        ? status.InstalledVersion is null ? ToolState.Installing : ToolState.Updating
+    public ToolActivity State => queued
+        ? status.InstalledVersion is null ? ToolActivity.Installing : ToolActivity.Updating
         : status.State;
 
     /// <summary>What is on the disk and what version it is; <c>null</c> when nothing is installed.</summary>
     public string? InstalledVersion => status.InstalledVersion;
 
     /// <summary>Whether it is on the disk; not while it is still being installed.</summary>
-    public bool IsInstalled => InstalledVersion is { } && State is not ToolState.Installing;
+    public bool IsInstalled => InstalledVersion is { } && State is not ToolActivity.Installing;
 
-    public bool HasUpdate => State is ToolState.UpdateAvailable;
-    public bool IsRunning => State is ToolState.Running;
+    public bool HasUpdate => State is ToolActivity.UpdateAvailable;
+    public bool IsRunning => State is ToolActivity.Running;
 
-    public bool IsBusy => State is ToolState.Installing or ToolState.Updating or ToolState.Uninstalling;
+    public bool IsBusy => State is ToolActivity.Installing or ToolActivity.Updating or ToolActivity.Uninstalling;
     public bool IsIdle => !IsBusy;
-    public bool IsNotInstalled => State is ToolState.NotInstalled;
-    public bool IsUpToDate => State is ToolState.Installed;
+    public bool IsNotInstalled => State is ToolActivity.NotInstalled;
+    public bool IsUpToDate => State is ToolActivity.Installed;
 
     /// <summary>The running job's progress, 0–1.</summary>
     public double Progress => status.Progress;
 
     /// <summary>True while uninstalling, which reports no progress.</summary>
-    public bool IsIndeterminate => State is ToolState.Uninstalling;
+    public bool IsIndeterminate => State is ToolActivity.Uninstalling;
 
     /// <summary>Whether the running job has a token to cancel.</summary>
-    public bool CanCancel => IsBusy && job is not null && State is not ToolState.Uninstalling;
+    public bool CanCancel => IsBusy && job is not null && State is not ToolActivity.Uninstalling;
 
     public string ProgressText => Progress.ToString("P0", L.Culture);
 
@@ -205,19 +206,19 @@ public sealed class ToolViewModel : Observable
     /// </summary>
     public string StatusText => State switch
     {
-        ToolState.Installing => L.Format("tools.status.installing", ProgressText),
-        ToolState.Updating => L.Format("tools.status.updating", ProgressText),
-        ToolState.Uninstalling => L["tools.status.removing"],
-        ToolState.UpdateAvailable => L.Format("tools.status.update", LatestVersionText),
-        ToolState.Running => L["tools.status.running"],
-        ToolState.Installed => L["tools.status.installed"],
-        ToolState.Unavailable => L["tools.status.unavailable"],
-        ToolState.RequiresWindows => L["tools.status.requiresWindows"],
+        ToolActivity.Installing => L.Format("tools.status.installing", ProgressText),
+        ToolActivity.Updating => L.Format("tools.status.updating", ProgressText),
+        ToolActivity.Uninstalling => L["tools.status.removing"],
+        ToolActivity.UpdateAvailable => L.Format("tools.status.update", LatestVersionText),
+        ToolActivity.Running => L["tools.status.running"],
+        ToolActivity.Installed => L["tools.status.installed"],
+        ToolActivity.Unavailable => L["tools.status.unavailable"],
+        ToolActivity.RequiresWindows => L["tools.status.requiresWindows"],
         _ => L["status.notInstalled"],
     };
 
     /// <summary>The row's secondary label, like the app page's version line: what it is, in prose.</summary>
-    public string ListStatusText => State == ToolState.Unavailable
+    public string ListStatusText => State == ToolActivity.Unavailable
         ? L["state.unavailable"]
         : StatusText;
 
@@ -229,12 +230,12 @@ public sealed class ToolViewModel : Observable
 
     public string PrimaryLabel => State switch
     {
-        ToolState.NotInstalled => L["action.install"],
-        ToolState.Unavailable => IsInstalled ? L["action.open"] : L["state.unavailable"],
-        ToolState.RequiresWindows => L["tools.status.requiresWindows"],
-        ToolState.UpdateAvailable => L["action.update"],
-        ToolState.Installing or ToolState.Updating => L["action.cancel"],
-        ToolState.Uninstalling => L["tools.status.removing"],
+        ToolActivity.NotInstalled => L["action.install"],
+        ToolActivity.Unavailable => IsInstalled ? L["action.open"] : L["state.unavailable"],
+        ToolActivity.RequiresWindows => L["tools.status.requiresWindows"],
+        ToolActivity.UpdateAvailable => L["action.update"],
+        ToolActivity.Installing or ToolActivity.Updating => L["action.cancel"],
+        ToolActivity.Uninstalling => L["tools.status.removing"],
         _ => L["action.open"],
     };
 
@@ -369,20 +370,20 @@ public sealed class ToolViewModel : Observable
 
         switch (State)
         {
-            case ToolState.NotInstalled:
+            case ToolActivity.NotInstalled:
                 _ = RunJobAsync("install", (progress, cancel) => service.InstallAsync(Id, progress, cancel));
                 break;
 
-            case ToolState.UpdateAvailable:
+            case ToolActivity.UpdateAvailable:
                 _ = RunJobAsync("update", (progress, cancel) => service.UpdateAsync(Id, progress, cancel));
                 break;
 
-            case ToolState.Unavailable when IsInstalled:
+            case ToolActivity.Unavailable when IsInstalled:
                 _ = OpenAsync();
                 break;
 
             // Opening a tool that is already running still goes to the service.
-            case ToolState.Installed or ToolState.Running:
+            case ToolActivity.Installed or ToolActivity.Running:
                 _ = OpenAsync();
                 break;
         }
