@@ -249,7 +249,7 @@ public sealed partial class FriendsViewModel : Observable
         {
             Message = Describe(e);
         }
-        catch (HttpRequestException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
             Message = Localizer.Current["social.service_unavailable"];
         }

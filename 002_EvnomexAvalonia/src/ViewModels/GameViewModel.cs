@@ -394,7 +394,7 @@ public sealed class GameViewModel : Observable
         private set
         {
             if (!Set(ref operating, value)) return;
-            Raise(nameof(CanSelectBuild), nameof(PrimaryEnabled), nameof(CanQuickAct), nameof(MoveTargets), nameof(CanOpenInstallFolder));
+            Raise(nameof(CanSelectBuild), nameof(CanSelectBranch), nameof(PrimaryEnabled), nameof(CanQuickAct), nameof(MoveTargets), nameof(CanOpenInstallFolder));
             foreach (var command in new[] { Primary, Repair, Uninstall, OpenInstallFolder })
                 command.Refresh();
             foreach (var pack in Packs) pack.Refresh();
@@ -415,7 +415,7 @@ public sealed class GameViewModel : Observable
     public Bitmap? Cover
     {
         get => cover;
-        private set { if (Set(ref cover, value)) Raise(nameof(HasCover)); }
+        private set { if (Set(ref cover, value)) Raise(nameof(HasCover), nameof(FirstSlide)); }
     }
 
     public bool HasCover => Cover is not null;
@@ -484,7 +484,7 @@ public sealed class GameViewModel : Observable
             foreach (var command in new[] { Primary, Repair, Uninstall, OpenInstallFolder })
                 command.Refresh();
             Raise(nameof(MoveTargets));
-            Raise(nameof(CanSelectBuild));
+            Raise(nameof(CanSelectBuild), nameof(CanSelectBranch));
             shell.Downloads.Refresh();
         }
     }
@@ -1042,6 +1042,7 @@ public sealed class GameViewModel : Observable
         }
         // With no running job, a queued or paused job is dropped here and removed from the queue.
         pendingJob = null;
+        repairWait?.TrySetCanceled();
         State = GameState.Checking;
         RefreshState();
         shell.Downloads.Remove(this);
@@ -1095,7 +1096,7 @@ public sealed class GameViewModel : Observable
         RepairText = Localizer.Current["repair.running"];
         // Bridges the repair result out of the queued job so this method can report it once the
         // queue has run it.
-        var tcs = new TaskCompletionSource<RepairResult>();
+        var tcs = repairWait = new TaskCompletionSource<RepairResult>();
         string branch = ActiveBranch;
         Enqueue(async (ct, p) =>
         {
@@ -1107,7 +1108,8 @@ public sealed class GameViewModel : Observable
                     release.Manifest, p, ct, ArchiveUrlFor(release.Ticketed, branch),
                     current.MutablePaths, current.DeltaPatching));
             }
-            catch (Exception error)
+            // A pause keeps the job for Resume, which runs it again and completes the wait then.
+            catch (Exception error) when (!pauseRequested)
             {
                 // The exception is passed to the waiting caller and rethrown, so RunJobAsync still
                 // records the error state.
@@ -1127,8 +1129,11 @@ public sealed class GameViewModel : Observable
                 _ => Localizer.Current.Format("repair.fixed", result.Repaired, result.Checked),
             };
         }
+        catch (OperationCanceledException) { RepairText = ""; }
         catch (Exception error) { RepairText = Formatting.Problem(error); }
     }
+    /// <summary>The last repair's wait; Cancel ends it when the queued repair never ran.</summary>
+    private TaskCompletionSource<RepairResult>? repairWait;
     #endregion
 
     private bool HasRequiredAccount()
@@ -1165,7 +1170,8 @@ public sealed class GameViewModel : Observable
         {
             // An add-on uninstall works from its state file, not a layout, and skips desktop-entry
             // and folder cleanup.
-            await Task.Run(() => hub.Addons.Uninstall(hub.AddonStateFile(Id)));
+            try { await Task.Run(() => hub.Addons.Uninstall(hub.AddonStateFile(Id))); }
+            catch (Exception error) { hub.Log.Error(Id + ": uninstall", error); shell.Toast(Formatting.Problem(error)); RefreshState(); return; }
             State = GameState.Checking;
             RefreshState();
             return;
@@ -1222,7 +1228,7 @@ public sealed class GameViewModel : Observable
         private set
         {
             if (!Set(ref moving, value)) return;
-            Raise(nameof(MoveTargets), nameof(CanSelectBuild), nameof(PrimaryEnabled), nameof(CanQuickAct), nameof(CanOpenInstallFolder));
+            Raise(nameof(MoveTargets), nameof(CanSelectBuild), nameof(CanSelectBranch), nameof(PrimaryEnabled), nameof(CanQuickAct), nameof(CanOpenInstallFolder));
             foreach (var command in new[] { Primary, Repair, Uninstall, OpenInstallFolder })
                 command.Refresh();
             foreach (var pack in Packs) pack.Refresh();
@@ -1584,5 +1590,5 @@ public sealed class GameViewModel : Observable
     #endregion
 
     internal void RaiseKind() =>
-        Raise(nameof(BadgeText), nameof(HasBadge), nameof(BadgeIsUpdate), nameof(LastPlayed));
+        Raise(nameof(BadgeText), nameof(HasBadge), nameof(BadgeIsUpdate), nameof(LastPlayed), nameof(LastPlayedText));
 }

@@ -57,12 +57,12 @@ public sealed class LibraryFolderViewModel : Observable
     public Command Open { get; }
     public Command Move { get; }
 
-    /// <summary>True while games are being moved into this folder.</summary>
+    /// <summary>True while this folder's games are being moved out of it to another folder.</summary>
     public bool IsMoving => shell.LibraryMove is (var path, _, _) && HubServices.SamePath(path, Path);
 
     internal async Task RefreshAsync()
     {
-        // During a move into this folder the summary shows progress instead. The index is
+        // During a move of this folder the summary shows progress instead. The index is
         // zero-based, so the first of three games reads 1 of 3.
         if (shell.LibraryMove is (var mover, var i, var n) && IsMoving)
         {

@@ -495,8 +495,9 @@ public sealed partial class ShellViewModel : Observable
         hub.Settings.Account = "guest";
         hub.SaveSettings();
         // Beta access is recomputed for the guest identity before branches and states are
-        // refreshed from it.
-        await hub.RefreshBetaAccessAsync(life.Token);
+        // refreshed from it. A failure is logged, as in SignInAsync, and does not undo the choice.
+        try { await hub.RefreshBetaAccessAsync(life.Token); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { hub.Log.Warn("beta branches: " + ex.Message); }
         foreach (var game in Games)
         {
             game.RefreshBranches();
@@ -556,7 +557,8 @@ public sealed partial class ShellViewModel : Observable
         ProfileOpen = false;
         // Only a real account is signed out at the provider; a guest has nothing to end there.
         if (IsSignedIn) await hub.Garvetra.SignOutAsync(life.Token);
-        await hub.RefreshBetaAccessAsync(life.Token);
+        try { await hub.RefreshBetaAccessAsync(life.Token); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { hub.Log.Warn("beta branches: " + ex.Message); }
         foreach (var game in Games)
         {
             game.RefreshBranches();
@@ -946,8 +948,9 @@ public sealed partial class ShellViewModel : Observable
     /// <summary>Backs out of the innermost open layer; false when there is nothing to back out of.</summary>
     public bool Back()
     {
-        // Layers close innermost first: profile, notifications, editor, friends, then the page
-        // itself.
+        // Layers close innermost first: the news pop-up, profile, notifications, editor, friends,
+        // then the page itself.
+        if (NewsOpen) { NewsOpen = false; return true; }
         if (ProfileOpen) { ProfileOpen = false; return true; }
         if (NotificationsOpen) { NotificationsOpen = false; return true; }
         if (IsEditing) { EditingGame = null; return true; }
@@ -1019,7 +1022,15 @@ public sealed partial class ShellViewModel : Observable
 
     /// <summary>Raised when a game from the library has started.</summary>
     public event Action<GameViewModel, int>? GameLaunched;
-    internal void OnGameLaunched(GameViewModel game, int processId) => GameLaunched?.Invoke(game, processId);
+    internal void OnGameLaunched(GameViewModel game, int processId)
+    {
+        // The launch stamped the game's last-played time, which the recent games, the featured game
+        // and the recently-played order read.
+        game.RaiseKind();
+        RebuildLibrary();
+        Raise(nameof(Featured));
+        GameLaunched?.Invoke(game, processId);
+    }
     /// <summary>A finished job starts the play that was asked for before it.</summary>
     internal void OnJobFinished(GameViewModel game)
     {
@@ -1174,7 +1185,8 @@ public sealed partial class ShellViewModel : Observable
             // A status from an earlier sync is kept; only a blank status is filled in from the
             // entries found.
             if (!HasSteamStatus && steamPresent.Count > 0) SteamStatus = Localizer.Current.Format("steam.done", steamPresent.Count);
-        }), TaskScheduler.Default);
+            // Only a read that succeeded is shown; a failed one leaves the last known entries.
+        }), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
     }
 
     public bool CrashReportsAvailable => hub.Config.CrashReports is not null;
@@ -1506,7 +1518,8 @@ public sealed partial class ShellViewModel : Observable
             if (running is not null) running.Handshake.Events.Enqueue("join", join);
             else await game.PlayAsync(join);
         }
-        catch (SocialException ex) { Toast(FriendsViewModel.Describe(ex)); }
+        catch (Exception ex) when (ex is SocialException or HttpRequestException or TaskCanceledException)
+        { Toast(ex is SocialException social ? FriendsViewModel.Describe(social) : Localizer.Current["social.service_unavailable"]); }
         await Friends.RefreshAsync();
     }
     /// <summary>Joins a friend's session: the friend list is read again, and the game is started with the join

@@ -265,7 +265,12 @@ public sealed class ToolsViewModel : Observable
 		if (signature == shownSignature && State is LoadState.Ready or LoadState.Empty)
 		{
 			foreach (var t in all)
+			{
 				t.Refresh();
+				// This load cancelled the previous one's token, and with it any icon still loading.
+				if (artCache is not null && !t.HasIcon)
+					t.LoadIconAsync(artCache, cancel);
+			}
 			Rebuild();
 			return;
 		}
