@@ -415,7 +415,7 @@ public sealed class RequestItem : PersonActivity
     /// </summary>
     protected override DateTimeOffset ActivityNow => owner.Now();
 
-    public string AvatarUrl => request.AvatarUrl;
+    public string? AvatarUrl => request.AvatarUrl;
 
     /// <summary>
     /// Uses "?" for an empty display name, because [..1] would throw on an empty string.
@@ -459,7 +459,7 @@ public sealed class InviteItem : PersonActivity
 
     public Invite Invite { get; }
 
-    public string AvatarUrl => Invite.AvatarUrl;
+    public string? AvatarUrl => Invite.AvatarUrl;
 
     public override string Title => Invite.FromName;
 
@@ -517,7 +517,7 @@ public sealed class SuggestionItem : Observable
 
     public string UserId => suggestion.UserId;
 
-    public string AvatarUrl => suggestion.AvatarUrl;
+    public string? AvatarUrl => suggestion.AvatarUrl;
 
     /// <summary>
     /// Prefers the friend code. When it is empty, the name falls back to DisplayName#Discriminator,
