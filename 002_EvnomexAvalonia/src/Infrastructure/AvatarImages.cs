@@ -7,7 +7,7 @@ namespace Evnomex.Avalonia.Infrastructure;
 /// <summary>
 /// Avatar pictures by URL, shared by every surface that shows people. A picture is fetched through the
 /// hub's image cache and decoded small off the UI thread; until it lands, and for good after a failure,
-/// <see cref="TryGet"/> returns null and the avatar shows its initial.
+/// <see cref="Get"/> returns null and the avatar shows its initial.
 /// </summary>
 public sealed class AvatarImages(HubServices hub)
 {
@@ -20,10 +20,9 @@ public sealed class AvatarImages(HubServices hub)
     /// <summary>Raised on the UI thread after <see cref="Revision"/> changed.</summary>
     public event Action? Changed;
 
-    /// <summary>The picture for a URL, or null while it loads, when it failed or without a URL. The first call starts the load.</summary>
-    public Bitmap? TryGet(string? url)
+    /// <summary>The picture for a URL, or null while it loads or when it failed. The first call starts the load.</summary>
+    public Bitmap? Get(string url)
     {
-        if (string.IsNullOrEmpty(url)) return null;
         if (images.TryGetValue(url, out var image)) return image;
         // The null entry marks the load as started, and stays when it fails, so a broken URL is not
         // fetched again every time a row is drawn.
