@@ -1,6 +1,13 @@
-using Evnomex.Platform;
+using Evnomex.Social;
 
 namespace Evnomex.Avalonia.ViewModels;
+
+/// <summary>
+/// A toast or notification line of the overlay: a friend who came online or an invite received,
+/// with what the row shows of the person.
+/// </summary>
+public sealed record OverlayNotice(string Id, string Title, string Detail, DateTimeOffset CreatedAt, bool Invite,
+    string Initial, string? AvatarUrl, string? GameName, string? PersonCode, Presence? PersonPresence);
 
 /// <summary>A toast on screen since <paramref name="ShownAt"/>.</summary>
 public sealed record OverlayToast(OverlayNotice Notice, DateTimeOffset ShownAt);

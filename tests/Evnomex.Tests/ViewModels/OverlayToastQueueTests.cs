@@ -1,5 +1,4 @@
 using Evnomex.Avalonia.ViewModels;
-using Evnomex.Platform;
 using Xunit;
 
 namespace Evnomex.Tests.ViewModels;

@@ -51,3 +51,46 @@ public static class GameWindowSelection
         return best;
     }
 }
+
+/// <summary>A top-level window of a game's process, in physical pixels.</summary>
+public readonly record struct GameWindow(nint Handle, int ProcessId, int X, int Y, int Width, int Height);
+
+/// <summary>
+/// The overlay's global shortcut: Ctrl, Alt, Shift and Win in that order, then one key, e.g.
+/// "Shift+Tab". The key is a letter, a digit, F1 to F24 or one of the named keys.
+/// </summary>
+public sealed record OverlayShortcut(bool Ctrl, bool Alt, bool Shift, bool Win, string Key)
+{
+    private static readonly string[] Named = ["Tab", "Space", "Enter", "Escape", "Backspace", "Insert", "Delete", "Home", "End",
+        "PageUp", "PageDown", "Up", "Down", "Left", "Right", "Pause", "PrintScreen"];
+
+    /// <summary>The normalised text, as saved back to the settings.</summary>
+    public string Label => string.Join("+", new[] { Ctrl ? "Ctrl" : null, Alt ? "Alt" : null, Shift ? "Shift" : null, Win ? "Win" : null, Key }.OfType<string>());
+
+    /// <summary>Null for anything else than modifiers and exactly one known key, in any case and order.</summary>
+    public static OverlayShortcut? Parse(string? text)
+    {
+        bool ctrl = false, alt = false, shift = false, win = false;
+        string? key = null;
+        foreach (var part in (text ?? "").Split('+', StringSplitOptions.TrimEntries))
+        {
+            switch (part.ToLowerInvariant())
+            {
+                case "ctrl" or "control": ctrl = true; break;
+                case "alt": alt = true; break;
+                case "shift": shift = true; break;
+                case "win" or "windows" or "meta": win = true; break;
+                default:
+                    if (key is not null || KeyName(part) is not { } name) return null;
+                    key = name;
+                    break;
+            }
+        }
+        return key is null ? null : new(ctrl, alt, shift, win, key);
+    }
+
+    private static string? KeyName(string part) =>
+        part.Length == 1 && char.IsAsciiLetterOrDigit(part[0]) ? part.ToUpperInvariant()
+        : part.Length is 2 or 3 && part[0] is 'F' or 'f' && int.TryParse(part[1..], out var n) && n is >= 1 and <= 24 && part[1] != '0' ? "F" + n
+        : Named.FirstOrDefault(k => k.Equals(part, StringComparison.OrdinalIgnoreCase));
+}
