@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Evnomex.Avalonia.Views;
-
-public partial class LibraryView : UserControl
-{
-}
