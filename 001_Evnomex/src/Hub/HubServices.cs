@@ -87,16 +87,18 @@ public sealed class HubServices
     public void AddLibrary(string folder)
     {
         if (Libraries.Any(l => SamePath(l, folder))) return;
-        Settings.Libraries.Add(Path.GetFullPath(folder));
+        Settings.Libraries.Add(FullPath(folder));
         SaveSettings();
     }
 
     public void SetDefaultLibrary(string folder)
     {
         AddLibrary(folder);
-        Settings.DefaultLibrary = SamePath(folder, BuiltInLibrary) ? null : Path.GetFullPath(folder);
+        Settings.DefaultLibrary = SamePath(folder, BuiltInLibrary) ? null : FullPath(folder);
         SaveSettings();
     }
+
+    private static string FullPath(string folder) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
 
     /// <summary>The built-in library, the default one and a library that holds an installed game stay.</summary>
     public bool CanRemoveLibrary(string folder, IEnumerable<string> gameIds) =>
