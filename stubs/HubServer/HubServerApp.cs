@@ -39,6 +39,8 @@ public static class HubServerApp {
         app.MapGet("/games/{id}/{**path}", (string id, string path) =>
             Send(hub.Archive("games/" + id + "/" + path), "application/zip", ranges: true));
         app.MapGet("/images/{name}", (string name) => Send(hub.Image(name), "image/png"));
+        app.MapLauncherUpdates(hub);
+        app.MapReports();
 
         // Publishing, as the services' operators would: re-sign the catalog with another serial (the next
         // one by default), serve another release of a game, set a realm's state.

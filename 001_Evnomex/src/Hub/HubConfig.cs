@@ -48,6 +48,8 @@ public sealed class SelfUpdateConfig
 {
     /// <summary>Hours between update checks; null means every 4 hours.</summary>
     public double? CheckHours { get; set; }
+    /// <summary>Per update channel ("stable", "beta") the URL of its signed launcher manifest, signed with CatalogKey.</summary>
+    public Dictionary<string, string> Channels { get; set; } = new();
 }
 
 public sealed class DevConfig

@@ -37,6 +37,7 @@ public sealed class HubServices
         Downloader = new Downloader(Http, () => Settings.BandwidthLimitKiB, config.Dev.AllowLoopbackHttp);
         Installer = new GameInstaller(Downloader, Log);
         Guest = new GuestSignIn(DataRoot);
+        Crashes = new CrashReports(Path.Combine(DataRoot, "crashes"));
     }
 
     public HubConfig Config { get; }
@@ -348,10 +349,19 @@ public sealed class HubServices
 
     #region Self-update, crash reports and running games
 
-    // [N] replaces these: launcher updates and the crash report queue.
-    public Task<(ReleaseManifest Manifest, Uri Source)?> CheckHubUpdateAsync(string currentVersion, CancellationToken cancel) =>
-        throw new NotImplementedException("launcher self-update");
-    public CrashReports Crashes { get; } = new();
+    /// <summary>
+    /// The signed launcher manifest of the chosen update channel and its URL when it offers a newer
+    /// build for this platform than currentVersion; null when the launcher is up to date.
+    /// </summary>
+    public async Task<(ReleaseManifest Manifest, Uri Source)?> CheckHubUpdateAsync(string currentVersion, CancellationToken cancel)
+    {
+        var url = new Uri(Config.SelfUpdate?.Channels.GetValueOrDefault(Settings.UpdateChannel)
+            ?? throw new InvalidOperationException("no launcher manifest for the channel " + Settings.UpdateChannel));
+        var manifest = Open<ReleaseManifest>(await FetchAsync(url, cancel));
+        return SelfUpdate.IsNewer(manifest.Version, currentVersion) && manifest.Files.ContainsKey(Platform) ? (manifest, url) : null;
+    }
+    /// <summary>The queue of crash reports in the data folder.</summary>
+    public CrashReports Crashes { get; }
 
     // [K] replaces these: the running-game bridge. Until then no game runs.
     public IReadOnlyDictionary<int, RunningGame> RunningGames { get; } = new Dictionary<int, RunningGame>();
