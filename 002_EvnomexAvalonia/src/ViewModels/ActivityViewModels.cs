@@ -408,8 +408,47 @@ public sealed partial class BugReportDraft : Infrastructure.Observable, IDisposa
     /// </summary>
     public Infrastructure.Command Send => send ??= new(SendAsync,
         () => CanSend);
-    // [N] replaces this: it sends the report to hub.Config.BugReports.
-    private Task SendAsync() => throw new NotImplementedException();
+    /// <summary>
+    /// Posts title, description, comment, game, launcher version, report id and the annotated
+    /// screenshot to hub.Config.BugReports. The report id stays while the payload does, so a
+    /// retry after a lost answer is the same report to the service; a changed payload is a new one.
+    /// </summary>
+    private async Task SendAsync()
+    {
+        var hub = shell.Hub;
+        if (!CanSend || hub.Config.BugReports is not { } endpoint) return;
+        Sending = true;
+        Error = "";
+        try
+        {
+            var png = Editor!.ExportPng();
+            var fields = new Dictionary<string, string> { ["title"] = Title.Trim(), ["description"] = Description.Trim(),
+                ["comment"] = Comment, ["game"] = Game?.Id ?? "", ["version"] = shell.HubVersion };
+            var hash = System.Security.Cryptography.SHA256.HashData([.. System.Text.Encoding.UTF8.GetBytes(string.Join("\n", fields.Values)), .. png]);
+            if (lastPayloadHash is not null && !hash.AsSpan().SequenceEqual(lastPayloadHash)) reportId = System.Guid.NewGuid();
+            lastPayloadHash = hash;
+            var uri = new Uri(endpoint);
+            Net.DownloadHttp.RequireAllowed(uri, hub.Config.Dev.AllowLoopbackHttp);
+            using var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent(reportId.ToString()), "reportId" } };
+            foreach (var (name, value) in fields) form.Add(new System.Net.Http.StringContent(value), name);
+            var screenshot = new System.Net.Http.ByteArrayContent(png);
+            screenshot.Headers.ContentType = new("image/png");
+            form.Add(screenshot, "screenshot", "screenshot.png");
+            using var response = await hub.Http.PostAsync(uri, form);
+            response.EnsureSuccessStatusCode();
+            hub.Log.Info("bug report " + reportId + " sent");
+            Sending = false;
+            shell.CompleteBugReport(this);
+            shell.Toast(Localization.Localizer.Current["bug.sent"]);
+        }
+        catch (Exception e) when (e is System.Net.Http.HttpRequestException or TaskCanceledException or UriFormatException
+            or InvalidOperationException or System.IO.IOException)
+        {
+            hub.Log.Warn("bug report: " + e.Message);
+            Error = Formatting.Problem(e);
+            Sending = false;
+        }
+    }
     private async Task ImportAsync()
     {
         if (shell.ScreenshotPicker is null || Sending)

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -20,7 +21,56 @@ public partial class SettingsView : UserControl
     {
         var libraries = new ItemsControl { ItemTemplate = new FuncDataTemplate<LibraryFolderViewModel>((_, _) => BuildLibraryRow()) };
         libraries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Shell.LibraryFolders"));
-        Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(40, 32, 40, 56), Spacing = 8, Children = { libraries } } };
+        Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(40, 32, 40, 56), Spacing = 8, Children = { libraries, BuildUpdateSection() } } };
+    }
+
+    /// <summary>
+    /// The launcher's own version, update channel, check and restart, the update state with its
+    /// progress, and the crash report switch; bound to the shell.
+    /// </summary>
+    private static Control BuildUpdateSection()
+    {
+        var section = new StackPanel { Spacing = 8d, Margin = new Thickness(0d, 24d, 0d, 0d) };
+        var heading = new TextBlock();
+        heading.Classes.Add("title");
+        SetLocalized(heading, TextBlock.TextProperty, "update.title");
+        var version = new TextBlock { FlowDirection = FlowDirection.LeftToRight };
+        version.Classes.Add("caption");
+        version.Bind(TextBlock.TextProperty, new Binding("Shell.HubVersion"));
+        section.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12d, Children = { heading, version } });
+
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8d };
+        var channelLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        SetLocalized(channelLabel, TextBlock.TextProperty, "update.channel");
+        var channel = new ComboBox { MinWidth = 140d };
+        channel.Bind(ItemsControl.ItemsSourceProperty, new Binding("Shell.Channels"));
+        channel.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Shell.Channel") { Mode = BindingMode.TwoWay });
+        var check = new Button();
+        check.Classes.Add("secondary");
+        SetLocalized(check, ContentControl.ContentProperty, "update.check");
+        check.Bind(Button.CommandProperty, new Binding("Shell.CheckForUpdates"));
+        var restart = new Button();
+        restart.Classes.Add("primary");
+        SetLocalized(restart, ContentControl.ContentProperty, "update.restart");
+        restart.Bind(Button.CommandProperty, new Binding("Shell.RestartToUpdate"));
+        restart.Bind(Visual.IsVisibleProperty, new Binding("Shell.UpdateReady"));
+        row.Children.AddRange([channelLabel, channel, check, restart]);
+        section.Children.Add(row);
+
+        var state = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        state.Classes.Add("caption");
+        state.Bind(TextBlock.TextProperty, new Binding("Shell.UpdateStatusText"));
+        var progress = new ProgressBar { Maximum = 1d, Width = 240d, HorizontalAlignment = HorizontalAlignment.Left };
+        progress.Bind(RangeBase.ValueProperty, new Binding("Shell.UpdateProgress"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("Shell.UpdateBusy"));
+        section.Children.AddRange([state, progress]);
+
+        var crashReports = new CheckBox();
+        SetLocalized(crashReports, ContentControl.ContentProperty, "crash.setting");
+        crashReports.Bind(ToggleButton.IsCheckedProperty, new Binding("Shell.CrashReportsOn") { Mode = BindingMode.TwoWay });
+        crashReports.Bind(Visual.IsVisibleProperty, new Binding("Shell.CrashReportsAvailable"));
+        section.Children.Add(crashReports);
+        return section;
     }
 
     // One library row in the manager.
