@@ -27,14 +27,19 @@ public static class SelfUpdate
         var file = manifest.Files.GetValueOrDefault(hub.Platform)
             ?? throw new InvalidDataException("the launcher update has no build for " + hub.Platform);
         var updates = Path.Combine(hub.DataRoot, "updates");
-        var archive = Path.Combine(updates, channel + "-" + manifest.Version + ".zip");
-        await hub.Downloader.DownloadArchiveAsync(source, file, archive, progress, cancel, "launcher");
         var folder = Path.Combine(updates, channel + "-" + manifest.Version);
+        // A build staged by an earlier check stays staged; its marker names the archive it came from.
+        var staged = folder + ".sha256";
+        if (Directory.Exists(folder) && File.Exists(staged) && File.ReadAllText(staged) == file.Sha256) return new PendingUpdate(manifest.Version, folder);
+        var archive = folder + ".zip";
+        await hub.Downloader.DownloadArchiveAsync(source, file, archive, progress, cancel, "launcher");
+        File.Delete(staged);
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
         // The archive is checked again from the handle it is extracted from.
         using (var opened = new DownloadedArchive(new ArchiveRecord(manifest, file, source, "launcher"), archive))
             Archives.Extract(opened, folder, MaxEntries);
         File.Delete(archive);
+        File.WriteAllText(staged, file.Sha256);
         hub.Log.Info($"launcher {manifest.Version} ({channel}) staged in {folder}");
         return new PendingUpdate(manifest.Version, folder);
     }
@@ -71,7 +76,7 @@ public static class SelfUpdate
         while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
         echo "$(date -u) updating $app from $staged"
         rm -rf "$old"
-        if mv "$app" "$old" && mkdir -p "$app" && cp -R "$staged/." "$app/"; then rm -rf "$old" "$staged"
+        if mv "$app" "$old" && mkdir -p "$app" && cp -R "$staged/." "$app/"; then rm -rf "$old" "$staged" "$staged.sha256"
         else echo "update failed, the old build stays"; rm -rf "$app"; mv "$old" "$app"; fi
         nohup "$@" >/dev/null 2>&1 &
         """;
@@ -79,9 +84,9 @@ public static class SelfUpdate
         param($launcher, $staged, $app, $old, $log)
         $restart = $args
         Wait-Process -Id $launcher -ErrorAction SilentlyContinue
-        "$(Get-Date -AsUTC) updating $app from $staged" | Add-Content $log
+        "$((Get-Date).ToUniversalTime()) updating $app from $staged" | Add-Content $log
         Remove-Item $old -Recurse -Force -ErrorAction SilentlyContinue
-        try { Move-Item $app $old -ErrorAction Stop; Copy-Item $staged $app -Recurse -ErrorAction Stop; Remove-Item $old, $staged -Recurse -Force }
+        try { Move-Item $app $old -ErrorAction Stop; Copy-Item $staged $app -Recurse -ErrorAction Stop; Remove-Item $old, $staged, "$staged.sha256" -Recurse -Force }
         catch { "update failed, the old build stays: $_" | Add-Content $log; Remove-Item $app -Recurse -Force -ErrorAction SilentlyContinue; Move-Item $old $app }
         if ($restart.Count -gt 1) { Start-Process $restart[0] -ArgumentList $restart[1..($restart.Count - 1)] } else { Start-Process $restart[0] }
         """;
