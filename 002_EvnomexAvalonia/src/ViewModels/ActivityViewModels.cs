@@ -433,7 +433,7 @@ public sealed partial class BugReportDraft : Infrastructure.Observable, IDisposa
             foreach (var (name, value) in fields) form.Add(new System.Net.Http.StringContent(value), name);
             var screenshot = new System.Net.Http.ByteArrayContent(png);
             screenshot.Headers.ContentType = new("image/png");
-            form.Add(screenshot, "screenshot", "screenshot.png");
+            form.Add(screenshot, "screenshot", "bug-report.png");
             using var response = await hub.Http.PostAsync(uri, form);
             response.EnsureSuccessStatusCode();
             hub.Log.Info("bug report " + reportId + " sent");
