@@ -26,6 +26,12 @@ internal static class Program
         var code = BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, lifetime => lifetime.Startup += (_, _) =>
         {
             if (lifetime.MainWindow?.DataContext is not ShellViewModel shell) return;
+            // An unhandled exception is queued as a crash report unless the user declined; queued
+            // reports go out at a start once the user agreed.
+            AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            {
+                if (shell.Hub.Settings.CrashReports != false && e.ExceptionObject is Exception error) shell.Hub.Crashes.Record(error, shell.HubVersion);
+            };
             if (instance is not null)
                 requests = PlayRelay.Listen(dataRoot, PlayPoll, request =>
                     Dispatcher.UIThread.Post(() => _ = shell.RunPlayRequestAsync(request.GameId, false, request)));
