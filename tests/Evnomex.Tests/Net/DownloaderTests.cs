@@ -83,9 +83,15 @@ public sealed class DownloaderTests : IDisposable
         var downloader = Downloader();
         // The first transfer warms up the connection code, so the unlimited one is measured fairly.
         await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "warm"), null, Cancel);
-        var clock = Stopwatch.StartNew();
-        await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited"), null, Cancel);
-        var unlimited = clock.Elapsed;
+        // The fastest of three unlimited transfers, so a busy machine does not inflate the baseline.
+        var clock = new Stopwatch();
+        var unlimited = TimeSpan.MaxValue;
+        for (var i = 0; i < 3; i++)
+        {
+            clock.Restart();
+            await downloader.DownloadArchiveAsync(Manifest, file, Path.Combine(dir, "unlimited" + i), null, Cancel);
+            if (clock.Elapsed < unlimited) unlimited = clock.Elapsed;
+        }
         // 512 KiB per second, read live by the same downloader: 512 KiB need at least about 0.88 s.
         limitKiB = 512;
         clock.Restart();
