@@ -40,6 +40,7 @@ public static class HubServerApp {
             Send(hub.Archive("games/" + id + "/" + path), "application/zip", ranges: true));
         app.MapGet("/images/{name}", (string name) => Send(hub.Image(name), "image/png"));
         app.MapAccounts();
+        app.MapBetas(hub);
         app.MapTools(hub);
 
         // Publishing, as the services' operators would: re-sign the catalog with another serial (the next

@@ -18,6 +18,8 @@ public sealed class HubConfig
     /// <summary>Base64 SubjectPublicKeyInfo of the key that signs the catalog and the games' release manifests.</summary>
     public string CatalogKey { get; set; } = "";
     public AuthConfig Auth { get; set; } = new();
+    /// <summary>Base URL of the betas service (branches, codes, invites, tickets); null switches betas off.</summary>
+    public string? Betas { get; set; }
     /// <summary>Null switches self-update off.</summary>
     public SelfUpdateConfig? SelfUpdate { get; set; }
     /// <summary>Crash report endpoint; null hides the consent question.</summary>

@@ -37,6 +37,9 @@ public sealed class HubServices
         Installer = new GameInstaller(Downloader, Log);
         Guest = new GuestSignIn(DataRoot, provider => active = provider);
         Garvetra = new GarvetraSignIn(config, Browser, Http, DataRoot, provider => active = provider);
+        Betas = config.Betas is { Length: > 0 } betas ? new GameBetaClient(Http, new Uri(betas.TrimEnd('/') + "/"),
+            async cancel => ActiveAuth is GarvetraSignIn account ? await account.TokenAsync(cancel) : null, config.Dev.AllowLoopbackHttp) : null;
+        Addons = new AddonInstaller(Downloader);
     }
 
     // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
@@ -246,20 +249,20 @@ public sealed class HubServices
     /// <summary>The game's signed release manifest for a branch; an older one than the cached one is refused.</summary>
     public async Task<GameRelease> LoadGameReleaseAsync(CatalogGame game, string branch, CancellationToken cancel)
     {
-        // [M] replaces this for the other branches: their ticketed manifests come from the betas service.
-        if (branch != "stable") throw new NotImplementedException("beta branches");
-        var url = new Uri(game.Manifest);
-        var document = await FetchAsync(url, cancel);
+        // Another branch's manifest comes from the betas service for the signed-in account, its archives through tickets.
+        var beta = branch == "stable" ? null : Betas as GameBetaClient ?? throw new InvalidOperationException("beta branches are off");
+        var url = beta?.ManifestUrl(game.Id, branch) ?? new Uri(game.Manifest);
+        var document = beta is null ? await FetchAsync(url, cancel) : await beta.ManifestAsync(game.Id, branch, cancel);
         var manifest = Open<ReleaseManifest>(document);
-        if (ReadCachedManifest(game) is { } cached) SignedDocument.RequireNotOlder(cached.Serial, manifest.Serial);
-        WriteAtomic(ManifestFile(game.Id), document);
-        return new GameRelease(manifest, url, false);
+        if (ReadCachedManifest(game, branch) is { } cached) SignedDocument.RequireNotOlder(cached.Serial, manifest.Serial);
+        WriteAtomic(ManifestFile(beta is null ? game.Id : game.Id + "@" + branch), document);
+        return new GameRelease(manifest, url, beta is not null);
     }
 
-    /// <summary>The stable manifest last loaded for the game, verified again; null when there is none.</summary>
-    public ReleaseManifest? ReadCachedManifest(CatalogGame game)
+    /// <summary>The branch's manifest last loaded for the game, verified again; null when there is none.</summary>
+    public ReleaseManifest? ReadCachedManifest(CatalogGame game, string branch = "stable")
     {
-        var path = ManifestFile(game.Id);
+        var path = ManifestFile(branch == "stable" ? game.Id : game.Id + "@" + branch);
         if (!File.Exists(path)) return null;
         try { return Open<ReleaseManifest>(File.ReadAllBytes(path)); }
         catch (Exception error) when (error is IOException or JsonException or TrustException or FormatException)
@@ -334,18 +337,35 @@ public sealed class HubServices
 
     #region Betas and add-ons
 
-    /// <summary>Null while betas are off.</summary>
-    // [M] replaces this: the betas client and the account's beta access.
+    /// <summary>Null while betas are off (Config.Betas unset).</summary>
     public IGameBetas? Betas { get; }
     public BetaAccess BetaAccess { get; private set; } = new([], []);
-    public Task RefreshBetaAccessAsync(CancellationToken cancel = default) =>
-        Betas is null ? Task.CompletedTask : throw new NotImplementedException("beta branches");
 
-    // [M] replaces these: add-on installs.
-    public AddonInstaller Addons { get; } = new();
+    /// <summary>
+    /// Loads the signed-in account's beta access; a guest has none. A game whose selected branch is
+    /// no longer granted falls back to stable.
+    /// </summary>
+    public async Task RefreshBetaAccessAsync(CancellationToken cancel = default)
+    {
+        if (Betas is not GameBetaClient client) return;
+        BetaAccess = ActiveAuth is GarvetraSignIn ? await client.AccessAsync(cancel) : new([], []);
+        foreach (var (id, game) in Settings.Games.Where(g => g.Value.Branch is not null))
+            if (!BetaAccess.Games.Any(g => g.GameId == id && g.Branches.Any(b => b.Id == game.Branch && b.Enabled && b.Access && b.ArtifactAvailable)))
+                game.Branch = null;
+        SaveSettings();
+    }
+
+    public AddonInstaller Addons { get; }
     public string AddonDownloads => Path.Combine(DataRoot, "addon-downloads");
     public string AddonStateFile(string gameId) => Path.Combine(DataRoot, "addons", gameId + ".json");
-    public HostDefinition? HostFor(ReleaseManifest manifest) => throw new NotImplementedException("add-ons");
+
+    /// <summary>
+    /// The host the add-on goes into, as the catalog describes it, its {install} root being the
+    /// launcher's own install of a game of the host's id; null when the catalog knows no such host.
+    /// </summary>
+    public HostDefinition? HostFor(ReleaseManifest manifest) =>
+        manifest.Addon is { } addon && (catalog ?? ReadCachedCatalog())?.Hosts.GetValueOrDefault(addon.Host) is { } host
+            ? host.At(Layout(addon.Host).Current) : null;
 
     #endregion
 

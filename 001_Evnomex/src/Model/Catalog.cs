@@ -7,6 +7,8 @@ public sealed class Catalog
     public long Serial { get; set; }
     public List<CatalogGame> Games { get; set; } = new();
     public List<CatalogTool> Tools { get; set; } = new();
+    /// <summary>The programs add-ons go into, by the host id an add-on's manifest names.</summary>
+    public Dictionary<string, Evnomex.Addons.HostDefinition> Hosts { get; set; } = new();
 }
 
 public sealed class CatalogGame

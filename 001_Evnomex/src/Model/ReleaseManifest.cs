@@ -30,6 +30,8 @@ public sealed class AddonRelease
 public sealed class AddonFlavour
 {
     public string File { get; set; } = "";
+    /// <summary>The host versions it was made for (see HostDetector.IsCompatible); null or empty means any.</summary>
+    public List<string>? HostVersions { get; set; }
 }
 
 public sealed class ReleaseFile

@@ -42,6 +42,7 @@ public sealed class StandInHub : IAsyncDisposable
         config.AppId = appId;
         config.Catalog = catalog ?? Url + "/catalog.json";
         config.Auth.Issuer = Url + "/auth";
+        config.Betas = Url + "/betas/";
         return config;
     }
 
