@@ -42,10 +42,24 @@ public sealed class DownloadQueue : Observable
 
     public bool HasActivity => Count > 0;
 
+    /// <summary>Games whose last job ended this session, newest first; queuing a game again takes it off.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<GameViewModel> Finished { get; } = new();
+
+    public bool HasFinished => Finished.Count > 0;
+
+    /// <summary>A game's job ended, done or failed: it moves to the top of the finished list.</summary>
+    internal void Finish(GameViewModel game)
+    {
+        Finished.Remove(game);
+        Finished.Insert(0, game);
+        Raise(nameof(HasFinished));
+    }
+
     /// <summary>Queue a game and start pumping.</summary>
     public void Enqueue(GameViewModel game)
     {
         if (!Items.Contains(game)) Items.Add(game);
+        if (Finished.Remove(game)) Raise(nameof(HasFinished));
         Refresh();
         _ = PumpAsync();
     }

@@ -935,6 +935,7 @@ public sealed class GameViewModel : Observable
             RefreshState();
             shell.SteamLibraryChanged();
             shell.OnJobFinished(this);
+            shell.Downloads.Finish(this);
         }
         catch (OperationCanceledException) when (pauseRequested)
         {
@@ -954,6 +955,7 @@ public sealed class GameViewModel : Observable
             ErrorText = Formatting.Problem(error);
             State = GameState.Error;
             shell.Toast(ErrorText);
+            shell.Downloads.Finish(this);
         }
         finally
         {

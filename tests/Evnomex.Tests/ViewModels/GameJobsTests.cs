@@ -34,7 +34,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
     /// <summary>Waits, without a clock, until the model's changes make the condition true.</summary>
     private static async Task Until(INotifyPropertyChanged model, Func<bool> done)
     {
-        var reached = new TaskCompletionSource();
+        var reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         PropertyChangedEventHandler check = (_, _) => { if (done()) reached.TrySetResult(); };
         model.PropertyChanged += check;
         try { if (!done()) await reached.Task.WaitAsync(TimeSpan.FromMinutes(1), TestContext.Current.CancellationToken); }
@@ -47,6 +47,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.Contains(game, shell!.Downloads.Items);
         await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
         Assert.Equal(GameState.Ready, game.State);
+        Assert.Same(game, shell.Downloads.Finished.First());
     }
 
     private InstallLayoutInfo Installed => new(hub.Layout("lantern-keep"));
@@ -94,6 +95,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
         Assert.Equal(GameState.NotInstalled, game.State);
         Assert.False(hub.HasAnyInstall(game.Id));
+        Assert.DoesNotContain(game, shell.Downloads.Finished);
     }
 
     [AvaloniaFact]

@@ -38,7 +38,7 @@ public sealed class ViewsTests(StandInHub server) : IClassFixture<StandInHub>
             Assert.Contains(shell.HubName, Texts(Show(window, new ShellView(false), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new GameListView(), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new LibraryView(), new LibraryPage(shell))));
-            Show(window, new GamePageView(), game);
+            Assert.Contains(game.PrimaryLabel, Texts(Show(window, new GamePageView(), game)));
             Assert.Contains(game.Name, Texts(Show(window, new GameSettingsView(), game)));
             Show(window, new ToolsView(), shell.Tools);
             Show(window, new DownloadsView(), shell.Downloads);
