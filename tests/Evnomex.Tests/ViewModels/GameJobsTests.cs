@@ -127,7 +127,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
     }
 
     [AvaloniaFact]
-    public async Task MovedInstallPlaysFromTheSecondLibraryAndUninstalls()
+    public async Task MovedInstallStaysReadyAndUninstallsWithItsMenuEntry()
     {
         var game = await Game("1.1.0");
         await Install(game);
@@ -140,9 +140,13 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.True(File.Exists(Installed.File("data/keep.txt")));
         Assert.False(Directory.Exists(Path.Combine(hub.BuiltInLibrary, game.Id)));
 
+        // The menu entry an uninstall removes, where Linux keeps it.
+        var entry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications", hub.Config.AppId + "-" + game.Id + ".desktop");
+        if (OperatingSystem.IsLinux()) { Directory.CreateDirectory(Path.GetDirectoryName(entry)!); File.WriteAllText(entry, "[Desktop Entry]"); }
         game.Uninstall.Execute(null);
         await Until(game, () => game.State == GameState.NotInstalled);
         Assert.False(hub.HasAnyInstall(game.Id));
         Assert.Null(hub.Settings.For(game.Id).InstallFolder);
+        Assert.False(File.Exists(entry));
     }
 }
