@@ -89,6 +89,7 @@ public partial class GamePageView : UserControl
         };
         row.Children.Add(statusDot);
         // The resource observable tracks the brush's lookup, so the fill follows changes to it.
+        // Bound at style priority, so the up, busy and down classes below paint over it.
         statusDot.Bind(Shape.FillProperty, statusDot.GetResourceObservable(FaintBrushKey), BindingPriority.Style);
         // Each class follows its own flag, so more than one can be set at once.
         statusDot.BindClass("up", new Binding("IsUp"), null);
