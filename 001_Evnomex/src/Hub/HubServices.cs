@@ -140,7 +140,10 @@ public sealed class HubServices
     }
 
     /// <summary>Any branch or build of the game is installed.</summary>
-    public bool HasAnyInstall(string gameId)
+    public bool HasAnyInstall(string gameId) => Installs(gameId).Any();
+
+    /// <summary>The game's installed branches and builds.</summary>
+    public IEnumerable<InstallLayout> Installs(string gameId)
     {
         static IEnumerable<string> Below(string root, string folder) =>
             Directory.Exists(Path.Combine(root, folder)) ? Directory.EnumerateDirectories(Path.Combine(root, folder)) : [];
@@ -148,7 +151,7 @@ public sealed class HubServices
         var roots = new List<string> { root };
         roots.AddRange(Below(root, "variants"));
         foreach (var branch in Below(root, "branches")) { roots.Add(branch); roots.AddRange(Below(branch, "variants")); }
-        return roots.Any(r => new InstallLayout(r).IsInstalled);
+        return roots.Select(r => new InstallLayout(r)).Where(l => l.IsInstalled);
     }
 
     /// <summary>Pins the game's folder, so a later change of the default library keeps finding it.</summary>

@@ -460,6 +460,20 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
     /// <summary>
     /// Targets overlap when they are equal or one contains the other.
     /// </summary>
+    /// <summary>
+    /// The game's top folder moved: pack targets, kept as full paths, that lay inside it follow it
+    /// (the previous version's too).
+    /// </summary>
+    public static void MovePackTargets(InstallLayout layout, string from, string to) {
+        if (layout.LoadState() is not { } state) return;
+        foreach (var pack in state.Packs.Values.Concat(state.Previous?.Packs.Values.AsEnumerable() ?? [])) {
+            var relative = Path.GetRelativePath(from, pack.Target);
+            if (PathsOverlap(from, pack.Target) && relative != ".." && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                pack.Target = Path.GetFullPath(Path.Combine(to, relative));
+        }
+        layout.SaveState(state);
+    }
+
     private static bool PathsOverlap(string a, string b) {
         static bool Contains(string parent, string child) {
             var relative = Path.GetRelativePath(parent, child);

@@ -1264,6 +1264,8 @@ public sealed class GameViewModel : Observable
 
         hub.Settings.For(Id).InstallFolder = target;
         hub.SaveSettings();
+        try { foreach (var build in hub.Installs(Id)) GameInstaller.MovePackTargets(build, old.Root, target); }
+        catch (Exception error) { hub.Log.Error("move install", error); shell.Toast(Formatting.Problem(error)); }
         RefreshState();
         shell.RefreshLibraries();
     }

@@ -65,6 +65,8 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         await Install(game);
         Assert.Equal("1.0.0", Installed.Version);
         Assert.True(File.Exists(Installed.File("data/map-north.txt")));
+        game.Packs.First(p => p.Id == "soundtrack").Toggle.Execute(null);
+        await Until(shell!.Downloads, () => shell.Downloads.IsEmpty);
 
         await Publish("1.1.0");
         await game.CheckForUpdateAsync(TestContext.Current.CancellationToken);
@@ -73,6 +75,9 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.Equal("1.1.0", Installed.Version);
         Assert.True(File.Exists(Installed.File("data/east-tower.txt")));
         Assert.False(File.Exists(Installed.File("data/map-north.txt")));
+        // An installed pack follows the update.
+        Assert.True(game.Packs.First(p => p.Id == "soundtrack").IsInstalled);
+        Assert.True(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
     }
 
     [AvaloniaFact]
@@ -131,6 +136,9 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
     {
         var game = await Game("1.1.0");
         await Install(game);
+        var pack = game.Packs.First(p => p.Id == "soundtrack");
+        pack.Toggle.Execute(null);
+        await Until(shell!.Downloads, () => shell.Downloads.IsEmpty);
         var second = Path.Combine(hub.DataRoot, "second library");
         hub.AddLibrary(second);
         game.MoveTargets.Single(t => t.Label == Path.GetFullPath(second)).Move.Execute(null);
@@ -139,6 +147,10 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.StartsWith(Path.GetFullPath(second), game.InstallFolder);
         Assert.True(File.Exists(Installed.File("data/keep.txt")));
         Assert.False(Directory.Exists(Path.Combine(hub.BuiltInLibrary, game.Id)));
+        // The pack moved with the game: removing it removes its files there.
+        pack.Toggle.Execute(null);
+        Assert.False(pack.IsInstalled);
+        Assert.False(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
 
         // The menu entry an uninstall removes, where Linux keeps it.
         var entry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications", hub.Config.AppId + "-" + game.Id + ".desktop");
