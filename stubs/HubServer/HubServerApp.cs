@@ -41,6 +41,7 @@ public static class HubServerApp {
         app.MapGet("/images/{name}", (string name) => Send(hub.Image(name), "image/png"));
         app.MapAccounts();
         app.MapBetas(hub);
+        app.MapSocial();
         app.MapTools(hub);
 
         // Publishing, as the services' operators would: re-sign the catalog with another serial (the next

@@ -20,6 +20,8 @@ public sealed class HubConfig
     public AuthConfig Auth { get; set; } = new();
     /// <summary>Base URL of the betas service (branches, codes, invites, tickets); null switches betas off.</summary>
     public string? Betas { get; set; }
+    /// <summary>Base URL of the social API (friends, presence, invites); null leaves friends unavailable.</summary>
+    public string? Social { get; set; }
     /// <summary>Null switches self-update off.</summary>
     public SelfUpdateConfig? SelfUpdate { get; set; }
     /// <summary>Crash report endpoint; null hides the consent question.</summary>

@@ -43,6 +43,7 @@ public sealed class StandInHub : IAsyncDisposable
         config.Catalog = catalog ?? Url + "/catalog.json";
         config.Auth.Issuer = Url + "/auth";
         config.Betas = Url + "/betas/";
+        config.Social = Url + "/social/";
         return config;
     }
 
