@@ -1094,6 +1094,7 @@ public sealed class GameViewModel : Observable
         if (IsOperating || IsMoving || !HasRequiredAccount())
             return;
         if (Manifest is not { } manifest) return;
+        if (IsAddon) { EnqueueAddonInstall(manifest); return; } // an add-on is repaired by installing it again
         var layout = hub.BranchLayout(Id, ActiveBranch, InstallPlatform);
         RepairText = Localizer.Current["repair.running"];
         // Bridges the repair result out of the queued job so this method can report it once the

@@ -161,4 +161,35 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.Null(hub.Settings.For(game.Id).InstallFolder);
         Assert.False(File.Exists(entry));
     }
+
+    [AvaloniaFact]
+    public async Task TheLaunchersLanternKeepIsTheHostTheAddonInstallsIntoAndLeaves()
+    {
+        // Lantern Keep where the launcher installs it, as far as detection looks.
+        var host = hub.Layout("lantern-keep").Current;
+        Directory.CreateDirectory(Path.Combine(host, "data"));
+        File.WriteAllText(Path.Combine(host, "data", "keep.txt"), "keep");
+        File.WriteAllText(Path.Combine(host, "version.txt"), "1.1.0");
+        shell = new ShellViewModel(hub, "1.0.0");
+        await shell.InitializeAsync();
+        var addon = shell.Games.First(g => g.Id == "lantern-keep-tales");
+        Assert.Equal(host, addon.SelectedHost?.Install.Root);
+        Assert.True(addon.HostCompatible);
+        Assert.Equal(GameState.NotInstalled, addon.State);
+
+        var night = Path.Combine(host, "addons", "tales-of-the-watch", "night-1.txt");
+        addon.Primary.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.Equal(GameState.Ready, addon.State);
+        Assert.True(File.Exists(night));
+
+        File.Delete(night);
+        addon.Repair.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.True(File.Exists(night));
+
+        addon.Uninstall.Execute(null);
+        await Until(addon, () => addon.State == GameState.NotInstalled);
+        Assert.False(Directory.Exists(Path.Combine(host, "addons", "tales-of-the-watch")));
+    }
 }
