@@ -935,6 +935,7 @@ public sealed class GameViewModel : Observable
             RefreshState();
             shell.SteamLibraryChanged();
             shell.OnJobFinished(this);
+            shell.Downloads.Finish(this);
         }
         catch (OperationCanceledException) when (pauseRequested)
         {
@@ -954,6 +955,7 @@ public sealed class GameViewModel : Observable
             ErrorText = Formatting.Problem(error);
             State = GameState.Error;
             shell.Toast(ErrorText);
+            shell.Downloads.Finish(this);
         }
         finally
         {
@@ -1092,6 +1094,7 @@ public sealed class GameViewModel : Observable
         if (IsOperating || IsMoving || !HasRequiredAccount())
             return;
         if (Manifest is not { } manifest) return;
+        if (IsAddon) { EnqueueAddonInstall(manifest); return; } // an add-on is repaired by installing it again
         var layout = hub.BranchLayout(Id, ActiveBranch, InstallPlatform);
         RepairText = Localizer.Current["repair.running"];
         // Bridges the repair result out of the queued job so this method can report it once the
@@ -1262,6 +1265,8 @@ public sealed class GameViewModel : Observable
 
         hub.Settings.For(Id).InstallFolder = target;
         hub.SaveSettings();
+        try { foreach (var build in hub.Installs(Id)) GameInstaller.MovePackTargets(build, old.Root, target); }
+        catch (Exception error) { hub.Log.Error("move install", error); shell.Toast(Formatting.Problem(error)); }
         RefreshState();
         shell.RefreshLibraries();
     }

@@ -34,7 +34,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
     /// <summary>Waits, without a clock, until the model's changes make the condition true.</summary>
     private static async Task Until(INotifyPropertyChanged model, Func<bool> done)
     {
-        var reached = new TaskCompletionSource();
+        var reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         PropertyChangedEventHandler check = (_, _) => { if (done()) reached.TrySetResult(); };
         model.PropertyChanged += check;
         try { if (!done()) await reached.Task.WaitAsync(TimeSpan.FromMinutes(1), TestContext.Current.CancellationToken); }
@@ -47,6 +47,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.Contains(game, shell!.Downloads.Items);
         await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
         Assert.Equal(GameState.Ready, game.State);
+        Assert.Same(game, shell.Downloads.Finished.First());
     }
 
     private InstallLayoutInfo Installed => new(hub.Layout("lantern-keep"));
@@ -64,6 +65,8 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         await Install(game);
         Assert.Equal("1.0.0", Installed.Version);
         Assert.True(File.Exists(Installed.File("data/map-north.txt")));
+        game.Packs.First(p => p.Id == "soundtrack").Toggle.Execute(null);
+        await Until(shell!.Downloads, () => shell.Downloads.IsEmpty);
 
         await Publish("1.1.0");
         await game.CheckForUpdateAsync(TestContext.Current.CancellationToken);
@@ -72,6 +75,9 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.Equal("1.1.0", Installed.Version);
         Assert.True(File.Exists(Installed.File("data/east-tower.txt")));
         Assert.False(File.Exists(Installed.File("data/map-north.txt")));
+        // An installed pack follows the update.
+        Assert.True(game.Packs.First(p => p.Id == "soundtrack").IsInstalled);
+        Assert.True(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
     }
 
     [AvaloniaFact]
@@ -94,6 +100,7 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
         Assert.Equal(GameState.NotInstalled, game.State);
         Assert.False(hub.HasAnyInstall(game.Id));
+        Assert.DoesNotContain(game, shell.Downloads.Finished);
     }
 
     [AvaloniaFact]
@@ -125,10 +132,13 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
     }
 
     [AvaloniaFact]
-    public async Task MovedInstallPlaysFromTheSecondLibraryAndUninstalls()
+    public async Task MovedInstallStaysReadyAndUninstallsWithItsMenuEntry()
     {
         var game = await Game("1.1.0");
         await Install(game);
+        var pack = game.Packs.First(p => p.Id == "soundtrack");
+        pack.Toggle.Execute(null);
+        await Until(shell!.Downloads, () => shell.Downloads.IsEmpty);
         var second = Path.Combine(hub.DataRoot, "second library");
         hub.AddLibrary(second);
         game.MoveTargets.Single(t => t.Label == Path.GetFullPath(second)).Move.Execute(null);
@@ -137,10 +147,49 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         Assert.StartsWith(Path.GetFullPath(second), game.InstallFolder);
         Assert.True(File.Exists(Installed.File("data/keep.txt")));
         Assert.False(Directory.Exists(Path.Combine(hub.BuiltInLibrary, game.Id)));
+        // The pack moved with the game: removing it removes its files there.
+        pack.Toggle.Execute(null);
+        Assert.False(pack.IsInstalled);
+        Assert.False(File.Exists(Installed.File("soundtrack/01-dusk.txt")));
 
+        // The menu entry an uninstall removes, where Linux keeps it.
+        var entry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications", hub.Config.AppId + "-" + game.Id + ".desktop");
+        if (OperatingSystem.IsLinux()) { Directory.CreateDirectory(Path.GetDirectoryName(entry)!); File.WriteAllText(entry, "[Desktop Entry]"); }
         game.Uninstall.Execute(null);
         await Until(game, () => game.State == GameState.NotInstalled);
         Assert.False(hub.HasAnyInstall(game.Id));
         Assert.Null(hub.Settings.For(game.Id).InstallFolder);
+        Assert.False(File.Exists(entry));
+    }
+
+    [AvaloniaFact]
+    public async Task TheLaunchersLanternKeepIsTheHostTheAddonInstallsIntoAndLeaves()
+    {
+        // Lantern Keep where the launcher installs it, as far as detection looks.
+        var host = hub.Layout("lantern-keep").Current;
+        Directory.CreateDirectory(Path.Combine(host, "data"));
+        File.WriteAllText(Path.Combine(host, "data", "keep.txt"), "keep");
+        File.WriteAllText(Path.Combine(host, "version.txt"), "1.1.0");
+        shell = new ShellViewModel(hub, "1.0.0");
+        await shell.InitializeAsync();
+        var addon = shell.Games.First(g => g.Id == "lantern-keep-tales");
+        Assert.Equal(host, addon.SelectedHost?.Install.Root);
+        Assert.True(addon.HostCompatible);
+        Assert.Equal(GameState.NotInstalled, addon.State);
+
+        var night = Path.Combine(host, "addons", "tales-of-the-watch", "night-1.txt");
+        addon.Primary.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.Equal(GameState.Ready, addon.State);
+        Assert.True(File.Exists(night));
+
+        File.Delete(night);
+        addon.Repair.Execute(null);
+        await Until(shell.Downloads, () => shell.Downloads.IsEmpty);
+        Assert.True(File.Exists(night));
+
+        addon.Uninstall.Execute(null);
+        await Until(addon, () => addon.State == GameState.NotInstalled);
+        Assert.False(Directory.Exists(Path.Combine(host, "addons", "tales-of-the-watch")));
     }
 }
