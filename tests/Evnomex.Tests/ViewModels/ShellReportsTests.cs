@@ -120,8 +120,6 @@ public sealed class ShellReportsTests(StandInHub server) : IClassFixture<StandIn
         draft.Send.Execute(null);
         await Until(draft, () => !draft.Sending);
         Assert.Null(shell.BugDraft);
-        // A view left in a closed window keeps a later Localizer.Use from returning, so it leaves first.
-        window.Content = null;
         window.Close();
         shell.Shutdown();
 
