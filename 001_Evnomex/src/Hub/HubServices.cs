@@ -192,14 +192,13 @@ public sealed class HubServices
         return Available(Platform) || !proton || !Available("windows-x64") ? Platform : "windows-x64";
     }
 
-    // [L] replaces this: Proton tools found in the Steam folder. Until then none is found.
-    public IReadOnlyList<ProtonTool> ProtonTools { get; } = [];
+    /// <summary>Proton builds found in the Steam folder.</summary>
+    public IReadOnlyList<ProtonTool> ProtonTools { get; } = SteamInstall.ProtonTools(SteamInstall.Find());
     /// <summary>The tool the settings name, else the first found; null when there is none.</summary>
     public ProtonTool? SelectedProton =>
         ProtonTools.FirstOrDefault(t => t.Name == Settings.ProtonTool) ?? ProtonTools.FirstOrDefault();
-    // [L] replaces these: Steam library entries and the session detection.
-    public SteamShortcuts Steam { get; } = new();
-    public SteamSession SteamSession { get; } = new();
+    public SteamShortcuts Steam { get; } = new(SteamInstall.Find(), Environment.ProcessPath ?? "");
+    public SteamSession SteamSession { get; } = SteamSession.Detect();
 
     #endregion
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Evnomex.Social;
 
 namespace Evnomex.Platform;
@@ -14,17 +15,51 @@ public sealed class InviteJoin
 /// <summary>A Proton build found in the Steam folder.</summary>
 public sealed record ProtonTool(string Name, string Path);
 
-// [L] replaces this: detection from the environment. Until then no Steam session is seen.
+/// <summary>SteamOS, and Steam's gaming session (gamescope), as the environment tells them.</summary>
 public sealed class SteamSession
 {
     public bool IsSteamOS { get; init; }
     public bool IsGamingSession { get; init; }
+
+    public static SteamSession Detect() => new()
+    {
+        IsSteamOS = Environment.GetEnvironmentVariable("SteamOS") == "1"
+            || File.Exists("/etc/os-release") && File.ReadLines("/etc/os-release").Any(l => l.Trim() == "ID=steamos"),
+        IsGamingSession = Environment.GetEnvironmentVariable("SteamGamepadUI") == "1"
+            || string.Equals(Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP"), "gamescope", StringComparison.OrdinalIgnoreCase),
+    };
 }
 
 public static class SteamInstall
 {
-    // [L] replaces this: Steam's on-screen keyboard.
-    public static void OpenKeyboard() => throw new NotImplementedException("Steam keyboard");
+    /// <summary>Steam's on-screen keyboard, opened through Steam's own URL.</summary>
+    public static void OpenKeyboard() =>
+        Process.Start(new ProcessStartInfo("steam://open/keyboard") { UseShellExecute = true })?.Dispose();
+
+    /// <summary>The Steam folder: on Windows the one Steam registered, elsewhere the usual places; null when there is none.</summary>
+    public static string? Find()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string?[] places = OperatingSystem.IsWindows()
+            ? [Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string,
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam")]
+            : [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Steam"),
+                Path.Combine(home, ".steam", "steam"), Path.Combine(home, ".var", "app", "com.valvesoftware.Steam", ".local", "share", "Steam")];
+        return places.FirstOrDefault(Directory.Exists);
+    }
+
+    /// <summary>
+    /// The Proton builds in the Steam folder: compatibility tools (compatibilitytools.d/&lt;name&gt;) and
+    /// Steam's own Proton installs (steamapps/common/Proton*), each a folder holding a proton script.
+    /// </summary>
+    public static IReadOnlyList<ProtonTool> ProtonTools(string? steam)
+    {
+        if (steam is null) return [];
+        IEnumerable<string> Folders(string path, string pattern) => Directory.Exists(path) ? Directory.EnumerateDirectories(path, pattern) : [];
+        return Folders(Path.Combine(steam, "compatibilitytools.d"), "*").Concat(Folders(Path.Combine(steam, "steamapps", "common"), "Proton*"))
+            .Where(d => File.Exists(Path.Combine(d, "proton"))).Order(StringComparer.Ordinal)
+            .Select(d => new ProtonTool(Path.GetFileName(d), Path.Combine(d, "proton"))).ToList();
+    }
 }
 
 public static class PlatformSetup
