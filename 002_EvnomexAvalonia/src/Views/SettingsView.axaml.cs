@@ -13,14 +13,14 @@ namespace Evnomex.Avalonia.Views;
 public partial class SettingsView : UserControl
 {
     /// <summary>
-    /// Builds the page when the view is created: for now the library folders, one row each ([L]
-    /// lays out the rest of the settings).
+    /// Loads the layout from the markup when the view is created; each library folder gets a row
+    /// from BuildLibraryRow.
     /// </summary>
     public SettingsView()
     {
-        var libraries = new ItemsControl { ItemTemplate = new FuncDataTemplate<LibraryFolderViewModel>((_, _) => BuildLibraryRow()) };
-        libraries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Shell.LibraryFolders"));
-        Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(40, 32, 40, 56), Spacing = 8, Children = { libraries } } };
+        // Must run before any named control from the markup is accessed.
+        InitializeComponent();
+        Libraries.ItemTemplate = new FuncDataTemplate<LibraryFolderViewModel>((_, _) => BuildLibraryRow());
     }
 
     // One library row in the manager.
