@@ -1,5 +1,6 @@
 using System.Globalization;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
@@ -54,8 +55,8 @@ internal sealed class TrConverter : IValueConverter
         while (el is not null) {
             if (el.DataContext is Strings s) return Cased(s[Key]);
             // Prefers the visual parent and falls back to the logical parent, so detached or popup
-            // elements still reach an ancestor.
-            el = (el as Visual)?.GetVisualParent() as StyledElement ?? el.Parent;
+            // elements still reach an ancestor; the walk ends at the window, whose host lists it as parent.
+            el = el is TopLevel ? null : (el as Visual)?.GetVisualParent() as StyledElement ?? el.Parent;
         }
         // No Strings found on any ancestor's DataContext, so the global localizer answers.
         return Cased(Localizer.Current[Key]);
