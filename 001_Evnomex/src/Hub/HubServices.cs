@@ -37,6 +37,7 @@ public sealed class HubServices
         Downloader = new Downloader(Http, () => Settings.BandwidthLimitKiB, config.Dev.AllowLoopbackHttp);
         Installer = new GameInstaller(Downloader, Log);
         Guest = new GuestSignIn(DataRoot);
+        ConsoleMode = ConsoleModes.Resolve(Settings.ConsoleMode, SteamSession);
     }
 
     public HubConfig Config { get; }
@@ -48,7 +49,7 @@ public sealed class HubServices
     public HttpCache Cache { get; }
     public Downloader Downloader { get; }
     public GameInstaller Installer { get; }
-    /// <summary>The effective console mode; the start-up resolves it from Settings.ConsoleMode.</summary>
+    /// <summary>The effective console mode, resolved from Settings.ConsoleMode at start; the Settings page sets it live.</summary>
     public bool ConsoleMode { get; set; }
 
     private string SettingsFile => Path.Combine(DataRoot, "settings.json");

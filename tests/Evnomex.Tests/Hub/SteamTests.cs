@@ -10,6 +10,10 @@ namespace Evnomex.Tests.Hub;
 public sealed class SteamTests : IDisposable
 {
     private readonly string steam = Path.Combine(Path.GetTempPath(), "evnomex-steam-" + Guid.NewGuid().ToString("N"));
+    // The hubs of the tests keep their data, and find Steam, under this XDG_DATA_HOME.
+    private static readonly string Data = Path.Combine(Path.GetTempPath(), "evnomex-tests");
+
+    static SteamTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
     private string Config => Path.Combine(steam, "userdata", "4242", "config");
 
     public void Dispose()
@@ -80,10 +84,8 @@ public sealed class SteamTests : IDisposable
     [Fact]
     public void ProtonToolsAreListedAndSelectable()
     {
-        // The hubs of the tests find Steam under their XDG_DATA_HOME; tools need a proton script.
-        var data = Path.Combine(Path.GetTempPath(), "evnomex-tests");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        var root = Path.Combine(data, "Steam");
+        // A tool is a folder holding a proton script.
+        var root = Path.Combine(Data, "Steam");
         foreach (var tool in new[] { "compatibilitytools.d/GE-Proton9-1", "steamapps/common/Proton 9.0", "steamapps/common/Proton Hotfix" })
         {
             Directory.CreateDirectory(Path.Combine(root, tool));
@@ -107,17 +109,25 @@ public sealed class SteamTests : IDisposable
     public void ConsoleModeAutoFollowsTheGamingSession()
     {
         var desktop = Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP");
+        var config = new HubConfig { AppId = "evnomex-test-" + Guid.NewGuid().ToString("N") };
+        var hub = default(HubServices);
         try
         {
+            // At start the saved mode is resolved: "auto" is on inside gamescope, "off" stays off.
             Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "gamescope");
-            var gaming = SteamSession.Detect();
+            hub = new HubServices(config);
+            Assert.True(hub.ConsoleMode);
+            hub.Settings.ConsoleMode = "off";
+            hub.SaveSettings();
+            Assert.False(new HubServices(config).ConsoleMode);
             Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "KDE");
-            var plain = SteamSession.Detect();
-            Assert.True(ConsoleModes.Resolve("auto", gaming));
-            Assert.False(ConsoleModes.Resolve("auto", plain));
-            Assert.False(ConsoleModes.Resolve("off", gaming));
-            Assert.True(ConsoleModes.Resolve("on", plain));
+            Assert.False(ConsoleModes.Resolve("auto", SteamSession.Detect()));
+            Assert.True(ConsoleModes.Resolve("on", SteamSession.Detect()));
         }
-        finally { Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", desktop); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", desktop);
+            if (hub is not null) Directory.Delete(hub.DataRoot, true);
+        }
     }
 }
