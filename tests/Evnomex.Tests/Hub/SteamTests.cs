@@ -108,26 +108,19 @@ public sealed class SteamTests : IDisposable
     [Fact]
     public void ConsoleModeAutoFollowsTheGamingSession()
     {
-        var desktop = Environment.GetEnvironmentVariable("XDG_CURRENT_DESKTOP");
+        var gaming = new SteamSession { IsSteamOS = true, IsGamingSession = true };
+        Assert.True(ConsoleModes.Resolve("auto", gaming));
+        Assert.False(ConsoleModes.Resolve("auto", new SteamSession { IsSteamOS = true }));
+        Assert.False(ConsoleModes.Resolve("off", gaming));
+        // At start the saved mode is resolved.
         var config = new HubConfig { AppId = "evnomex-test-" + Guid.NewGuid().ToString("N") };
-        var hub = default(HubServices);
+        var hub = new HubServices(config);
         try
         {
-            // At start the saved mode is resolved: "auto" is on inside gamescope, "off" stays off.
-            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "gamescope");
-            hub = new HubServices(config);
-            Assert.True(hub.ConsoleMode);
-            hub.Settings.ConsoleMode = "off";
+            hub.Settings.ConsoleMode = "on";
             hub.SaveSettings();
-            Assert.False(new HubServices(config).ConsoleMode);
-            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "KDE");
-            Assert.False(ConsoleModes.Resolve("auto", SteamSession.Detect()));
-            Assert.True(ConsoleModes.Resolve("on", SteamSession.Detect()));
+            Assert.True(new HubServices(config).ConsoleMode);
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", desktop);
-            if (hub is not null) Directory.Delete(hub.DataRoot, true);
-        }
+        finally { Directory.Delete(hub.DataRoot, true); }
     }
 }
