@@ -345,6 +345,8 @@ public sealed partial class ShellViewModel : Observable
             hub.SaveSettings();
             Localizer.Use(value.Value);
             ReloadLocaleChoices();
+            // The library rows word their figures in the new language.
+            RefreshLibraries();
             LanguageChanged?.Invoke();
         }
     }
