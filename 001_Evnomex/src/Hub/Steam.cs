@@ -80,7 +80,8 @@ public sealed class SteamShortcuts(string? root, string executable)
     {
         if (!File.Exists(file)) return [];
         using var stream = File.OpenRead(file);
-        return Vdf.Deserialize(stream).Children.ToList();
+        try { return Vdf.Deserialize(stream).Children.ToList(); }
+        catch (KeyValueException error) { throw new InvalidDataException(file + ": " + error.Message, error); }
     }
 
     /// <summary>Steam's id for a shortcut: crc32(Exe + AppName) with the top bit set; it names the grid files.</summary>

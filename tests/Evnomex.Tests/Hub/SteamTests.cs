@@ -82,6 +82,18 @@ public sealed class SteamTests : IDisposable
     }
 
     [Fact]
+    public void DamagedShortcutsAreRefusedAndKept()
+    {
+        Directory.CreateDirectory(Config);
+        var file = Path.Combine(Config, "shortcuts.vdf");
+        File.WriteAllBytes(file, [0, 0x73, 0, 1, 2]);
+        var shortcuts = new SteamShortcuts(steam, "/opt/evnomex/Evnomex.Avalonia");
+        Assert.Throws<InvalidDataException>(() => shortcuts.IsCurrent([""]));
+        Assert.Throws<InvalidDataException>(() => shortcuts.Sync([new("Evnomex", "", new(null, null, null, null, null))]));
+        Assert.Equal(new byte[] { 0, 0x73, 0, 1, 2 }, File.ReadAllBytes(file));
+    }
+
+    [Fact]
     public void ProtonToolsAreListedAndSelectable()
     {
         // A tool is a folder holding a proton script.
