@@ -20,9 +20,13 @@ public sealed class StandInHub : IAsyncDisposable
     public string Url => app.Urls.First();
     public HttpClient Http { get; } = new();
 
-    static StandInHub() =>
+    static StandInHub()
+    {
         // Per-user data goes to a scratch folder, never the real home; each hub picks its own AppId.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "evnomex-tests"));
+        // The system opener does nothing; a test that signs in follows the opened link itself.
+        Environment.SetEnvironmentVariable("BROWSER", "true");
+    }
 
     private static string FindFolder()
     {
@@ -37,6 +41,8 @@ public sealed class StandInHub : IAsyncDisposable
         var config = HubConfig.Load(Path.Combine(Folder, "hub.dev.json"));
         config.AppId = appId;
         config.Catalog = catalog ?? Url + "/catalog.json";
+        config.Auth.Issuer = Url + "/auth";
+        config.Social = Url + "/social/";
         return config;
     }
 
