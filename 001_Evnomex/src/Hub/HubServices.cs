@@ -41,6 +41,7 @@ public sealed class HubServices
             async cancel => ActiveAuth is GarvetraSignIn account ? await account.TokenAsync(cancel) : null, config.Dev.AllowLoopbackHttp) : null;
         Addons = new AddonInstaller(Downloader);
         Crashes = new CrashReports(Path.Combine(DataRoot, "crashes"));
+        ConsoleMode = ConsoleModes.Resolve(Settings.ConsoleMode, SteamSession);
     }
 
     // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
@@ -56,7 +57,7 @@ public sealed class HubServices
     public HttpCache Cache { get; }
     public Downloader Downloader { get; }
     public GameInstaller Installer { get; }
-    /// <summary>The effective console mode; the start-up resolves it from Settings.ConsoleMode.</summary>
+    /// <summary>The effective console mode, resolved from Settings.ConsoleMode at start; the Settings page sets it live.</summary>
     public bool ConsoleMode { get; set; }
 
     private string SettingsFile => Path.Combine(DataRoot, "settings.json");
@@ -203,14 +204,13 @@ public sealed class HubServices
         return Available(Platform) || !proton || !Available("windows-x64") ? Platform : "windows-x64";
     }
 
-    // [L] replaces this: Proton tools found in the Steam folder. Until then none is found.
-    public IReadOnlyList<ProtonTool> ProtonTools { get; } = [];
+    /// <summary>Proton builds found in the Steam folder.</summary>
+    public IReadOnlyList<ProtonTool> ProtonTools { get; } = SteamInstall.ProtonTools(SteamInstall.Find());
     /// <summary>The tool the settings name, else the first found; null when there is none.</summary>
     public ProtonTool? SelectedProton =>
         ProtonTools.FirstOrDefault(t => t.Name == Settings.ProtonTool) ?? ProtonTools.FirstOrDefault();
-    // [L] replaces these: Steam library entries and the session detection.
-    public SteamShortcuts Steam { get; } = new();
-    public SteamSession SteamSession { get; } = new();
+    public SteamShortcuts Steam { get; } = new(SteamInstall.Find(), Environment.ProcessPath ?? "");
+    public SteamSession SteamSession { get; } = SteamSession.Detect();
 
     #endregion
 
