@@ -18,6 +18,8 @@ public sealed class HubConfig
     /// <summary>Base64 SubjectPublicKeyInfo of the key that signs the catalog and the games' release manifests.</summary>
     public string CatalogKey { get; set; } = "";
     public AuthConfig Auth { get; set; } = new();
+    /// <summary>Base URL of the betas service (branches, codes, invites, tickets); null switches betas off.</summary>
+    public string? Betas { get; set; }
     /// <summary>Base URL of the social API (friends, presence, invites); null leaves friends unavailable.</summary>
     public string? Social { get; set; }
     /// <summary>Null switches self-update off.</summary>
@@ -50,6 +52,8 @@ public sealed class SelfUpdateConfig
 {
     /// <summary>Hours between update checks; null means every 4 hours.</summary>
     public double? CheckHours { get; set; }
+    /// <summary>Per update channel ("stable", "beta") the URL of its signed launcher manifest, signed with CatalogKey.</summary>
+    public Dictionary<string, string> Channels { get; set; } = new();
 }
 
 public sealed class DevConfig
