@@ -17,8 +17,9 @@ using Evnomex.Platform;
 namespace Evnomex.Avalonia.Views;
 
 /// <summary>
-/// The in-game overlay surface for an OverlayViewModel: friend-invitation cards (avatar, presence
-/// dot, activity and join / decline buttons) and notification cards. [O] lays out the full surface.
+/// The in-game overlay surface for an OverlayViewModel: the game and its session time, the clock, the
+/// four tabs, friend-invitation cards (avatar, presence dot, activity and join / decline buttons),
+/// notification cards, the friends list or invite picker, and the way back to the game.
 /// </summary>
 public partial class OverlayView : UserControl {
     public OverlayView() {
