@@ -113,7 +113,7 @@ public sealed class Downloader(HttpClient http, Func<int> bandwidthLimitKiB, boo
 
     // Hashes become file names, so anything but 64 lowercase hex digits is refused.
     private static string RequireHash(string sha256) =>
-        sha256.Length == 64 && sha256.All(char.IsAsciiHexDigitLower) ? sha256 : throw new InvalidDataException("invalid SHA-256: " + sha256);
+        Install.Inventories.IsHash(sha256) ? sha256 : throw new InvalidDataException("invalid SHA-256: " + sha256);
 
     // Bad data is deleted so the next attempt starts over.
     private static void Verify(string path, long? bytes, string sha256)
