@@ -458,9 +458,6 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         }
     }
     /// <summary>
-    /// Targets overlap when they are equal or one contains the other.
-    /// </summary>
-    /// <summary>
     /// The game's top folder moved: pack targets, kept as full paths, that lay inside it follow it
     /// (the previous version's too).
     /// </summary>
@@ -474,6 +471,9 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         layout.SaveState(state);
     }
 
+    /// <summary>
+    /// Targets overlap when they are equal or one contains the other.
+    /// </summary>
     private static bool PathsOverlap(string a, string b) {
         static bool Contains(string parent, string child) {
             var relative = Path.GetRelativePath(parent, child);
