@@ -11,6 +11,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
 using Evnomex.Avalonia.Controls;
+using Evnomex.Avalonia.Input;
 using Evnomex.Avalonia.ViewModels;
 using Evnomex.Platform;
 
@@ -41,8 +42,9 @@ public partial class OverlayView : UserControl {
 
     /// <summary>Focuses the first gamepad target, else the first enabled button.</summary>
     public void FocusDefault() {
-        var buttons = this.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible && b.IsEffectivelyEnabled).ToList();
-        (buttons.FirstOrDefault(b => b.Classes.Contains("padFocus")) ?? buttons.FirstOrDefault())?.Focus(NavigationMethod.Directional);
+        var buttons = this.GetVisualDescendants().OfType<Button>().ToList();
+        (GamepadNavigator.FirstSized(buttons.Where(b => b.Classes.Contains(GamepadNavigator.DefaultFocusClass)))
+            ?? GamepadNavigator.FirstSized(buttons))?.Focus(NavigationMethod.Directional);
     }
 
     /// <summary>
