@@ -284,7 +284,7 @@ public sealed partial class FriendsViewModel : Observable
                 // The lists keep what they showed; only the newest refresh reports.
                 if (generation == refreshGeneration)
                 {
-                    Message = e is SocialException social ? Describe(social) : Localizer.Current["social.service_unavailable"];
+                    Message = Describe(e);
                 }
                 return;
             }
@@ -485,6 +485,9 @@ public sealed partial class FriendsViewModel : Observable
         }
         return message;
     }
+
+    /// <summary>A failed call to the social service: its own error as above, else the service being unreachable.</summary>
+    public static string Describe(Exception e) => e is SocialException social ? Describe(social) : Localizer.Current["social.service_unavailable"];
 }
 
 /// <summary>

@@ -1523,7 +1523,7 @@ public sealed partial class ShellViewModel : Observable
             else await game.PlayAsync(join);
         }
         catch (Exception ex) when (ex is SocialException or HttpRequestException or TaskCanceledException)
-        { Toast(ex is SocialException social ? FriendsViewModel.Describe(social) : Localizer.Current["social.service_unavailable"]); }
+        { Toast(FriendsViewModel.Describe(ex)); }
         await Friends.RefreshAsync();
     }
     /// <summary>Joins a friend's session: the friend list is read again, and the game is started with the join
