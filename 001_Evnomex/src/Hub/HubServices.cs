@@ -62,7 +62,9 @@ public sealed class HubServices
 
     private string SettingsFile => Path.Combine(DataRoot, "settings.json");
     private string CatalogFile => Path.Combine(DataRoot, "catalog.json");
-    private string ManifestFile(string gameId) => Path.Combine(DataRoot, "manifests", gameId + ".json");
+    /// <summary>The cached manifest of the game's branch: &lt;game&gt;.json for stable, else &lt;game&gt;@&lt;branch&gt;.json.</summary>
+    private string ManifestFile(string gameId, string branch) =>
+        Path.Combine(DataRoot, "manifests", (branch == "stable" ? gameId : gameId + "@" + branch) + ".json");
 
     public void SaveSettings()
     {
@@ -259,14 +261,14 @@ public sealed class HubServices
         var document = beta is null ? await FetchAsync(url, cancel) : await beta.ManifestAsync(game.Id, branch, cancel);
         var manifest = Open<ReleaseManifest>(document);
         if (ReadCachedManifest(game, branch) is { } cached) SignedDocument.RequireNotOlder(cached.Serial, manifest.Serial);
-        WriteAtomic(ManifestFile(beta is null ? game.Id : game.Id + "@" + branch), document);
+        WriteAtomic(ManifestFile(game.Id, branch), document);
         return new GameRelease(manifest, url, beta is not null);
     }
 
     /// <summary>The branch's manifest last loaded for the game, verified again; null when there is none.</summary>
     public ReleaseManifest? ReadCachedManifest(CatalogGame game, string branch = "stable")
     {
-        var path = ManifestFile(branch == "stable" ? game.Id : game.Id + "@" + branch);
+        var path = ManifestFile(game.Id, branch);
         if (!File.Exists(path)) return null;
         try { return Open<ReleaseManifest>(File.ReadAllBytes(path)); }
         catch (Exception error) when (error is IOException or JsonException or TrustException or FormatException)
