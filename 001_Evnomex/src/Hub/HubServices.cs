@@ -306,7 +306,8 @@ public sealed class HubServices
     public Task<byte[]> CachedImageAsync(string url, TimeSpan maxAge, CancellationToken cancel) =>
         Cache.GetAsync(url, maxAge, cancel: cancel);
 
-    private async Task<byte[]> FetchAsync(Uri url, CancellationToken cancel)
+    /// <summary>A GET of the hub's content, refused unless https (or loopback http where the dev config allows it).</summary>
+    internal async Task<byte[]> FetchAsync(Uri url, CancellationToken cancel)
     {
         DownloadHttp.RequireAllowed(url, Config.Dev.AllowLoopbackHttp);
         return await Http.GetByteArrayAsync(url, cancel);

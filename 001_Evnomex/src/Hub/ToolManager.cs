@@ -78,9 +78,7 @@ public sealed class ToolManager(HubServices hub, IToolRuntime? runtime = null, I
     /// <summary>The tool's signed manifest, verified with its keys; one older than the cached one is refused as a rollback.</summary>
     private async Task<ReleaseManifest> FetchManifestAsync(CatalogTool tool, CancellationToken cancel)
     {
-        var url = new Uri(tool.Manifest);
-        DownloadHttp.RequireAllowed(url, hub.Config.Dev.AllowLoopbackHttp);
-        var document = await hub.Http.GetByteArrayAsync(url, cancel);
+        var document = await hub.FetchAsync(new Uri(tool.Manifest), cancel);
         var manifest = Open(tool, document);
         if (CachedManifest(tool) is { } cached) SignedDocument.RequireNotOlder(cached.Serial, manifest.Serial);
         Directory.CreateDirectory(Path.GetDirectoryName(ManifestFile(tool.Id))!);
