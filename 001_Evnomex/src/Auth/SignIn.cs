@@ -160,12 +160,7 @@ public sealed class GarvetraSignIn(HubConfig config, SystemBrowser browser, Http
         return JsonNode.Parse(await response.Content.ReadAsStringAsync(cancel))!;
     }
 
-    private void Keep(Tokens kept)
-    {
-        var temporary = TokenFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        File.WriteAllBytes(temporary, Json.Serialize(kept));
-        File.Move(temporary, TokenFile, overwrite: true);
-    }
+    private void Keep(Tokens kept) => HubServices.WriteAtomic(TokenFile, Json.Serialize(kept));
 
     private Identity SignedIn(Tokens kept)
     {

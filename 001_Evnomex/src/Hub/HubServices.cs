@@ -72,7 +72,7 @@ public sealed class HubServices
     }
 
     /// <summary>A temporary file of its own moved over the target, so a crash or a second writer never leaves half a file.</summary>
-    private static void WriteAtomic(string path, byte[] data)
+    internal static void WriteAtomic(string path, byte[] data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -248,12 +248,8 @@ public static class PlayRelay
 {
     private static string Folder(string dataRoot) => Directory.CreateDirectory(Path.Combine(dataRoot, "play")).FullName;
 
-    public static void Report(string dataRoot, string replyId, PlayStatus status, int? processId = null)
-    {
-        var path = Path.Combine(Folder(dataRoot), replyId + ".status");
-        File.WriteAllBytes(path + ".tmp", Json.Serialize(new { status, processId }));
-        File.Move(path + ".tmp", path, overwrite: true);
-    }
+    public static void Report(string dataRoot, string replyId, PlayStatus status, int? processId = null) =>
+        HubServices.WriteAtomic(Path.Combine(Folder(dataRoot), replyId + ".status"), Json.Serialize(new { status, processId }));
 
     /// <summary>The game of a "--play &lt;game&gt;" option (SteamIntegration.PlayOptions); null without one.</summary>
     public static string? GameOf(IReadOnlyList<string> args) =>
