@@ -42,6 +42,9 @@ public sealed class HubServices
         Addons = new AddonInstaller(Downloader);
         Crashes = new CrashReports(Path.Combine(DataRoot, "crashes"));
         ConsoleMode = ConsoleModes.Resolve(Settings.ConsoleMode, SteamSession);
+        var steam = SteamInstall.Find();
+        ProtonTools = SteamInstall.ProtonTools(steam);
+        Steam = new SteamShortcuts(steam, Environment.ProcessPath ?? "");
     }
 
     // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
@@ -207,11 +210,11 @@ public sealed class HubServices
     }
 
     /// <summary>Proton builds found in the Steam folder.</summary>
-    public IReadOnlyList<ProtonTool> ProtonTools { get; } = SteamInstall.ProtonTools(SteamInstall.Find());
+    public IReadOnlyList<ProtonTool> ProtonTools { get; }
     /// <summary>The tool the settings name, else the first found; null when there is none.</summary>
     public ProtonTool? SelectedProton =>
         ProtonTools.FirstOrDefault(t => t.Name == Settings.ProtonTool) ?? ProtonTools.FirstOrDefault();
-    public SteamShortcuts Steam { get; } = new(SteamInstall.Find(), Environment.ProcessPath ?? "");
+    public SteamShortcuts Steam { get; }
     public SteamSession SteamSession { get; } = SteamSession.Detect();
 
     #endregion
