@@ -42,6 +42,9 @@ public sealed class HubServices
         Addons = new AddonInstaller(Downloader);
         Crashes = new CrashReports(Path.Combine(DataRoot, "crashes"));
         ConsoleMode = ConsoleModes.Resolve(Settings.ConsoleMode, SteamSession);
+        var steam = SteamInstall.Find();
+        ProtonTools = SteamInstall.ProtonTools(steam);
+        Steam = new SteamShortcuts(steam, Environment.ProcessPath ?? "");
     }
 
     // LocalApplicationData is $XDG_DATA_HOME (else ~/.local/share) on Linux.
@@ -62,7 +65,9 @@ public sealed class HubServices
 
     private string SettingsFile => Path.Combine(DataRoot, "settings.json");
     private string CatalogFile => Path.Combine(DataRoot, "catalog.json");
-    private string ManifestFile(string gameId) => Path.Combine(DataRoot, "manifests", gameId + ".json");
+    /// <summary>The cached manifest of the game's branch: &lt;game&gt;.json for stable, else &lt;game&gt;@&lt;branch&gt;.json.</summary>
+    private string ManifestFile(string gameId, string branch) =>
+        Path.Combine(DataRoot, "manifests", (branch == "stable" ? gameId : gameId + "@" + branch) + ".json");
 
     public void SaveSettings()
     {
@@ -70,7 +75,7 @@ public sealed class HubServices
     }
 
     /// <summary>A temporary file of its own moved over the target, so a crash or a second writer never leaves half a file.</summary>
-    private static void WriteAtomic(string path, byte[] data)
+    internal static void WriteAtomic(string path, byte[] data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -205,11 +210,11 @@ public sealed class HubServices
     }
 
     /// <summary>Proton builds found in the Steam folder.</summary>
-    public IReadOnlyList<ProtonTool> ProtonTools { get; } = SteamInstall.ProtonTools(SteamInstall.Find());
+    public IReadOnlyList<ProtonTool> ProtonTools { get; }
     /// <summary>The tool the settings name, else the first found; null when there is none.</summary>
     public ProtonTool? SelectedProton =>
         ProtonTools.FirstOrDefault(t => t.Name == Settings.ProtonTool) ?? ProtonTools.FirstOrDefault();
-    public SteamShortcuts Steam { get; } = new(SteamInstall.Find(), Environment.ProcessPath ?? "");
+    public SteamShortcuts Steam { get; }
     public SteamSession SteamSession { get; } = SteamSession.Detect();
 
     #endregion
@@ -259,14 +264,14 @@ public sealed class HubServices
         var document = beta is null ? await FetchAsync(url, cancel) : await beta.ManifestAsync(game.Id, branch, cancel);
         var manifest = Open<ReleaseManifest>(document);
         if (ReadCachedManifest(game, branch) is { } cached) SignedDocument.RequireNotOlder(cached.Serial, manifest.Serial);
-        WriteAtomic(ManifestFile(beta is null ? game.Id : game.Id + "@" + branch), document);
+        WriteAtomic(ManifestFile(game.Id, branch), document);
         return new GameRelease(manifest, url, beta is not null);
     }
 
     /// <summary>The branch's manifest last loaded for the game, verified again; null when there is none.</summary>
     public ReleaseManifest? ReadCachedManifest(CatalogGame game, string branch = "stable")
     {
-        var path = ManifestFile(branch == "stable" ? game.Id : game.Id + "@" + branch);
+        var path = ManifestFile(game.Id, branch);
         if (!File.Exists(path)) return null;
         try { return Open<ReleaseManifest>(File.ReadAllBytes(path)); }
         catch (Exception error) when (error is IOException or JsonException or TrustException or FormatException)
@@ -304,7 +309,8 @@ public sealed class HubServices
     public Task<byte[]> CachedImageAsync(string url, TimeSpan maxAge, CancellationToken cancel) =>
         Cache.GetAsync(url, maxAge, cancel: cancel);
 
-    private async Task<byte[]> FetchAsync(Uri url, CancellationToken cancel)
+    /// <summary>A GET of the hub's content, refused unless https (or loopback http where the dev config allows it).</summary>
+    internal async Task<byte[]> FetchAsync(Uri url, CancellationToken cancel)
     {
         DownloadHttp.RequireAllowed(url, Config.Dev.AllowLoopbackHttp);
         return await Http.GetByteArrayAsync(url, cancel);
