@@ -119,7 +119,7 @@ public static class Betas {
             var folder = (string)node!["folder"]!;
             var zip = files[folder + ".zip"] = HubContent.Zip(Path.Combine(gameDir, folder));
             node.AsObject().Remove("folder");
-            (node["file"], node["sha256"], node["bytes"]) = (folder + ".zip", Convert.ToHexStringLower(SHA256.HashData(zip)), zip.Length);
+            HubContent.Describe(node.AsObject(), folder + ".zip", zip);
         }
         return new Branch(game, Path.GetFileName(dir), name, manifest, files);
     }

@@ -1,7 +1,6 @@
 // Stands in for the launcher's update service: per channel (content/launcher/<channel>/release.json) a
 // signed launcher manifest whose files name one zip of the build folder (content/launcher/build, or the
 // folder given as --launcherBuild <folder>), with size and SHA-256 computed at start.
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 
@@ -21,9 +20,7 @@ public static class LauncherUpdates {
                 var folder = app.Configuration["launcherBuild"] ?? Path.Combine(root, (string)file["folder"]!);
                 file.Remove("folder");
                 if (!archives.TryGetValue(channel + "/" + name, out var zip)) archives[channel + "/" + name] = zip = HubContent.Zip(folder);
-                file["file"] = name;
-                file["sha256"] = Convert.ToHexStringLower(SHA256.HashData(zip));
-                file["bytes"] = zip.Length;
+                HubContent.Describe(file, name, zip);
             }
             manifests[channel] = hub.Sign(manifest, "");
         }

@@ -57,9 +57,7 @@ public sealed class HubTools {
                 file.Remove("source");
             }
             files["tools/" + id + "/" + name] = bytes;
-            file["file"] = name;
-            file["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
-            file["bytes"] = bytes.Length;
+            HubContent.Describe(file, name, bytes);
         }
         return (version, manifest);
     }
@@ -69,13 +67,8 @@ public sealed class HubTools {
         if (!tools.TryGetValue(id, out var tool)) return null;
         var (version, manifest) = tool.Releases.First(r => r.Version == tool.Published);
         var signer = tool.ForeignKey ?? key;
-        return signed.GetOrAdd($"{id} {version} {signer.GetHashCode()}", _ => {
-            var payload = Encoding.UTF8.GetBytes(manifest.ToJsonString());
-            var signature = signer.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-            return Encoding.UTF8.GetBytes(new JsonObject {
-                ["payload"] = Convert.ToBase64String(payload), ["signature"] = Convert.ToBase64String(signature),
-            }.ToJsonString());
-        });
+        return signed.GetOrAdd($"{id} {version} {signer.GetHashCode()}", _ =>
+            HubContent.Sign(signer, Encoding.UTF8.GetBytes(manifest.ToJsonString())));
     }
 
     public bool Publish(string id, string version) {
