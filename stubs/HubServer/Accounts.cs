@@ -20,6 +20,15 @@ public static class Accounts {
 
     const string Prefix = "/auth", Oidc = Prefix + "/protocol/openid-connect";
     const int AccessSeconds = 300;
+    static readonly HttpClient Http = new();
+
+    /// <summary>The claims userinfo gives for the request's bearer token (asked over HTTP, as another service would); null when it refuses it.</summary>
+    internal static async Task<JsonNode?> ClaimsAsync(HttpRequest r) {
+        using var ask = new HttpRequestMessage(HttpMethod.Get, $"{r.Scheme}://{r.Host}{Oidc}/userinfo");
+        ask.Headers.TryAddWithoutValidation("Authorization", r.Headers.Authorization.ToString());
+        using var answer = await Http.SendAsync(ask, r.HttpContext.RequestAborted);
+        return answer.IsSuccessStatusCode ? JsonNode.Parse(await answer.Content.ReadAsStringAsync()) : null;
+    }
 
     public static void MapAccounts(this WebApplication app) {
         var users = new ConcurrentDictionary<string, User>(StringComparer.OrdinalIgnoreCase);

@@ -18,7 +18,6 @@ public static class Betas {
     sealed record Ticket(string File, DateTimeOffset Expires);
 
     const string Prefix = "/betas";
-    static readonly HttpClient Http = new();
 
     public static void MapBetas(this WebApplication app, HubContent hub) {
         var branches = new List<Branch>();
@@ -36,11 +35,7 @@ public static class Betas {
 
         // The caller's subject and lowercased name, as the account stand-in knows the bearer token; null when it does not.
         async Task<(string Subject, string Name)?> CallerAsync(HttpRequest r) {
-            using var ask = new HttpRequestMessage(HttpMethod.Get, Base(r) + "/auth/protocol/openid-connect/userinfo");
-            ask.Headers.TryAddWithoutValidation("Authorization", r.Headers.Authorization.ToString());
-            using var answer = await Http.SendAsync(ask, r.HttpContext.RequestAborted);
-            if (!answer.IsSuccessStatusCode) return null;
-            var claims = JsonNode.Parse(await answer.Content.ReadAsStringAsync())!;
+            if (await Accounts.ClaimsAsync(r) is not { } claims) return null;
             return ((string)claims["sub"]!, ((string?)claims["name"] ?? "").ToLowerInvariant());
         }
         bool Granted(string subject, Branch branch) => grants.TryGetValue(subject, out var mine) && mine.ContainsKey(branch);

@@ -33,7 +33,6 @@ public static class Social {
     sealed record Invite(string Id, User From, User To, string GameId, JsonNode? Join, DateTimeOffset CreatedAt, DateTimeOffset ExpiresAt);
 
     const string Prefix = "/social/";
-    static readonly HttpClient Http = new();
 
     public static void MapSocial(this WebApplication app) {
         var gate = new object();
@@ -57,11 +56,7 @@ public static class Social {
 
         // The caller, known from the account service; the first call makes them known here with a friend code.
         async Task<User?> CallerAsync(HttpRequest r) {
-            using var ask = new HttpRequestMessage(HttpMethod.Get, $"{r.Scheme}://{r.Host}/auth/protocol/openid-connect/userinfo");
-            ask.Headers.TryAddWithoutValidation("Authorization", r.Headers.Authorization.ToString());
-            using var answer = await Http.SendAsync(ask, r.HttpContext.RequestAborted);
-            if (!answer.IsSuccessStatusCode) return null;
-            var claims = JsonNode.Parse(await answer.Content.ReadAsStringAsync())!;
+            if (await Accounts.ClaimsAsync(r) is not { } claims) return null;
             string id = claims["sub"]!.GetValue<string>(), name = claims["name"]?.GetValue<string>() ?? id;
             lock (gate) {
                 if (!users.TryGetValue(id, out var user)) {
