@@ -5,23 +5,12 @@ using Xunit;
 namespace Evnomex.Tests.Hub;
 
 /// <summary>Account sign-in against the stand-in's account service; the test plays the browser.</summary>
-public sealed class AccountsTests(StandInHub server) : IClassFixture<StandInHub>, IDisposable
+public sealed class AccountsTests(StandInHub server) : IClassFixture<StandInHub>
 {
     private readonly string appId = "evnomex-test-" + Guid.NewGuid().ToString("N");
-    private string? dataRoot;
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
-    private HubServices Hub()
-    {
-        var hub = new HubServices(server.Config(appId));
-        dataRoot = hub.DataRoot;
-        return hub;
-    }
-
-    public void Dispose()
-    {
-        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
-    }
+    private HubServices Hub() => server.Hub(server.Config(appId));
 
     /// <summary>Starts a sign-in and answers the authorize page as the user would, following its redirect to the loopback.</summary>
     private async Task<Identity> SignInAsync(HubServices hub, string answer, bool createAccount = false, string? provider = null)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -19,6 +20,7 @@ public sealed class StandInHub : IAsyncDisposable
     private readonly WebApplication app = HubServer.HubServerApp.Start("http://127.0.0.1:0", Folder);
     public string Url => app.Urls.First();
     public HttpClient Http { get; } = new();
+    private readonly ConcurrentBag<string> dataRoots = [];
 
     static StandInHub()
     {
@@ -47,29 +49,27 @@ public sealed class StandInHub : IAsyncDisposable
         return config;
     }
 
+    /// <summary>A hub on config whose data folder is deleted when this server stops.</summary>
+    public HubServices Hub(HubConfig config)
+    {
+        var hub = new HubServices(config);
+        dataRoots.Add(hub.DataRoot);
+        return hub;
+    }
+
     public async ValueTask DisposeAsync()
     {
+        foreach (var dataRoot in dataRoots.Where(Directory.Exists)) Directory.Delete(dataRoot, true);
         Http.Dispose();
         await app.DisposeAsync();
     }
 }
 
-public sealed class HubServicesTests(StandInHub server) : IClassFixture<StandInHub>, IDisposable
+public sealed class HubServicesTests(StandInHub server) : IClassFixture<StandInHub>
 {
     private readonly string appId = "evnomex-test-" + Guid.NewGuid().ToString("N");
-    private string? dataRoot;
-    private HubServices Hub(string? catalog = null)
-    {
-        var hub = new HubServices(server.Config(appId, catalog));
-        dataRoot = hub.DataRoot;
-        return hub;
-    }
+    private HubServices Hub(string? catalog = null) => server.Hub(server.Config(appId, catalog));
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
-
-    public void Dispose()
-    {
-        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
-    }
 
     [Fact]
     public async Task CatalogRefreshIsCachedForTheNextStart()

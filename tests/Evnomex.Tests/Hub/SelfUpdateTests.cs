@@ -6,10 +6,9 @@ using Xunit;
 
 namespace Evnomex.Tests.Hub;
 
-public sealed class SelfUpdateTests(StandInHub server) : IClassFixture<StandInHub>, IDisposable
+public sealed class SelfUpdateTests(StandInHub server) : IClassFixture<StandInHub>
 {
     private readonly string appId = "evnomex-test-" + Guid.NewGuid().ToString("N");
-    private string? dataRoot;
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
     /// <summary>hub.dev.json's update, crash and bug report endpoints moved to this server.</summary>
@@ -27,14 +26,7 @@ public sealed class SelfUpdateTests(StandInHub server) : IClassFixture<StandInHu
     {
         var config = Config(server, appId);
         change?.Invoke(config);
-        var hub = new HubServices(config);
-        dataRoot = hub.DataRoot;
-        return hub;
-    }
-
-    public void Dispose()
-    {
-        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
+        return server.Hub(config);
     }
 
     private sealed class Recorded : IProgress<TransferProgress>

@@ -20,22 +20,15 @@ using Xunit;
 namespace Evnomex.Tests.ViewModels;
 
 /// <summary>The shell's news pop-up, launcher update and bug report against the stand-in.</summary>
-public sealed class ShellReportsTests(StandInHub server) : IClassFixture<StandInHub>, IDisposable
+public sealed class ShellReportsTests(StandInHub server) : IClassFixture<StandInHub>
 {
     private readonly string appId = "evnomex-test-" + Guid.NewGuid().ToString("N");
-    private string? dataRoot;
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
-
-    public void Dispose()
-    {
-        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
-    }
 
     /// <summary>A started shell of a guest who answered the crash question, so nothing covers the library.</summary>
     private async Task<ShellViewModel> StartAsync(Action<HubSettings>? settings = null)
     {
-        var hub = new HubServices(SelfUpdateTests.Config(server, appId));
-        dataRoot = hub.DataRoot;
+        var hub = server.Hub(SelfUpdateTests.Config(server, appId));
         hub.Settings.Account = "guest";
         hub.Settings.CrashReports = false;
         settings?.Invoke(hub.Settings);
