@@ -76,7 +76,8 @@ public static class SelfUpdate
         while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
         echo "$(date -u) updating $app from $staged"
         rm -rf "$old"
-        if mv "$app" "$old" && mkdir -p "$app" && cp -R "$staged/." "$app/"; then rm -rf "$old" "$staged" "$staged.sha256"
+        if ! mv "$app" "$old"; then echo "update failed, the old build stays"
+        elif mkdir -p "$app" && cp -R "$staged/." "$app/"; then rm -rf "$old" "$staged" "$staged.sha256"
         else echo "update failed, the old build stays"; rm -rf "$app"; mv "$old" "$app"; fi
         nohup "$@" >/dev/null 2>&1 &
         """;
@@ -86,8 +87,9 @@ public static class SelfUpdate
         Wait-Process -Id $launcher -ErrorAction SilentlyContinue
         "$((Get-Date).ToUniversalTime()) updating $app from $staged" | Add-Content $log
         Remove-Item $old -Recurse -Force -ErrorAction SilentlyContinue
-        try { Move-Item $app $old -ErrorAction Stop; Copy-Item $staged $app -Recurse -ErrorAction Stop; Remove-Item $old, $staged, "$staged.sha256" -Recurse -Force }
-        catch { "update failed, the old build stays: $_" | Add-Content $log; Remove-Item $app -Recurse -Force -ErrorAction SilentlyContinue; Move-Item $old $app }
+        $moved = $false
+        try { Move-Item $app $old -ErrorAction Stop; $moved = $true; Copy-Item $staged $app -Recurse -ErrorAction Stop; Remove-Item $old, $staged, "$staged.sha256" -Recurse -Force }
+        catch { "update failed, the old build stays: $_" | Add-Content $log; if ($moved) { Remove-Item $app -Recurse -Force -ErrorAction SilentlyContinue; Move-Item $old $app } }
         if ($restart.Count -gt 1) { Start-Process $restart[0] -ArgumentList $restart[1..($restart.Count - 1)] } else { Start-Process $restart[0] }
         """;
 
