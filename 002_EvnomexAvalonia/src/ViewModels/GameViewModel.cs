@@ -1469,10 +1469,10 @@ public sealed class GameViewModel : Observable
             Hosts.Add(new HostChoice(install, label + "  ·  " + install.Root));
         }
 
-        // Prefers the remembered flavour at the remembered root, else the first detected host.
+        // Prefers the remembered flavour (any, if none) at the remembered root, else the first detected host.
         // Assigning through the property persists it.
         SelectedHost = Hosts.FirstOrDefault(h =>
-                           h.Install.FlavourId == hub.Settings.For(Id).HostFlavour
+                           h.Install.FlavourId == (hub.Settings.For(Id).HostFlavour ?? h.Install.FlavourId)
                            && SamePath(h.Install.Root, remembered))
                        ?? Hosts.FirstOrDefault();
         Raise(nameof(HasHosts), nameof(HasSeveralHosts), nameof(HostName));

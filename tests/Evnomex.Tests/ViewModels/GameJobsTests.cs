@@ -192,4 +192,23 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         await Until(addon, () => addon.State == GameState.NotInstalled);
         Assert.False(Directory.Exists(Path.Combine(host, "addons", "tales-of-the-watch")));
     }
+
+    [AvaloniaFact]
+    public async Task AHostFolderPickedBesideTheLaunchersLanternKeepStaysSelectedAfterARestart()
+    {
+        string launchers = hub.Layout("lantern-keep").Current, picked = Path.Combine(hub.DataRoot, "picked keep");
+        foreach (var root in new[] { launchers, picked })
+        {
+            Directory.CreateDirectory(Path.Combine(root, "data"));
+            File.WriteAllText(Path.Combine(root, "data", "keep.txt"), "keep");
+        }
+        shell = new ShellViewModel(hub, "1.0.0") { FolderPicker = () => Task.FromResult<string?>(picked) };
+        await shell.InitializeAsync();
+        shell.Games.First(g => g.Id == "lantern-keep-tales").PickHostFolder.Execute(null);
+        shell.Shutdown();
+        shell = new ShellViewModel(new HubServices(hub.Config), "1.0.0");
+        await shell.InitializeAsync();
+        await shell.ContentRefresh;
+        Assert.Equal(picked, shell.Games.First(g => g.Id == "lantern-keep-tales").SelectedHost?.Install.Root);
+    }
 }
