@@ -218,7 +218,11 @@ public static class LaunchSession
         if (invite is not null) start.Environment["EVNOMEX_INVITE"] = JsonSerializer.Serialize(invite, Json.Options);
         foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
 
-        var process = Process.Start(start) ?? throw new InvalidOperationException("could not start " + executable);
+        // A pending update is confirmed once its build has started, and rolled back when it cannot start.
+        Process process;
+        try { process = Process.Start(start) ?? throw new InvalidOperationException("could not start " + executable); }
+        catch { hub.Installer.Rollback(layout); throw; }
+        hub.Installer.Confirm(layout);
         hub.Settings.For(game.Id).LastPlayed = DateTimeOffset.UtcNow;
         hub.SaveSettings();
         running.Processes.Root = process.Id;

@@ -149,4 +149,30 @@ public sealed class PlayTests(StandInHub server) : IClassFixture<StandInHub>, ID
         Assert.Equal(game, shell.BugDraft!.Game);
         Assert.NotNull(shell.BugDraft.Editor);
     }
+
+    [Fact]
+    public async Task AnUpdateIsRolledBackWhenItsBuildCannotStartAndConfirmedOnceItStarts()
+    {
+        var cancel = TestContext.Current.CancellationToken;
+        var layout = hub.Layout("lantern-keep");
+        async Task Update(string version)
+        {
+            await server.Http.PostAsync($"{server.Url}/dev/games/lantern-keep/publish/{version}", null, cancel);
+            var release = await hub.LoadGameReleaseAsync(await hub.FreshGameAsync("lantern-keep", cancel), "stable", cancel);
+            await hub.Installer.InstallAsync(layout, release.ReleaseUrl, release.Manifest, hub.Platform, cancel: cancel);
+        }
+        await Update("1.0.0");
+        await Update("1.1.0");
+        var game = await hub.CurrentGameAsync("lantern-keep", cancel);
+
+        File.Delete(Path.Combine(layout.Current, "game.sh"));
+        await Assert.ThrowsAsync<System.ComponentModel.Win32Exception>(() => LaunchSession.StartAsync(hub, game, null, null, null, null));
+        Assert.Equal("1.0.0", layout.LoadState()!.Version);
+        Assert.False(layout.LoadState()!.PendingConfirm);
+
+        await Update("1.1.0");
+        await LaunchSession.StartAsync(hub, game, null, null, null, null);
+        Assert.False(Directory.Exists(layout.Previous));
+        Assert.False(layout.LoadState()!.PendingConfirm);
+    }
 }
