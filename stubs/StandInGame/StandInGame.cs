@@ -8,7 +8,7 @@ using System.Text.Json;
 
 var name = args.FirstOrDefault() ?? "Stand-in game";
 Console.WriteLine($"{name} is running; close it to quit, or type overlay [panel], screenshot or quit.");
-foreach (var variable in new[] { "EVNOMEX_GAME", "EVNOMEX_AUTH", "EVNOMEX_REALM", "EVNOMEX_INVITE" })
+foreach (var variable in new[] { "EVNOMEX_GAME", "EVNOMEX_AUTH", "EVNOMEX_REALM", "EVNOMEX_INVITE", "STEAM_COMPAT_DATA_PATH" })
     if (Environment.GetEnvironmentVariable(variable) is { } value) Console.WriteLine($"{variable}={value}");
 if (Environment.GetEnvironmentVariable("EVNOMEX_TOKEN") is not null) Console.WriteLine("EVNOMEX_TOKEN is set");
 
