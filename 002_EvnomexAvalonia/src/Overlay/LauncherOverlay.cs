@@ -69,7 +69,8 @@ public sealed class LauncherOverlay : IDisposable
     private async Task SendInviteAsync(int root, string game, JoinInfo join, Friend friend)
     {
         var activity = new Evnomex.Social.Activity { Game = game, Title = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteTitle", new object[]{game}), Summary = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSummary", new object[]{await shell.Hub.IdentityNameAsync()}), Join = join };
-        await shell.Hub.SendActivityAsync(friend.Id, activity, new Invitation { Join = join });
+        try { await shell.Hub.SendActivityAsync(friend.Id, activity, new Invitation { Join = join }); }
+        catch (Exception ex) when (ex is SocialException or HttpRequestException or TaskCanceledException) { shell.Toast(FriendsViewModel.Describe(ex)); return; }
         if (shell.Hub.RunningGames.TryGetValue(root, out var session)) session.RecordInvites([friend.Id]);
         shell.Toast(Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSent", new object[]{friend.DisplayName}));
     }

@@ -27,6 +27,16 @@ public sealed class LauncherOverlayTests(StandInHub server) : IClassFixture<Stan
 
     private LauncherOverlay Overlay() => new(shell = new ShellViewModel(hub, "1.0.0"), desktop);
 
+    private static readonly OverlayOpenRequest Invite = new("invite", "f1", new JoinInfo { Kind = "party", Id = "party-1" });
+
+    /// <summary>Lantern Keep running as this test's process, as the game bridge knows it.</summary>
+    private RunningGame Playing()
+    {
+        var running = new RunningGame { Game = "lantern-keep" };
+        running.Processes.Root = Game;
+        return hub.Running[Game] = running;
+    }
+
     private void Press()
     {
         desktop.Pressed!();
@@ -55,19 +65,30 @@ public sealed class LauncherOverlayTests(StandInHub server) : IClassFixture<Stan
     public async Task TheGameOpensItOnAPanelButAnotherProcessOrGameIsRefused()
     {
         using var overlay = Overlay();
-        var running = new RunningGame { Game = "lantern-keep" };
-        running.Processes.Root = Game;
-        hub.Running[Game] = running;
-        var request = new OverlayOpenRequest("invite", "f1", new JoinInfo { Kind = "party", Id = "party-1" });
+        var running = Playing();
 
-        Assert.Equal("game_not_launched", (await hub.OpenOverlay!("lantern-keep", Game, 1, request)).Reason);
-        Assert.Equal("game_not_launched", (await hub.OpenOverlay!("skyreach-online", Game, Game, request)).Reason);
+        Assert.Equal("game_not_launched", (await hub.OpenOverlay!("lantern-keep", Game, 1, Invite)).Reason);
+        Assert.Equal("game_not_launched", (await hub.OpenOverlay!("skyreach-online", Game, Game, Invite)).Reason);
         Assert.False(overlay.Model.IsOpen);
-        Assert.Null((await hub.OpenOverlay!("lantern-keep", Game, Game, request)).Reason);
+        Assert.Null((await hub.OpenOverlay!("lantern-keep", Game, Game, Invite)).Reason);
         Assert.True(overlay.Model.IsOpen);
         Assert.Equal(OverlayPanel.InviteFriend, overlay.Model.Panel);
         Assert.True(running.Handshake.Events.Queue.Reader.TryRead(out var opened));
         Assert.Contains("overlay.opened", opened);
+    }
+
+    [AvaloniaFact]
+    public async Task ARefusedInviteIsShownOnTheOverlayAndTheLauncherGoesOn()
+    {
+        using var overlay = Overlay();
+        Playing();
+        shell!.Friends.Online.Add(new FriendItem(shell.Friends, new Friend("f1", "Ada", "Ada#1234", null, Presence.Online)));
+        await hub.OpenOverlay!("lantern-keep", Game, Game, Invite);
+        // This launcher is not signed in, so the social service refuses the invite.
+        Assert.Single(overlay.Model.People).Act.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Avalonia.Localization.Localizer.Current["social.service_unavailable"], overlay.Model.Status);
+        Assert.True(overlay.Model.IsOpen);
     }
 
     [AvaloniaFact]
