@@ -14,9 +14,12 @@ public static class Social {
         public string Name = name, Status = "online";
         public string[] Linked = [];
         public DateTimeOffset Seen, Updated = DateTimeOffset.UtcNow;
+        public bool Polling;
         public Privacy Privacy = new();
         public readonly Dictionary<string, DateTimeOffset> Friends = [];
         public readonly HashSet<string> Blocked = [];
+        // The activity last sent to each recipient (by id), and until when it lasts.
+        public readonly Dictionary<string, (JsonNode? Activity, DateTimeOffset Until)> Activities = [];
         public long Version;
         public TaskCompletionSource Change = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public object Summary => new { id = Id, displayName = Name, friendCode = Code, avatarUrl = (string?)null };
@@ -48,11 +51,25 @@ public static class Social {
         }
         bool Blocks(User a, User b) => a.Blocked.Contains(b.Id) || b.Blocked.Contains(a.Id);
         IEnumerable<User> FriendsOf(User user) => user.Friends.Keys.Select(id => users[id]);
-        // What others see: nothing of an invisible user or one who hides presence; online while the launcher keeps asking.
-        object Presence(User u) {
+        // What others see: nothing of an invisible user or one who hides presence; online while the launcher keeps asking,
+        // in game with the activity they sent the viewer while it lasts, unless they hide what they play.
+        object Presence(User u, User viewer) {
             var shown = u.Status != "invisible" && u.Privacy.ShowPresence;
-            return new { status = shown && Now() - u.Seen < TimeSpan.FromMinutes(2) ? u.Status : "offline", updatedAt = u.Updated, lastSeenAt = shown ? u.Seen : (DateTimeOffset?)null };
+            var online = shown && Now() - u.Seen < TimeSpan.FromMinutes(2);
+            var activity = online && u.Privacy.ShowActivity && u.Activities.TryGetValue(viewer.Id, out var sent) && sent.Until > Now() ? sent.Activity : null;
+            return new { status = !online ? "offline" : activity is not null && u.Status == "online" ? "inGame" : u.Status, activity, updatedAt = u.Updated, lastSeenAt = shown ? u.Seen : (DateTimeOffset?)null };
         }
+        // A user whose launcher stopped asking goes offline, their activities end, and their friends hear of it.
+        _ = Task.Run(async () => {
+            using var tick = new PeriodicTimer(TimeSpan.FromSeconds(10));
+            while (await tick.WaitForNextTickAsync(app.Lifetime.ApplicationStopping))
+                lock (gate)
+                    foreach (var user in users.Values.Where(u => u.Polling && Now() - u.Seen >= TimeSpan.FromMinutes(2))) {
+                        (user.Polling, user.Updated) = (false, Now());
+                        user.Activities.Clear();
+                        Bump([user, .. FriendsOf(user)]);
+                    }
+        });
 
         // The caller, known from the account service; the first call makes them known here with a friend code.
         async Task<User?> CallerAsync(HttpRequest r) {
@@ -67,7 +84,7 @@ public static class Social {
                 }
                 user.Name = name;
                 user.Linked = claims["linked"]?.AsArray().Select(p => p!.GetValue<string>()).ToArray() ?? [];
-                user.Seen = Now();
+                (user.Seen, user.Polling) = (Now(), true);
                 return user;
             }
         }
@@ -82,8 +99,12 @@ public static class Social {
                 }
             });
 
-        On("GET", "me", (me, _, _) => Results.Json(new { user = me.Summary, status = me.Status }));
-        On("GET", "friends", (me, _, _) => Results.Json(FriendsOf(me).Select(f => new { user = f.Summary, since = me.Friends[f.Id], presence = Presence(f) })));
+        // The launcher reads the profile as it starts, and starts online.
+        On("GET", "me", (me, _, _) => {
+            if (me.Status != "online") SetStatus(me, "online");
+            return Results.Json(new { user = me.Summary, status = me.Status });
+        });
+        On("GET", "friends", (me, _, _) => Results.Json(FriendsOf(me).Select(f => new { user = f.Summary, since = me.Friends[f.Id], presence = Presence(f, me) })));
         On("GET", "requests", (me, _, _) => Results.Json(requests.Where(q => q.From == me || q.To == me)
             .Select(q => new { id = q.Id, from = q.From.Summary, to = q.To.Summary, createdAt = q.CreatedAt, expiresAt = q.ExpiresAt })));
 
@@ -146,12 +167,13 @@ public static class Social {
                 kind = invite.Join?["kind"]?.GetValue<string>() ?? "", realm = invite.Join?["realm"]?.GetValue<string>(),
                 target = invite.Join?["id"]?.GetValue<string>() ?? "", from = invite.From.Name });
         });
-        // An activity sent to a friend invites them to the session it names.
+        // An activity sent to a friend invites them to the session it names, and shows the sender in game to them while the invite lasts.
         On("POST", "users/{id}/activity", (me, r, body) => {
             if (users.GetValueOrDefault((string)r.RouteValues["id"]!) is not { } to || !me.Friends.ContainsKey(to.Id)) return No("not_found", 404);
             if (to.Privacy.Invites == "nobody") return No("invites_closed", 403, new { name = to.Name });
             invites.Add(new Invite(Guid.NewGuid().ToString("N"), me, to, body?["activity"]?["game"]?.GetValue<string>() ?? "",
                 body?["invitation"]?["join"]?.DeepClone(), Now(), Now().AddHours(1)));
+            me.Activities[to.Id] = (body?["activity"]?.DeepClone(), invites[^1].ExpiresAt);
             Bump(to);
             return Results.Ok();
         });
@@ -159,10 +181,13 @@ public static class Social {
         On("PUT", "status", (me, _, body) => {
             var status = body?["status"]?.GetValue<string>();
             if (status is not ("online" or "away" or "invisible")) return No("bad_request", 400);
-            (me.Status, me.Updated) = (status, Now());
-            Bump([me, .. FriendsOf(me)]);
+            SetStatus(me, status);
             return Results.Ok();
         });
+        void SetStatus(User me, string status) {
+            (me.Status, me.Updated) = (status, Now());
+            Bump([me, .. FriendsOf(me)]);
+        }
         On("GET", "privacy", (me, _, _) => Results.Json(me.Privacy));
         On("PUT", "privacy", (me, _, body) => {
             var privacy = System.Text.Json.JsonSerializer.Deserialize<Privacy>(body, System.Text.Json.JsonSerializerOptions.Web);
