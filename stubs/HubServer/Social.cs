@@ -99,9 +99,10 @@ public static class Social {
                 }
             });
 
-        // The launcher reads the profile as it starts, and starts online.
+        // The launcher reads the profile as it starts: a session starts online, with no activity yet.
         On("GET", "me", (me, _, _) => {
-            if (me.Status != "online") SetStatus(me, "online");
+            me.Activities.Clear();
+            SetStatus(me, "online");
             return Results.Json(new { user = me.Summary, status = me.Status });
         });
         On("GET", "friends", (me, _, _) => Results.Json(FriendsOf(me).Select(f => new { user = f.Summary, since = me.Friends[f.Id], presence = Presence(f, me) })));
