@@ -41,7 +41,7 @@ public static class HubServerApp {
         app.MapGet("/images/{name}", (string name) => Send(hub.Image(name), "image/png"));
         app.MapAccounts();
         app.MapBetas(hub);
-        app.MapSocial();
+        app.MapSocial(hub);
         app.MapTools(hub);
         app.MapLauncherUpdates(hub);
         app.MapReports();

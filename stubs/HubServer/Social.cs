@@ -37,7 +37,7 @@ public static class Social {
 
     const string Prefix = "/social/";
 
-    public static void MapSocial(this WebApplication app) {
+    public static void MapSocial(this WebApplication app, HubContent hub) {
         var gate = new object();
         var users = new Dictionary<string, User>();
         var requests = new List<Request>();
@@ -174,7 +174,9 @@ public static class Social {
             if (to.Privacy.Invites == "nobody") return No("invites_closed", 403, new { name = to.Name });
             invites.Add(new Invite(Guid.NewGuid().ToString("N"), me, to, body?["activity"]?["game"]?.GetValue<string>() ?? "",
                 body?["invitation"]?["join"]?.DeepClone(), Now(), Now().AddHours(1)));
-            me.Activities[to.Id] = (body?["activity"]?.DeepClone(), invites[^1].ExpiresAt);
+            // The recipient sees the sender playing the game by its catalog name, with the session to join.
+            me.Activities[to.Id] = (new JsonObject { ["game"] = invites[^1].GameId, ["title"] = hub.GameName(invites[^1].GameId),
+                ["join"] = body?["activity"]?["join"]?.DeepClone() }, invites[^1].ExpiresAt);
             Bump(to);
             return Results.Ok();
         });
