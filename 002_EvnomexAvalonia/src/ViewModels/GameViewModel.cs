@@ -249,14 +249,15 @@ public sealed class GameViewModel : Observable
         set
         {
             // Picking a build persists it as the preferred platform, which InstallPlatform then
-            // reads back through hub.PlatformFor.
+            // reads back through hub.PlatformFor. RefreshState refills BuildChoices, so it runs once
+            // the ComboBox has finished writing its selection.
             if (value is null || selectedBuild == value || !CanSelectBuild)
                 return;
             selectedBuild = value;
             hub.Settings.For(Id).PreferredPlatform = value.Platform;
             hub.SaveSettings();
             Raise(nameof(SelectedBuild), nameof(InstallPlatform), nameof(UsesProton), nameof(DockInfoText), nameof(DownloadSizeText));
-            RefreshState();
+            Dispatcher.UIThread.Post(RefreshState);
         }
     }
 
