@@ -1210,7 +1210,7 @@ public sealed class GameViewModel : Observable
         {
             var targets = new List<MoveTarget>();
             // Built fresh on each read, with new commands, so the current library flag reflects
-            // hub.LibraryOf each time MoveTargets is raised.
+            // hub.LibraryOf each time the "Move to" menu opens.
             targets.AddRange(hub.Libraries.Select(l => new MoveTarget(
                 l,
                 hub.LibraryOf(Id) is { } current && HubServices.SamePath(current, l),
