@@ -31,7 +31,7 @@ public static class SteamArtwork
         CancellationToken cancel = default)
     {
         // Any failure listed below is logged and gives null, so one missing image leaves only its
-        // slot empty.
+        // slot empty; the caller's own cancel ends the whole set.
         async Task<Bitmap?> Fetch(string? url)
         {
             if (url is null) return null;
@@ -42,7 +42,7 @@ public static class SteamArtwork
                 return new(new MemoryStream(await hub.CachedImageAsync(url, ArtMaxAge, cancel)));
             }
             catch (Exception e) when (e is HttpRequestException or InvalidDataException or IOException
-                or TaskCanceledException or ArgumentException or NullReferenceException)
+                or TaskCanceledException or ArgumentException or NullReferenceException && !cancel.IsCancellationRequested)
             {
                 hub.Log.Warn($"steam art {game.Id}: {e.Message}");
                 return null;

@@ -860,6 +860,7 @@ public sealed class GameViewModel : Observable
             _ = Task.Run(async () =>
             {
                 await process.WaitForExitAsync();
+                process.Dispose();
                 RunningProcessId = null;
                 if (relay?.ReplyId is { } exited)
                     PlayRelay.Report(hub.DataRoot, exited, PlayStatus.Exited);

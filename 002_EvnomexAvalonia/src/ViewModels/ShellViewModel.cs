@@ -1163,6 +1163,8 @@ public sealed partial class ShellViewModel : Observable
             if (announce || result.Changed && result.SteamRunning) Toast(SteamStatus);
             return true;
         }
+        // Shutdown's cancel ends the sync before anything is written.
+        catch (OperationCanceledException) { return false; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
         {
             hub.Log.Error("steam: sync", ex);
@@ -1779,7 +1781,8 @@ public sealed partial class ShellViewModel : Observable
             pendingUpdate = await SelfUpdate.StageAsync(hub, manifest, hub.Settings.UpdateChannel, source, progress, life.Token);
             UpdateState = HubUpdateState.Ready;
         }
-        catch (OperationCanceledException) { }
+        // Only shutdown's cancel is quiet; an HTTP timeout is a failed check.
+        catch (OperationCanceledException) when (life.IsCancellationRequested) { }
         catch (Exception ex)
         {
             hub.Log.Warn("hub update: " + ex.Message);

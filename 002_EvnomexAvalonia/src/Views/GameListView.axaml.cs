@@ -27,6 +27,8 @@ public partial class GameListView : UserControl
     GameViewModel? pressed;
     Point start;
     bool dragging;
+    // True while a released row still slides to its place; no new drag begins until it has landed.
+    bool settling;
 
     // The dragged game's original index, the index it would land on, and the range it may land in.
     int from, to, low, high;
@@ -78,7 +80,7 @@ public partial class GameListView : UserControl
         if (!dragging)
         {
             // Only vertical travel counts; sideways jitter stays a click.
-            if (Math.Abs(here.Y - start.Y) < DragThreshold) return;
+            if (settling || Math.Abs(here.Y - start.Y) < DragThreshold) return;
             Begin(shell, e);
         }
 
@@ -188,10 +190,11 @@ public partial class GameListView : UserControl
 
         // Reset and commit after the animation so the move does not tear down rows mid-slide.
         var snapshot = containers;
-        // The snapshot and the 20 ms margin past Slide let the slide finish, even if a new drag
-        // replaces the arrays first.
+        // The snapshot and the 20 ms margin past Slide let the slide finish; a new drag waits for it.
+        settling = true;
         DispatcherTimer.RunOnce(() =>
         {
+            settling = false;
             foreach (var row in snapshot)
                 if (row is not null)
                 {

@@ -214,8 +214,9 @@ public static class AccentScope
     public static void Apply(Control control, GameViewModel? game)
     {
         var accent = game?.Accent;
-        // With no game or an empty accent, the control keeps the accent it already inherits.
-        if (string.IsNullOrEmpty(accent)) return;
+        // With no game or an empty accent, the control drops an earlier game's accent and takes the
+        // one it inherits.
+        if (string.IsNullOrEmpty(accent)) { control.Resources.Clear(); return; }
         HubTheme.ApplyAccent(control.Resources, game!.Accent!, game.AccentText);
     }
 }

@@ -113,6 +113,14 @@ public sealed class GameJobsTests(StandInHub server) : IClassFixture<StandInHub>
         var running = game.RepairText;
         await Until(game, () => game.State == GameState.Ready && game.RepairText != running);
         Assert.NotEqual("changed", File.ReadAllText(Installed.File("data/keep.txt")));
+
+        // A repair paused and then cancelled ends with no result.
+        game.Repair.Execute(null);
+        game.PauseResume.Execute(null);
+        await Until(game, () => game.State == GameState.Paused);
+        game.CancelJob.Execute(null);
+        await Until(game, () => game.RepairText == "");
+        Assert.Equal(GameState.Ready, game.State);
     }
 
     [AvaloniaFact]

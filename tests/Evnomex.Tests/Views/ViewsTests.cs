@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
+using Evnomex.Avalonia.Theming;
 using Evnomex.Avalonia.ViewModels;
 using Evnomex.Avalonia.Views;
 using Evnomex.Hub;
@@ -38,9 +39,19 @@ public sealed class ViewsTests(StandInHub server) : IClassFixture<StandInHub>
             Assert.Contains(shell.HubName, Texts(Show(window, new ShellView(false), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new GameListView(), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new LibraryView(), new LibraryPage(shell))));
-            Assert.Contains(game.PrimaryLabel, Texts(Show(window, new GamePageView(), game)));
+            var page = Show(window, new GamePageView(), game);
+            Assert.Contains(game.PrimaryLabel, Texts(page));
+            // A game with no accent of its own takes the inherited one, not the last game's.
+            Assert.True(page.Resources.ContainsKey("Lk.AccentBrush"));
+            page.DataContext = shell.Games.First(g => g.Id == "lantern-keep-tales");
+            Assert.False(page.Resources.ContainsKey("Lk.AccentBrush"));
             Assert.Contains(game.Name, Texts(Show(window, new GameSettingsView(), game)));
-            Show(window, new ToolsView(), shell.Tools);
+            var tools = Show(window, new ToolsView(), shell.Tools);
+            // On a narrow page the details pane is the raised surface of the program's theme.
+            ThemeManager.Initialize(HubTheme.Load(new Uri("avares://Evnomex.Avalonia/Assets/Theme.json")), "dark");
+            tools.Width = 1000;
+            window.UpdateLayout();
+            Assert.Same(tools.FindResource("Lk.SurfaceRaisedBrush"), tools.FindControl<Border>("Pane")!.Background);
             Show(window, new DownloadsView(), shell.Downloads);
             Show(window, new SettingsView(), new SettingsPage(shell));
             Show(window, new SignInView(), shell);
