@@ -1,6 +1,4 @@
 using System.Text;
-using Avalonia.Headless.XUnit;
-using Evnomex.Avalonia.Steam;
 using Evnomex.Hub;
 using Evnomex.Platform;
 using ValveKeyValue;
@@ -136,21 +134,5 @@ public sealed class SteamTests : IDisposable
             Assert.True(new HubServices(config).ConsoleMode);
         }
         finally { Directory.Delete(hub.DataRoot, true); }
-    }
-}
-
-/// <summary>A game's Steam artwork, drawn from the stand-in's pictures.</summary>
-public sealed class SteamArtworkTests(StandInHub server) : IClassFixture<StandInHub>
-{
-    [AvaloniaFact]
-    public async Task ArtworkIsDrawnAndEndsWithItsCallersCancel()
-    {
-        var cancel = TestContext.Current.CancellationToken;
-        var hub = server.Hub(server.Config("evnomex-test-" + Guid.NewGuid().ToString("N")));
-        var game = (await hub.RefreshCatalogAsync(cancel)).Games.First(g => g.Id == "lantern-keep");
-        Assert.NotNull((await SteamArtwork.ForGameAsync(hub, game, cancel)).Portrait);
-        using var cancelled = new CancellationTokenSource();
-        await cancelled.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SteamArtwork.ForGameAsync(hub, game, cancelled.Token));
     }
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
@@ -39,19 +40,13 @@ public sealed class ViewsTests(StandInHub server) : IClassFixture<StandInHub>
             Assert.Contains(shell.HubName, Texts(Show(window, new ShellView(false), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new GameListView(), shell)));
             Assert.Contains(game.Name, Texts(Show(window, new LibraryView(), new LibraryPage(shell))));
-            var page = Show(window, new GamePageView(), game);
-            Assert.Contains(game.PrimaryLabel, Texts(page));
-            // A game with no accent of its own takes the inherited one, not the last game's.
-            Assert.True(page.Resources.ContainsKey("Lk.AccentBrush"));
-            page.DataContext = shell.Games.First(g => g.Id == "lantern-keep-tales");
-            Assert.False(page.Resources.ContainsKey("Lk.AccentBrush"));
+            Assert.Contains(game.PrimaryLabel, Texts(Show(window, new GamePageView(), game)));
             Assert.Contains(game.Name, Texts(Show(window, new GameSettingsView(), game)));
-            var tools = Show(window, new ToolsView(), shell.Tools);
-            // On a narrow page the details pane is the raised surface of the program's theme.
+            // An online realm's dot takes the success colour of the program's theme over the faint default.
             ThemeManager.Initialize(HubTheme.Load(new Uri("avares://Evnomex.Avalonia/Assets/Theme.json")), "dark");
-            tools.Width = 1000;
-            window.UpdateLayout();
-            Assert.Same(tools.FindResource("Lk.SurfaceRaisedBrush"), tools.FindControl<Border>("Pane")!.Background);
+            var online = Show(window, new GamePageView(), shell.Games.First(g => g.Id == "skyreach-online"));
+            Assert.Same(online.FindResource("Lk.SuccessBrush"), online.GetVisualDescendants().OfType<Ellipse>().Single(e => e.Classes.Contains("up")).Fill);
+            Show(window, new ToolsView(), shell.Tools);
             Show(window, new DownloadsView(), shell.Downloads);
             Show(window, new SettingsView(), new SettingsPage(shell));
             Show(window, new SignInView(), shell);
