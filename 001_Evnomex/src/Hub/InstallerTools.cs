@@ -64,7 +64,7 @@ internal sealed class InstallerTools(HubServices hub, IToolRuntime runtime, IIns
             var executable = Path.Combine(stage.Root, file.File);
             // Download/verify are 90% of the bar; launch/detect are serialized and then jumps to 100.
             await hub.Downloader.DownloadArchiveAsync(new(tool.Manifest), file, executable,
-                new Meter(p => { progress?.Report(p.Fraction * 0.9); return; }), cancel);
+                new Meter(p => { progress?.Report(p.Fraction * 0.9); }), cancel);
             verified = new(executable, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Length is compared before hashing, so a staged file of the wrong size fails without
             // being read; the handle is opened with FileShare.Read so nothing can rewrite the
