@@ -57,7 +57,7 @@ public sealed class Win32OverlayDesktop : IOverlayDesktop
         shortcutThread = null;
     }
 
-    internal static uint Modifiers(OverlayShortcut s) => (s.Alt ? 1u : 0) | (s.Ctrl ? 2u : 0) | (s.Shift ? 4u : 0) | (s.Win ? 8u : 0);
+    internal static uint Modifiers(OverlayShortcut shortcut) => (shortcut.Alt ? 1u : 0) | (shortcut.Ctrl ? 2u : 0) | (shortcut.Shift ? 4u : 0) | (shortcut.Win ? 8u : 0);
 
     /// <summary>The virtual-key code of a shortcut's key (OverlayShortcut's names).</summary>
     internal static uint VirtualKey(string key) => key.Length == 1 ? key[0] : key[0] == 'F' && int.TryParse(key[1..], out var n) ? (uint)(0x6F + n) : key switch
