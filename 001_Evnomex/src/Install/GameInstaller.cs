@@ -449,9 +449,7 @@ public sealed partial class GameInstaller(Downloader downloader, ILog? log = nul
         // Paths compare case-sensitively only on Linux.
         var comparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         foreach (var other in roots.Where(other => !string.Equals(other.Root, layout.Root, comparison))) {
-            var state = other.LoadState();
-            var packs = state?.Packs.Values.AsEnumerable() ?? [];
-            foreach (var pack in packs)
+            foreach (var pack in other.LoadState()?.Packs.Values.AsEnumerable() ?? [])
                 if (PathsOverlap(target, pack.Target))
                     throw new InvalidOperationException(
                         "pack target " + target + " is already used by another installed build");
