@@ -64,9 +64,9 @@ public sealed class LibraryFolderViewModel : Observable
     {
         // During a move of this folder the summary shows progress instead. The index is
         // zero-based, so the first of three games reads 1 of 3.
-        if (shell.LibraryMove is (var mover, var i, var n) && IsMoving)
+        if (shell.LibraryMove is (var from, var index, var count) && IsMoving)
         {
-            Summary = Localizer.Current.Format("library.moving", i + 1, n);
+            Summary = Localizer.Current.Format("library.moving", index + 1, count);
             return;
         }
         var games = InstalledGames;
