@@ -152,7 +152,7 @@ public sealed class ToolsViewModel : Observable
 		set { Set(ref detailsOpen, value && Selected is not null); Raise(nameof(ShowDetails)); }
 	}
 
-	/// <summary>Only a settled catalog shows a list, so GET §8 is enforced by construction.</summary>
+	/// <summary>Only a settled catalog shows a list, so no list shows while loading or after a failure.</summary>
 	public bool ShowList => IsReady;
 
 	public bool ShowDetails => IsReady && Selected is not null;
@@ -201,7 +201,7 @@ public sealed class ToolsViewModel : Observable
 	/// uninstalling.</summary>
 	public Task RefreshOnVisitAsync() => all.Any(t => t.IsBusy) ? Task.CompletedTask : LoadAsync();
 
-	// §8 loading line; RF-7 post-ready reload is the concurrent, no-empty-state, no-toast case.
+	// A reload of a page that is already showing entries runs alongside them: no empty state, no toast.
 	public async Task LoadAsync()
 	{
 		// Set before the await, so a second visibility change during the first load does not start
@@ -216,7 +216,7 @@ public sealed class ToolsViewModel : Observable
 		var showing = State is LoadState.Ready or LoadState.Empty;
 		if (!showing)
 		{
-			// Cache first: a second visit paints at once instead of the §8 loading line, and
+			// Cache first: a second visit paints at once instead of the loading line, and
 			// the refresh below replaces it without flicker when the entries are unchanged.
 			var cached = service.LoadCached();
 			if (cached is { Count: > 0 })
