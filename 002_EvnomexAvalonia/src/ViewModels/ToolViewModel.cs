@@ -310,7 +310,7 @@ public sealed class ToolViewModel : Observable
 
     /// <summary>Above the buttons while the question is asked; the command area shows one or the other.</summary>
     public string UninstallQuestion => L.Format("tools.uninstallQuestion", Name)
-        + (status.UninstallCommand is { Length: > 0 } again ? "\n" + again : "");
+        + (status.UninstallCommand is { Length: > 0 } command ? "\n" + command : "");
 
     public bool ConfirmingUninstall
     {
