@@ -565,8 +565,7 @@ public sealed class GameViewModel : Observable
         if (!CanOpenInstallFolder) return;
         try
         {
-            var start = new ProcessStartInfo(InstallFolder) { UseShellExecute = true };
-            Process.Start(start)?.Dispose();
+            Process.Start(new ProcessStartInfo(InstallFolder) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception error)
         {
