@@ -141,7 +141,7 @@ public sealed class ToolsViewModel : Observable
 
 	public bool HasSelection => Selected is not null;
 
-	/// <summary>On phones the details open as a full-screen map over the list rather than beside
+	/// <summary>On phones the details open as a full-screen pane over the list rather than beside
 	/// it. There is nowhere to show two panes that narrow, so a tapped row would otherwise sit
 	/// behind the toolbar and look like nothing happened. False to close.</summary>
 	public bool DetailsOpen
