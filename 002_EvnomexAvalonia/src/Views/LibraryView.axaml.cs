@@ -51,7 +51,7 @@ public partial class LibraryView : UserControl
             Setters =
             {
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                 new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(1)")),
                 new Setter(Animatable.TransitionsProperty, new Transitions
                 {
