@@ -427,8 +427,7 @@ public partial class LibraryView : UserControl
 
     private static Control BuildPosterButton(Button button, INameScope scope)
     {
-        var root = new global::Avalonia.Controls.Presenters.ContentPresenter();
-        var contentPresenter = root;
+        var contentPresenter = new global::Avalonia.Controls.Presenters.ContentPresenter();
         {
             // This shows whatever the templated ContentControl holds as its Content. It
             // follows later changes to that property.
@@ -437,32 +436,28 @@ public partial class LibraryView : UserControl
                 new global::Avalonia.Data.TemplateBinding(global::Avalonia.Controls.ContentControl.ContentProperty));
         }
 
-        return root;
+        return contentPresenter;
     }
 
     private static Panel BuildChipsPanel()
     {
-        var root = new global::Avalonia.Controls.StackPanel();
-        var stackPanel = root;
+        var stackPanel = new global::Avalonia.Controls.StackPanel();
         {
-            global::Avalonia.StyledProperty<global::Avalonia.Layout.Orientation> targetProperty = global::Avalonia.Controls.StackPanel.OrientationProperty;
             // Template priority ranks below a local value, so a value set directly on the
             // panel still overrides this orientation.
-            stackPanel.SetValue(targetProperty, global::Avalonia.Layout.Orientation.Horizontal, global::Avalonia.Data.BindingPriority.Template);
+            stackPanel.SetValue(global::Avalonia.Controls.StackPanel.OrientationProperty, global::Avalonia.Layout.Orientation.Horizontal, global::Avalonia.Data.BindingPriority.Template);
         }
 
         {
-            global::Avalonia.StyledProperty<double> targetProperty = global::Avalonia.Controls.StackPanel.SpacingProperty;
-            stackPanel.SetValue(targetProperty, 6d, global::Avalonia.Data.BindingPriority.Template);
+            stackPanel.SetValue(global::Avalonia.Controls.StackPanel.SpacingProperty, 6d, global::Avalonia.Data.BindingPriority.Template);
         }
 
-        return root;
+        return stackPanel;
     }
 
     private static Control BuildFilterChip(FilterChip chip, INameScope scope)
     {
-        var root = new global::Avalonia.Controls.Button();
-        var button = root;
+        var button = new global::Avalonia.Controls.Button();
         button.Classes.Add("filter");
 
         {
@@ -489,32 +484,28 @@ public partial class LibraryView : UserControl
             });
         }
 
-        return root;
+        return button;
     }
 
     private static Panel BuildGamesPanel()
     {
-        var root = new global::Avalonia.Controls.WrapPanel();
-        var wrapPanel = root;
+        var wrapPanel = new global::Avalonia.Controls.WrapPanel();
         {
-            global::Avalonia.StyledProperty<double> targetProperty = global::Avalonia.Controls.WrapPanel.ItemSpacingProperty;
             // ItemSpacing is the 24 px horizontal gap between cards in a row. LineSpacing
             // below is the 32 px gap between wrapped rows.
-            wrapPanel.SetValue(targetProperty, 24d, global::Avalonia.Data.BindingPriority.Template);
+            wrapPanel.SetValue(global::Avalonia.Controls.WrapPanel.ItemSpacingProperty, 24d, global::Avalonia.Data.BindingPriority.Template);
         }
 
         {
-            global::Avalonia.StyledProperty<double> targetProperty = global::Avalonia.Controls.WrapPanel.LineSpacingProperty;
-            wrapPanel.SetValue(targetProperty, 32d, global::Avalonia.Data.BindingPriority.Template);
+            wrapPanel.SetValue(global::Avalonia.Controls.WrapPanel.LineSpacingProperty, 32d, global::Avalonia.Data.BindingPriority.Template);
         }
 
-        return root;
+        return wrapPanel;
     }
 
     private static Control BuildPlaceholderCard(object card, INameScope scope)
     {
-        var root = new global::Avalonia.Controls.StackPanel();
-        var stackPanel = root;
+        var stackPanel = new global::Avalonia.Controls.StackPanel();
         // The placeholder stacks to 330 + 12 + 14 + 12 + 10 = 378 px tall and is as wide
         // as its 220 px poster block.
         stackPanel.Spacing = 12d;
@@ -524,15 +515,13 @@ public partial class LibraryView : UserControl
             border.Width = 220d;
             border.Height = 330d;
             {
-                global::Avalonia.StyledProperty<global::Avalonia.CornerRadius> targetProperty = global::Avalonia.Controls.Border.CornerRadiusProperty;
                 // A resource observable follows later changes to the resource, such as a
                 // theme switch, instead of copying its value once.
-                border.Bind(targetProperty, border.GetResourceObservable("Lk.RadiusLarge"));
+                border.Bind(global::Avalonia.Controls.Border.CornerRadiusProperty, border.GetResourceObservable("Lk.RadiusLarge"));
             }
 
             {
-                global::Avalonia.StyledProperty<global::Avalonia.Media.IBrush> targetProperty = global::Avalonia.Controls.Border.BackgroundProperty;
-                border.Bind(targetProperty, border.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                border.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
             // The "shimmer" class is what the loading-effect style targets. Each
@@ -547,8 +536,7 @@ public partial class LibraryView : UserControl
             // 10 px bar below uses 5 for the same reason.
             border_1.CornerRadius = new global::Avalonia.CornerRadius(7d, 7d, 7d, 7d);
             {
-                global::Avalonia.StyledProperty<global::Avalonia.Media.IBrush> targetProperty = global::Avalonia.Controls.Border.BackgroundProperty;
-                border_1.Bind(targetProperty, border_1.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                border_1.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border_1.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
             // Without this, the fixed-width bar would be centred inside the 220 px wide
@@ -562,15 +550,14 @@ public partial class LibraryView : UserControl
             border_2.Height = 10d;
             border_2.CornerRadius = new global::Avalonia.CornerRadius(5d, 5d, 5d, 5d);
             {
-                global::Avalonia.StyledProperty<global::Avalonia.Media.IBrush> targetProperty = global::Avalonia.Controls.Border.BackgroundProperty;
-                border_2.Bind(targetProperty, border_2.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                border_2.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border_2.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
             border_2.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
             border_2.Classes.Add("shimmer");
         }
 
-        return root;
+        return stackPanel;
     }
 
     private static Panel BuildRecentPanel()
