@@ -510,51 +510,51 @@ public partial class LibraryView : UserControl
         // as its 220 px poster block.
         stackPanel.Spacing = 12d;
         {
-            var border = new global::Avalonia.Controls.Border();
-            stackPanel.Children.Add(border);
-            border.Width = 220d;
-            border.Height = 330d;
+            var posterBlock = new global::Avalonia.Controls.Border();
+            stackPanel.Children.Add(posterBlock);
+            posterBlock.Width = 220d;
+            posterBlock.Height = 330d;
             {
                 // A resource observable follows later changes to the resource, such as a
                 // theme switch, instead of copying its value once.
-                border.Bind(global::Avalonia.Controls.Border.CornerRadiusProperty, border.GetResourceObservable("Lk.RadiusLarge"));
+                posterBlock.Bind(global::Avalonia.Controls.Border.CornerRadiusProperty, posterBlock.GetResourceObservable("Lk.RadiusLarge"));
             }
 
             {
-                border.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                posterBlock.Bind(global::Avalonia.Controls.Border.BackgroundProperty, posterBlock.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
             // The "shimmer" class is what the loading-effect style targets. Each
             // placeholder block carries it individually.
-            border.Classes.Add("shimmer");
+            posterBlock.Classes.Add("shimmer");
 
-            var border_1 = new global::Avalonia.Controls.Border();
-            stackPanel.Children.Add(border_1);
-            border_1.Width = 140d;
-            border_1.Height = 14d;
+            var nameBar = new global::Avalonia.Controls.Border();
+            stackPanel.Children.Add(nameBar);
+            nameBar.Width = 140d;
+            nameBar.Height = 14d;
             // A radius of half the 14 px height (7) gives the bar fully rounded ends. The
             // 10 px bar below uses 5 for the same reason.
-            border_1.CornerRadius = new global::Avalonia.CornerRadius(7d, 7d, 7d, 7d);
+            nameBar.CornerRadius = new global::Avalonia.CornerRadius(7d, 7d, 7d, 7d);
             {
-                border_1.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border_1.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                nameBar.Bind(global::Avalonia.Controls.Border.BackgroundProperty, nameBar.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
             // Without this, the fixed-width bar would be centred inside the 220 px wide
             // stack instead of lining up with the card's left edge.
-            border_1.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
-            border_1.Classes.Add("shimmer");
+            nameBar.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
+            nameBar.Classes.Add("shimmer");
 
-            var border_2 = new global::Avalonia.Controls.Border();
-            stackPanel.Children.Add(border_2);
-            border_2.Width = 90d;
-            border_2.Height = 10d;
-            border_2.CornerRadius = new global::Avalonia.CornerRadius(5d, 5d, 5d, 5d);
+            var versionBar = new global::Avalonia.Controls.Border();
+            stackPanel.Children.Add(versionBar);
+            versionBar.Width = 90d;
+            versionBar.Height = 10d;
+            versionBar.CornerRadius = new global::Avalonia.CornerRadius(5d, 5d, 5d, 5d);
             {
-                border_2.Bind(global::Avalonia.Controls.Border.BackgroundProperty, border_2.GetResourceObservable("Lk.SurfaceRaisedBrush"));
+                versionBar.Bind(global::Avalonia.Controls.Border.BackgroundProperty, versionBar.GetResourceObservable("Lk.SurfaceRaisedBrush"));
             }
 
-            border_2.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
-            border_2.Classes.Add("shimmer");
+            versionBar.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
+            versionBar.Classes.Add("shimmer");
         }
 
         return stackPanel;
