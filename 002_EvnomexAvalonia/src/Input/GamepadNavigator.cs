@@ -36,7 +36,7 @@ public sealed class GamepadNavigator : IDisposable
     /// <summary>
     /// The first usable control in <paramref name="controls"/>, skipping scroll viewers.
     /// </summary>
-    internal static Control? FirstSized(IEnumerable<Control> controls) =>
+    internal static Control? FirstUsable(IEnumerable<Control> controls) =>
         controls.FirstOrDefault(c => Usable(c) && c is not ScrollViewer);
 
     private readonly TopLevel top;
@@ -119,13 +119,13 @@ public sealed class GamepadNavigator : IDisposable
 
         // Buttons are taken from the queued events rather than the current state, so taps that
         // land between two ticks are not lost.
-        foreach (var poll in drained)
+        foreach (var padEvent in drained)
         {
-            if (!poll.Pressed)
+            if (!padEvent.Pressed)
             {
                 // A release only clears held when it matches the held button, so releasing an
                 // older direction does not stop the newer one.
-                if (held == poll.Button)
+                if (held == padEvent.Button)
                     held = null;
                 continue;
             }
@@ -134,14 +134,14 @@ public sealed class GamepadNavigator : IDisposable
             if (inert)
                 continue;
 
-            if (IsDirection(poll.Button))
+            if (IsDirection(padEvent.Button))
             {
-                held = poll.Button;
+                held = padEvent.Button;
                 // Every new direction press restarts the initial delay, so pressing a second
                 // direction replaces the held one and its timing.
                 nextRepeat = DateTime.UtcNow + RepeatDelay;
             }
-            Handle(poll.Button);
+            Handle(padEvent.Button);
         }
 
         // Synthesized repeat for a held direction.
@@ -278,14 +278,14 @@ public sealed class GamepadNavigator : IDisposable
         var content = children.FirstOrDefault(c => c.Classes.Contains(ContentClass) && c.IsEffectivelyVisible);
 
         // padFocus first, then padContent's own focusable descendants, then anything usable.
-        var landmines = children.Where(c => c.Classes.Contains(DefaultFocusClass));
+        var preferred = children.Where(c => c.Classes.Contains(DefaultFocusClass));
         // Each step skips scroll viewers and unusable controls; if none of the three finds a
         // control, focus is left unchanged.
-        var winner = FirstSized(landmines)
+        var winner = FirstUsable(preferred)
             ?? (content is not null
-                ? FirstSized(content.GetVisualDescendants().OfType<Control>())
+                ? FirstUsable(content.GetVisualDescendants().OfType<Control>())
                 : null)
-            ?? FirstSized(children);
+            ?? FirstUsable(children);
 
         if (winner is not null)
             Focus(winner);
@@ -295,10 +295,10 @@ public sealed class GamepadNavigator : IDisposable
     private void Refocus() => Dispatcher.UIThread.Post(() =>
     {
         var scope = Scope();
-        var f = Focused;
+        var focused = Focused;
         // Scope is compared with the window first, so when no modal is open any control still
         // focused in the window is kept as it is.
-        if (f is null || !Usable(f) || (scope != top && !scope.IsVisualAncestorOf(f)))
+        if (focused is null || !Usable(focused) || (scope != top && !scope.IsVisualAncestorOf(focused)))
             FocusDefault(scope);
     }, DispatcherPriority.Loaded);
 

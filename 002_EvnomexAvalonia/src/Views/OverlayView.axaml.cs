@@ -43,8 +43,8 @@ public partial class OverlayView : UserControl {
     /// <summary>Focuses the first gamepad target, else the first enabled button.</summary>
     public void FocusDefault() {
         var buttons = this.GetVisualDescendants().OfType<Button>().ToList();
-        (GamepadNavigator.FirstSized(buttons.Where(b => b.Classes.Contains(GamepadNavigator.DefaultFocusClass)))
-            ?? GamepadNavigator.FirstSized(buttons))?.Focus(NavigationMethod.Directional);
+        (GamepadNavigator.FirstUsable(buttons.Where(b => b.Classes.Contains(GamepadNavigator.DefaultFocusClass)))
+            ?? GamepadNavigator.FirstUsable(buttons))?.Focus(NavigationMethod.Directional);
     }
 
     /// <summary>
