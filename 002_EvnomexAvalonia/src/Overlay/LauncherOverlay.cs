@@ -125,7 +125,7 @@ public sealed class LauncherOverlay : IDisposable
     public bool Tick()
     {
         if (disposed) return false;
-        var clientToProcess = new Dictionary<int, int>();
+        var processToRoot = new Dictionary<int, int>();
         foreach (var (pid, session) in sessions.ToArray())
         {
             // Pid reuse check: the process tree is walked only while the root is gone or is still
@@ -141,12 +141,12 @@ public sealed class LauncherOverlay : IDisposable
                     if (candidateStarted >= session.RootStarted) session.Processes[candidate] = candidateStarted;
                 }
             }
-            foreach (var (item, started) in session.Processes.ToArray())
+            foreach (var (process, started) in session.Processes.ToArray())
             {
                 // A process that has exited, or whose pid now belongs to a process with another
                 // start time, is dropped. The rest map back to their session's root pid.
-                if (ProcessStarted(item) != started) session.Processes.Remove(item);
-                else clientToProcess[item] = pid;
+                if (ProcessStarted(process) != started) session.Processes.Remove(process);
+                else processToRoot[process] = pid;
             }
             // The root itself is in Processes, so a session ends only when the root and every
             // adopted child are gone. The game may outlive its launcher process.
@@ -168,15 +168,15 @@ public sealed class LauncherOverlay : IDisposable
         if (Model.IsOpen && presentedProcess is { } presented && !sessions.ContainsKey(presented)) Close(false);
         // While the overlay is open, only windows from the presented session count, so another
         // tracked game cannot take over the open overlay.
-        var handles = clientToProcess.Where(p => !Model.IsOpen || p.Value == presentedProcess).Select(p => p.Key).ToHashSet();
+        var processes = processToRoot.Where(p => !Model.IsOpen || p.Value == presentedProcess).Select(p => p.Key).ToHashSet();
         // The overlay's own window is left out so it is never chosen as the game window.
-        var candidates = desktop.Windows(handles).Where(w => w.Handle != Handle);
-        if (GameWindowSelection.Select(candidates, handles, tracked?.Handle ?? 0) is { } windowed) tracked = windowed;
+        var candidates = desktop.Windows(processes).Where(w => w.Handle != Handle);
+        if (GameWindowSelection.Select(candidates, processes, tracked?.Handle ?? 0) is { } windowed) tracked = windowed;
         else { Hide(); tracked = null; return true; }
         var game = tracked.Value;
         // This always resolves, because the selection only returns windows whose process is in
-        // handles, and handles is built from clientToProcess.
-        var owner = clientToProcess[game.ProcessId];
+        // processes, and processes is built from processToRoot.
+        var owner = processToRoot[game.ProcessId];
         // When the game window moves to another session, the overlay is closed and rebound, so the
         // name and start time shown match the new owner.
         if (presentedProcess != owner)
