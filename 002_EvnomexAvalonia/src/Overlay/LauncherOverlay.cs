@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Threading;
+using Evnomex.Avalonia.Localization;
 using Evnomex.Avalonia.ViewModels;
 using Evnomex.Hub;
 using Evnomex.Platform;
@@ -68,11 +69,11 @@ public sealed class LauncherOverlay : IDisposable
 
     private async Task SendInviteAsync(int root, string game, JoinInfo join, Friend friend)
     {
-        var activity = new Evnomex.Social.Activity { Game = game, Title = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteTitle", new object[]{game}), Summary = Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSummary", new object[]{await shell.Hub.IdentityNameAsync()}), Join = join };
+        var activity = new Evnomex.Social.Activity { Game = game, Title = Localizer.Current.Format("overlay.inviteTitle", game), Summary = Localizer.Current.Format("overlay.inviteSummary", await shell.Hub.IdentityNameAsync()), Join = join };
         try { await shell.Hub.SendActivityAsync(friend.Id, activity, new Invitation { Join = join }); }
         catch (Exception ex) when (ex is SocialException or HttpRequestException or TaskCanceledException) { shell.Toast(FriendsViewModel.Describe(ex)); return; }
         if (shell.Hub.RunningGames.TryGetValue(root, out var session)) session.RecordInvites([friend.Id]);
-        shell.Toast(Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.inviteSent", new object[]{friend.DisplayName}));
+        shell.Toast(Localizer.Current.Format("overlay.inviteSent", friend.DisplayName));
     }
 
     private void PublishState(bool opened)
@@ -112,7 +113,7 @@ public sealed class LauncherOverlay : IDisposable
         var shortcut = OverlayShortcut.Parse(shell.Hub.Settings.OverlayShortcut) ?? OverlayShortcut.Parse("Shift+Tab")!;
         Model.Shortcut = shortcut.Label;
         if (!desktop.Register(shortcut, () => Dispatcher.UIThread.Post(Toggle)))
-            shell.Toast(Evnomex.Avalonia.Localization.Localizer.Current.Format("overlay.shortcutBusy", new object[]{shortcut.Label}));
+            shell.Toast(Localizer.Current.Format("overlay.shortcutBusy", shortcut.Label));
         else registrationCount = sessions.Count;
     }
 
