@@ -146,7 +146,7 @@ public static class SteamArtwork
                     ? HorizontalAlignment.Left : HorizontalAlignment.Center,
                 FontFamily = name.FontFamily,
             });
-        var row = new StackPanel
+        return new StackPanel
         {
             Orientation = orientation,
             Spacing = mark * 0.22,
@@ -162,7 +162,6 @@ public static class SteamArtwork
                 block,
             },
         };
-        return row;
     }
 
     /// <summary>

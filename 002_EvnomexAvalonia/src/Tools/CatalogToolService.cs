@@ -22,9 +22,7 @@ public sealed class CatalogToolService(ToolManager manager) : IToolService
     /// <inheritdoc/>
     public async Task<IReadOnlyList<ToolEntry>> LoadAsync(CancellationToken cancel)
     {
-        IReadOnlyList<VerifiedTool> tools = await manager.LoadAsync(cancel);
-
-        return Entries(tools);
+        return Entries(await manager.LoadAsync(cancel));
     }
 
     /// <inheritdoc/>
