@@ -49,7 +49,7 @@ internal sealed class TrConverter : IValueConverter
 {
     public string Key { get; set; } = "";
     public bool Upper { get; set; }
-    public object? Convert(object? _, Type _0, object? parameter, CultureInfo _1)
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         var el = parameter as StyledElement;
         while (el is not null) {
@@ -62,7 +62,7 @@ internal sealed class TrConverter : IValueConverter
         // No Strings found on any ancestor's DataContext, so the global localizer answers.
         return Cased(Localizer.Current[Key]);
     }
-    public object? ConvertBack(object? _, Type _0, object? _1, CultureInfo _2) =>
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         throw new System.NotSupportedException();
 
     /// <summary>
