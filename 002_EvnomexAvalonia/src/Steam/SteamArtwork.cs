@@ -12,8 +12,8 @@ using Evnomex.Model;
 namespace Evnomex.Avalonia.Steam;
 
 /// <summary>
-/// Готовит картинки игры для библиотеки Steam: берёт кэшированные кадры и перерисовывает
-/// их в размеры капсул Steam как PNG.
+/// Prepares a game's pictures for the Steam library: takes the cached images and redraws
+/// them at the sizes of Steam's capsules as PNG.
 /// </summary>
 public static class SteamArtwork
 {
@@ -25,7 +25,7 @@ public static class SteamArtwork
     static readonly TimeSpan ArtMaxAge = TimeSpan.FromDays(1);
 
     /// <summary>
-    /// Картинки берутся из кэша не старше суток; недоступная картинка даёт пустое место в наборе.
+    /// Pictures come from the cache when no older than a day; a picture that cannot be had leaves its slot in the set empty.
     /// </summary>
     public static async Task<SteamArtSet> ForGameAsync(HubServices hub, CatalogGame game,
         CancellationToken cancel = default)
@@ -111,8 +111,8 @@ public static class SteamArtwork
     }
 
     /// <summary>
-    /// Знак и вордмарк с необязательным тэглайном; в вертикальной раскладке текст
-    /// центрируется под знаком.
+    /// The mark and wordmark with an optional tagline; in the vertical layout the text is
+    /// centred under the mark.
     /// </summary>
     static Control Lockup(double mark, double font, string wordmark, string accent,
         string? tagline, Orientation orientation)

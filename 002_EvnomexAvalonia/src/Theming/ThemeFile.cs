@@ -10,34 +10,34 @@ using Evnomex.Model;
 namespace Evnomex.Avalonia.Theming;
 
 /// <summary>
-/// Тема — плоский color map плюс типографика, логотип и размер скругления.
-/// Отсутствующий в палитре ключ падает на дефолт, так что старая тема без новых
-/// полей остаётся рабочей.
+/// A theme is a flat colour map plus typography, a logo and the corner radius.
+/// A key missing from a palette falls back to the default, so an older theme without newer
+/// fields keeps working.
 /// </summary>
 public sealed class HubTheme
 {
-    /// <summary>Тёмная палитра.</summary>
+    /// <summary>The dark palette.</summary>
     public const string Dark = "dark";
 
-    /// <summary>Светлая палитра.</summary>
+    /// <summary>The light palette.</summary>
     public const string Light = "light";
 
-    /// <summary>Следовать теме ОС; вычисляет <see cref="ThemeManager.Effective"/>.</summary>
+    /// <summary>Follow the OS theme; <see cref="ThemeManager.Effective"/> resolves it.</summary>
     public const string System = "system";
 
-    /// <summary>Имя темы.</summary>
+    /// <summary>The theme's name.</summary>
     public string Name { get; set; } = "";
 
-    /// <summary>Палитры по имени: "dark" и "light"; остальные имена падают на тёмную.</summary>
+    /// <summary>Palettes by name: "dark" and "light"; any other name falls back to the dark one.</summary>
     public Dictionary<string, Dictionary<string, string>> Palettes { get; set; } = new();
 
-    /// <summary>Семейства шрифтов; описания см. <see cref="ThemeFonts"/>.</summary>
+    /// <summary>Font families; see <see cref="ThemeFonts"/> for each.</summary>
     public ThemeFonts Fonts { get; set; } = new();
 
-    /// <summary>Цвета и геометрия логотипа, вордмарк.</summary>
+    /// <summary>The logo's colours and geometry, and the wordmark.</summary>
     public ThemeLogo Logo { get; set; } = new();
 
-    /// <summary>Скругление карточек.</summary>
+    /// <summary>Corner radius of the cards.</summary>
     public double Radius { get; set; } = 12;
 
     public sealed class ThemeFonts
@@ -57,21 +57,21 @@ public sealed class HubTheme
         public string WordmarkAccent { get; set; } = "";
     }
 
-    /// <summary>Загружает тему из assets; пустой файл даёт дефолтную.</summary>
+    /// <summary>Loads the theme from the assets; an empty file gives the default theme.</summary>
     public static HubTheme Load(Uri uri)
     {
         using var stream = AssetLoader.Open(uri);
         return JsonSerializer.Deserialize<HubTheme>(stream, Json.Options) ?? new HubTheme();
     }
 
-    /// <summary>Известное имя варианта остаётся, остальное — тёмная.</summary>
+    /// <summary>A known variant name stays; anything else becomes dark.</summary>
     public static string Normalize(string variant) =>
         variant is Light or Dark or System ? variant : Dark;
 
     static readonly byte[] AlphaSteps = [0, 13, 20, 26, 31, 38, 51, 64, 102, 153, 179, 184, 204, 217, 230, 238, 240, 242, 255];
 
     /// <summary>
-    /// Цвета по умолчанию; ключ, которого нет в палитре темы, берётся отсюда.
+    /// The default colours; a key the theme's palette lacks is taken from here.
     /// </summary>
     public static readonly Dictionary<string, Dictionary<string, string>> Defaults = new()
     {
@@ -118,8 +118,8 @@ public sealed class HubTheme
     };
 
     /// <summary>
-    /// Разворачивает тему в ресурсы: цвета палитры, ступени прозрачности, тени,
-    /// скругления, акцент, шрифты и логотип.
+    /// Expands the theme into resources: palette colours, alpha steps, shadows,
+    /// corner radii, accent, fonts and logo.
     /// </summary>
     public void Apply(IResourceDictionary resources, string variant)
     {
@@ -195,11 +195,11 @@ public sealed class HubTheme
     }
 
 
-    /// <summary>Цвет с альфой, умноженной на alpha/255.</summary>
+    /// <summary>The colour with its alpha multiplied by alpha/255.</summary>
     static Color WithAlpha(Color c, byte alpha) =>
         Color.FromArgb((byte)(c.A * alpha / 255), c.R, c.G, c.B);
 
-    /// <summary>Светлота по Рек. 709; пороги контрастного текста на акценте привязаны к ней.</summary>
+    /// <summary>Luminance by Rec. 709; the thresholds for contrasting text on the accent are tied to it.</summary>
     static double Luminance(Color c) =>
         (0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B) / 255;
 
@@ -211,8 +211,8 @@ public sealed class HubTheme
         a.A, (byte)(a.R + (b.R - a.R) * t), (byte)(a.G + (b.G - a.G) * t), (byte)(a.B + (b.B - a.B) * t));
 
     /// <summary>
-    /// Акцент и производные от него ключи; цвет текста на акценте, если не задан,
-    /// подбирается по светлоте акцента.
+    /// The accent and the keys derived from it; the text colour on the accent, when not given,
+    /// is picked by the accent's luminance.
     /// </summary>
     public static void ApplyAccent(IResourceDictionary resources,
         string accentHex, string? accentTextHex = null)
@@ -256,7 +256,7 @@ public sealed class HubTheme
     }
 
     /// <summary>
-    /// Шрифты темы со стеком запасных шрифтов под указанную локаль.
+    /// The theme's fonts with the fallback stack for the given locale.
     /// </summary>
     public void ApplyLocaleFonts(IResourceDictionary resources, string locale)
     {
@@ -266,20 +266,20 @@ public sealed class HubTheme
 }
 
 /// <summary>
-/// Держит текущую тему и вариант и разворачивает их в ресурсы приложения.
+/// Holds the current theme and variant and expands them into the application's resources.
 /// </summary>
 public static class ThemeManager
 {
-    /// <summary>Загруженная тема; вариант выбирается отдельно.</summary>
+    /// <summary>The loaded theme; the variant is chosen separately.</summary>
     public static HubTheme? Theme { get; private set; }
 
-    /// <summary>Выбранный вариант (<see cref="HubTheme.Dark"/>/<see cref="HubTheme.Light"/>/<see cref="HubTheme.System"/>).</summary>
+    /// <summary>The chosen variant (<see cref="HubTheme.Dark"/>/<see cref="HubTheme.Light"/>/<see cref="HubTheme.System"/>).</summary>
     public static string Variant { get; private set; } = HubTheme.Dark;
 
-    /// <summary>Вариант, который реально нарисован: для <see cref="HubTheme.System"/> — по ОС.</summary>
+    /// <summary>The variant actually drawn: for <see cref="HubTheme.System"/>, the OS's.</summary>
     public static string Effective { get; private set; } = HubTheme.Dark;
 
-    /// <summary>Запоминает тему и применяет вариант.</summary>
+    /// <summary>Keeps the theme and applies the variant.</summary>
     public static void Initialize(HubTheme theme, string variant)
     {
         Theme = theme;
@@ -287,8 +287,8 @@ public static class ThemeManager
     }
 
     /// <summary>
-    /// Ставит вариант в ресурсы приложения. Неизвестный вариант или <see cref="HubTheme.System"/>
-    /// без платформенной информации падают на тёмную.
+    /// Puts the variant into the application's resources. An unknown variant, or <see cref="HubTheme.System"/>
+    /// without platform information, falls back to dark.
     /// </summary>
     public static void Use(string variant)
     {
@@ -309,7 +309,7 @@ public static class ThemeManager
         app.RequestedThemeVariant = effective == HubTheme.Light ? ThemeVariant.Light : ThemeVariant.Dark;
     }
 
-    /// <summary>Обновляет только локалезависимые шрифты, не трогает цвета и акцент.</summary>
+    /// <summary>Refreshes only the locale-dependent fonts, leaving the colours and accent alone.</summary>
     public static void ApplyLocaleFonts(string locale)
     {
         if (Theme is null || Application.Current is not { } app)
