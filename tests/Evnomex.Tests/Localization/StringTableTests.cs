@@ -29,7 +29,7 @@ public class StringTableTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Evnomex.slnx"))) root = root.Parent!;
-        var source = string.Join("\n", Directory.EnumerateFiles(Path.Combine(root.FullName, "002_EvnomexAvalonia", "src"), "*", SearchOption.AllDirectories)
+        var source = string.Join("\n", Directory.EnumerateFiles(Path.Combine(root.FullName, "Evnomex.Avalonia", "src"), "*", SearchOption.AllDirectories)
             .Where(f => f.EndsWith(".cs") || f.EndsWith(".axaml")).SelectMany(File.ReadLines).Where(l => !l.TrimStart().StartsWith("//")));
 
         var prefixes = Regex.Matches(source, @"""([a-z][\w.]*\.)"" *\+").Select(m => m.Groups[1].Value).ToHashSet();
